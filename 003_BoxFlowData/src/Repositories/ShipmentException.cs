@@ -1,0 +1,13 @@
+using BoxFlow.Core.Models;
+using Microsoft.EntityFrameworkCore;
+
+namespace BoxFlow.Data.Repositories;
+
+/// <summary>
+/// Raised when a shipment change cannot be made; the message is the only detail carried to the
+/// caller.
+/// </summary>
+public class ShipmentException : Exception
+{
+    public ShipmentException(string message) : base(message) { }
+}
