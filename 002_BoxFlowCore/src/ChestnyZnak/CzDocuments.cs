@@ -1,8 +1,5 @@
 namespace BoxFlow.Core.ChestnyZnak;
 
-using System.Text.Json.Nodes;
-using BoxFlow.Core.Json;
-
 public record CzProductInfo(
     string Gtin,
     string Name,
@@ -19,6 +16,9 @@ public record CzCertDoc(
     DateTime? Date,
     DateTime? DateTo,
     bool Active);
+
+/// <summary>Документ соответствия для ввода в оборот: CONFORMITY_CERTIFICATE или CONFORMITY_DECLARATION.</summary>
+public record CzPermit(string Type, string Number, DateTime Date);
 
 /// <summary>
 /// ProductGroup is optional and defaults to null.
@@ -53,5 +53,5 @@ public interface ICzDocuments
     /// Defaults to throwing NotSupportedException; implementations that can register locations must
     /// override it.
     /// </summary>
-    Task AddModAsync(CzConnection c, string fiasId, string kpp, IReadOnlyCollection<string> productGroups, CancellationToken ct = default) => throw new NotSupportedException();
+    Task AddModAsync(CzConnection c, string fiasId, string? kpp, IReadOnlyCollection<string> productGroups, CancellationToken ct = default) => throw new NotSupportedException();
 }

@@ -14,7 +14,7 @@ public static class CzCisStatus
     /// Both RETIRED and WITHDRAWN map to «Выбыл», and both disaggregation spellings map to the same
     /// name. Any unknown status is shown as it is.
     /// </summary>
-    public static string Name(string status) => status switch
+    public static string Name(string? status) => status switch
     {
         Emitted => "Эмитирован",
         Applied => "Нанесён",

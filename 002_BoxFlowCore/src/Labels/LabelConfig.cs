@@ -32,3 +32,14 @@ public enum LabelElementKind
     Image,
     Marking,
 }
+
+/// <summary>
+/// Формат штрихкода на этикетке. Хранится в макете по имени; Auto — EAN-13, если штрихкод
+/// им кодируется, иначе Code-128 — стоит первым как значение старых макетов.
+/// </summary>
+public enum BarcodeFormat
+{
+    Auto,
+    Ean13,
+    Code128,
+}

@@ -51,7 +51,7 @@ public static class MarkingFile
     /// из них: нужны разделители GS. GTIN и серийный номер выделяются
     /// позиционно: (01) — 14 символов с позиции 2, (21) — с позиции 18 до
     /// разделителя.</summary>
-    public static ParsedMarkingCode? ParseCode(string line)
+    public static ParsedMarkingCode? ParseCode(string? line)
     {
         // Normalization and the GS check come first; a code without GS separators is rejected, as
         // the serial end cannot be found.

@@ -46,7 +46,7 @@ public static class SizeBarcodes
     /// штрихкод.
     /// </summary>
     public static List<T> WithoutGtinDuplicates<T>(
-        IEnumerable<T> rows, Func<T, long> nmId, Func<T, string> size, Func<T, string> barcode)
+        this IEnumerable<T> rows, Func<T, long> nmId, Func<T, string> size, Func<T, string> barcode)
     {
         // Materialized once, since the input is enumerated twice.
         var all = rows.ToList();

@@ -15,7 +15,7 @@ public class WbBatchResults
 public class WbBatchResult
 {
     [JsonPropertyName("supplyId")]
-    public string SupplyId { get; set; }
+    public string SupplyId { get; set; } = "";
 
     [JsonPropertyName("success")]
     public bool Success { get; set; }
@@ -25,7 +25,7 @@ public class WbBatchResult
     /// success.
     /// </summary>
     [JsonPropertyName("error")]
-    public WbBatchError Error { get; set; }
+    public WbBatchError? Error { get; set; }
 }
 
 public class WbBatchError
@@ -34,5 +34,5 @@ public class WbBatchError
     public int Code { get; set; }
 
     [JsonPropertyName("detail")]
-    public string Detail { get; set; }
+    public string? Detail { get; set; }
 }

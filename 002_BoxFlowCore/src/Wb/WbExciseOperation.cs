@@ -15,5 +15,5 @@ public record WbExciseOperation(
     bool IsReturn,
     DateTime? SaleDate,
     long? FiscalDocNumber,
-    string FiscalDriveNumber,
+    string? FiscalDriveNumber,
     string Country);

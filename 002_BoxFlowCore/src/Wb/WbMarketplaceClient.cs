@@ -409,22 +409,22 @@ public class WbMarketplaceClient
 public class WbNewOrder
 {
     [JsonPropertyName("id")] public long Id { get; set; }
-    [JsonPropertyName("rid")] public string Rid { get; set; }
-    [JsonPropertyName("orderUid")] public string OrderUid { get; set; }
-    [JsonPropertyName("article")] public string Article { get; set; }
+    [JsonPropertyName("rid")] public string Rid { get; set; } = "";
+    [JsonPropertyName("orderUid")] public string OrderUid { get; set; } = "";
+    [JsonPropertyName("article")] public string Article { get; set; } = "";
     [JsonPropertyName("nmId")] public long NmId { get; set; }
     [JsonPropertyName("chrtId")] public long ChrtId { get; set; }
-    [JsonPropertyName("skus")] public List<string> Skus { get; set; }
+    [JsonPropertyName("skus")] public List<string> Skus { get; set; } = [];
     [JsonPropertyName("createdAt")] public DateTimeOffset CreatedAt { get; set; }
     [JsonPropertyName("warehouseId")] public long WarehouseId { get; set; }
     [JsonPropertyName("officeId")] public long OfficeId { get; set; }
-    [JsonPropertyName("offices")] public List<string> Offices { get; set; }
+    [JsonPropertyName("offices")] public List<string> Offices { get; set; } = [];
     [JsonPropertyName("cargoType")] public int CargoType { get; set; }
     [JsonPropertyName("crossBorderType")] public int CrossBorderType { get; set; }
     [JsonPropertyName("price")] public long Price { get; set; }
     [JsonPropertyName("convertedPrice")] public long ConvertedPrice { get; set; }
-    [JsonPropertyName("requiredMeta")] public List<string> RequiredMeta { get; set; }
-    [JsonPropertyName("optionalMeta")] public List<string> OptionalMeta { get; set; }
+    [JsonPropertyName("requiredMeta")] public List<string> RequiredMeta { get; set; } = [];
+    [JsonPropertyName("optionalMeta")] public List<string> OptionalMeta { get; set; } = [];
     [JsonPropertyName("isZeroOrder")] public bool IsZeroOrder { get; set; }
     [JsonPropertyName("comment")] public string? Comment { get; set; }
     [JsonPropertyName("supplyId")] public string? SupplyId { get; set; }
@@ -456,9 +456,9 @@ public class WbOrderStatusResponse
 
 public class WbArchiveProduct
 {
-    [JsonPropertyName("article")] public string Article { get; set; }
+    [JsonPropertyName("article")] public string Article { get; set; } = "";
     [JsonPropertyName("nmId")] public long NmId { get; set; }
-    [JsonPropertyName("skus")] public List<string> Skus { get; set; }
+    [JsonPropertyName("skus")] public List<string> Skus { get; set; } = [];
 }
 
 // Страница архива заказов за выбранный месяц.
@@ -491,10 +491,10 @@ public class WbSupplyOrderIds
 public class WbSticker
 {
     [JsonPropertyName("orderId")] public long OrderId { get; set; }
-    [JsonPropertyName("partA")] public string PartA { get; set; }
-    [JsonPropertyName("partB")] public string PartB { get; set; }
-    [JsonPropertyName("barcode")] public string Barcode { get; set; }
-    [JsonPropertyName("file")] public string File { get; set; }
+    [JsonPropertyName("partA")] public string PartA { get; set; } = "";
+    [JsonPropertyName("partB")] public string PartB { get; set; } = "";
+    [JsonPropertyName("barcode")] public string Barcode { get; set; } = "";
+    [JsonPropertyName("file")] public string File { get; set; } = "";
 }
 
 public class WbStickersResponse
@@ -505,4 +505,72 @@ public class WbStickersResponse
 public class WbShippingPointsResponse
 {
     [JsonPropertyName("shippingPoints")] public List<WbShippingPoint> ShippingPoints { get; set; } = [];
+}
+
+public class WbCreatedSupply
+{
+    [JsonPropertyName("id")] public string? Id { get; set; }
+}
+
+// Статус сборочного задания: supplierStatus — наш этап (new, confirm, complete, cancel…),
+// wbStatus — этап у WB (sold, canceled, canceled_by_client…).
+public class WbOrderStatus
+{
+    [JsonPropertyName("id")] public long Id { get; set; }
+    [JsonPropertyName("supplierStatus")] public string? SupplierStatus { get; set; }
+    [JsonPropertyName("wbStatus")] public string? WbStatus { get; set; }
+}
+
+// Заказ из архива: дата — строкой, цена — в копейках.
+public class WbArchiveOrder
+{
+    [JsonPropertyName("id")] public long Id { get; set; }
+    [JsonPropertyName("rid")] public string? Rid { get; set; }
+    [JsonPropertyName("createdAt")] public string? CreatedAt { get; set; }
+    [JsonPropertyName("status")] public WbArchiveStatus? Status { get; set; }
+    [JsonPropertyName("metaDetails")] public List<WbMetaDetail>? MetaDetails { get; set; }
+    [JsonPropertyName("priceInfo")] public WbPriceInfo? PriceInfo { get; set; }
+    [JsonPropertyName("product")] public WbArchiveProduct? Product { get; set; }
+}
+
+public class WbArchiveStatus
+{
+    [JsonPropertyName("supplierStatus")] public string? SupplierStatus { get; set; }
+    [JsonPropertyName("wbStatus")] public string? WbStatus { get; set; }
+}
+
+public class WbPriceInfo
+{
+    [JsonPropertyName("price")] public long Price { get; set; }
+    [JsonPropertyName("convertedPrice")] public long ConvertedPrice { get; set; }
+}
+
+public class WbSupply
+{
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("name")] public string? Name { get; set; }
+    [JsonPropertyName("done")] public bool Done { get; set; }
+    [JsonPropertyName("createdAt")] public DateTimeOffset? CreatedAt { get; set; }
+    [JsonPropertyName("closedAt")] public DateTimeOffset? ClosedAt { get; set; }
+    [JsonPropertyName("cargoType")] public int CargoType { get; set; }
+}
+
+// QR-код поставки: file — картинка в base64.
+public class WbSupplyBarcode
+{
+    [JsonPropertyName("barcode")] public string? Barcode { get; set; }
+    [JsonPropertyName("file")] public string? File { get; set; }
+}
+
+public class WbShippingPoint
+{
+    [JsonPropertyName("id")] public long Id { get; set; }
+    [JsonPropertyName("name")] public string? Name { get; set; }
+    [JsonPropertyName("address")] public string? Address { get; set; }
+}
+
+public class WbWarehouse
+{
+    [JsonPropertyName("id")] public long Id { get; set; }
+    [JsonPropertyName("name")] public string? Name { get; set; }
 }

@@ -1,0 +1,9 @@
+namespace BoxFlow.Core.ChestnyZnak;
+
+/// <summary>Этап отправки УПД через ЭДО Лайт.</summary>
+public enum EdoSendStage
+{
+    Authenticating,
+    Signing,
+    Uploading,
+}
