@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
@@ -78,10 +77,10 @@ public partial class LicenseViewModel : ObservableObject
 
         StatusText = state.Status switch
         {
-            LicenseStatus.Ok when state.Token!.IsTrial => $"Пробный период: {DaysText(days)}",
-            LicenseStatus.Ok => $"Лицензия до {till}",
-            LicenseStatus.Expired or LicenseStatus.Revoked => "Бесплатная версия",
-            LicenseStatus.NotFound => "Нет лицензии",
+            LicenseStatus.Active when state.Token!.IsTrial => $"Пробный период: {DaysText(days)}",
+            LicenseStatus.Active => $"Лицензия до {till}",
+            LicenseStatus.Expired or LicenseStatus.Moved => "Бесплатная версия",
+            LicenseStatus.NotRegistered => "Нет лицензии",
             _ => "Нужна проверка лицензии",
         };
         // A working license warns under 5 days left; otherwise the warning shows only when free
@@ -100,21 +99,21 @@ public partial class LicenseViewModel : ObservableObject
             LicenseStatus.Expired => state.Token!.IsTrial
                 ? "Пробный период закончился. Раздел работает в полной версии."
                 : "Срок лицензии закончился. Раздел снова откроется после продления — все данные на месте.",
-            LicenseStatus.Revoked => state.Message
+            LicenseStatus.Moved => state.Message
                 ?? "Лицензия перенесена на другой компьютер. Перенесите её сюда или купите ещё одну.",
-            LicenseStatus.Offline => state.Message ?? "Нужна проверка лицензии через интернет.",
+            LicenseStatus.OfflineTooLong => state.Message ?? "Нужна проверка лицензии через интернет.",
             _ => "Раздел работает в полной версии.",
         };
 
         IsBlocked = !state.CanUseFree;     // только угроза → полная блокировка
-        bool none = state.Status == LicenseStatus.NotFound;
+        bool none = state.Status == LicenseStatus.NotRegistered;
         BlockTitle = none ? "Нужна регистрация" : "Проверьте дату и время";
         BlockMessage = none
             ? "Зарегистрируйтесь или перенесите лицензию на этот компьютер."
             : state.Message ?? "";
         CanBuy = state.Status == LicenseStatus.Expired;
-        CanCheck = state.Status is LicenseStatus.Expired or LicenseStatus.Offline or LicenseStatus.Clock;
-        CanTransfer = state.Status is LicenseStatus.NotFound or LicenseStatus.Revoked;
+        CanCheck = state.Status is LicenseStatus.Expired or LicenseStatus.OfflineTooLong or LicenseStatus.ClockRolledBack;
+        CanTransfer = state.Status is LicenseStatus.NotRegistered or LicenseStatus.Moved;
     }
 
     /// <summary>
@@ -164,7 +163,7 @@ public partial class LicenseViewModel : ObservableObject
         if (_manager is not null)
             // free-модель: работа есть всегда — «Отказаться» просто закрывает
             Views.RegistrationWindow.Show(
-                _manager, mandatory: false, transfer: _manager.State.Status == LicenseStatus.Revoked);
+                _manager, atStartup: false, transfer: _manager.State.Status == LicenseStatus.Moved);
         Update();
     }
 

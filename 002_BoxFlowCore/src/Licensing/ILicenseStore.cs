@@ -5,6 +5,6 @@ namespace BoxFlow.Core.Licensing;
 /// </summary>
 public interface ILicenseStore
 {
-    StoredLicense Load();
+    StoredLicense? Load();
     void Save(StoredLicense stored);
 }

@@ -15,12 +15,12 @@ public class LicenseManager
     private readonly Func<DateTime> _utcNow;
     private readonly string _publicKeyPem;
 
-    private Fingerprint _fp;
+    private Fingerprint? _fp;
     private StoredLicense _stored;
     private readonly object _lock = new();
 
     public LicenseState State { get; private set; }
-    public event EventHandler Changed;
+    public event EventHandler? Changed;
 
     /// <summary>
     /// The fingerprint is computed on first use and cached for the lifetime of this object.
@@ -32,7 +32,7 @@ public class LicenseManager
         ILicenseStore store,
         Func<Fingerprint> fingerprint,
         string pcName,
-        Func<DateTime> utcNow = null,
+        Func<DateTime>? utcNow = null,
         string publicKeyPem = "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEey1H6vxvkLGe8BEjIeSPR3zr53rX\nB63Qi+tUOtnIhipmkhKhjetK8FHIQrDRE1eEVxO+lrhie6AOPEdS2qTvSQ==\n-----END PUBLIC KEY-----")
     {
         _api = api;
@@ -133,7 +133,7 @@ public class LicenseManager
         return await _api.CreatePaymentAsync(key, months, ct);
     }
 
-    private LicenseToken CurrentToken()
+    private LicenseToken? CurrentToken()
     {
         // Prefer the token already in State; otherwise re-verify the stored licence, which gives
         // null if the signature does not check out.
@@ -182,7 +182,7 @@ public class LicenseManager
     }
 
     /// <summary>Последний email, вошедший с этой машины; пуст — прежней лицензии не было.</summary>
-    public string LastEmail => _stored.Email;
+    public string? LastEmail => _stored.Email;
 }
 
 /// <summary>Тариф с сервера лицензий: срок и цена.</summary>
