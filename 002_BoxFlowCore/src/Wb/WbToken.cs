@@ -29,8 +29,9 @@ public static class WbToken
             payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
             var json = Encoding.UTF8.GetString(Convert.FromBase64String(payload));
             using var doc = JsonDocument.Parse(json);
-            if (doc.RootElement.TryGetProperty("exp", out var exp)
-                && exp.TryGetInt64(out var unix))
+            if (doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty("exp", out var exp)
+                && exp.ValueKind == JsonValueKind.Number && exp.TryGetInt64(out var unix))
             {
                 // exp is Unix seconds; the result is converted to the machine's local time.
                 return DateTimeOffset.FromUnixTimeSeconds(unix).LocalDateTime;
