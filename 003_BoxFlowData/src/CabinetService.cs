@@ -231,7 +231,3 @@ public class CabinetService
     private static string Hash(string token) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token)));
 }
 
-/// <summary>
-/// Its message is meant to be shown to the user as written.
-/// </summary>
-public class CabinetException(string message) : Exception(message);

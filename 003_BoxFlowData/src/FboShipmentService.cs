@@ -73,7 +73,7 @@ public class FboShipmentService
             CabinetId = cabinetId,
             Name = name,
             Type = ShipmentType.Fbo,
-            Status = ShipmentStatus.New,
+            Status = ShipmentStatus.Draft,
             CreatedAt = DateTime.Now,
             Boxes = { new Box { Position = 1 } },
         };
@@ -95,7 +95,7 @@ public class FboShipmentService
             CabinetId = cabinetId,
             Name = name,
             Type = ShipmentType.Fbo,
-            Status = ShipmentStatus.New,
+            Status = ShipmentStatus.Draft,
             CreatedAt = DateTime.Now,
             Boxes = boxes
                 .Select((b, i) => new Box
@@ -252,7 +252,7 @@ public class FboShipmentService
         await db.SaveChangesAsync();
     }
 
-    /// <summary>Поиск товара для ручного добавления по артикулу продавца, артикулу WB или названию.</summary>
+    /// <summary>Поиск товара для ручного добавления по артикулу продавца, артикулу WB, штрихкоду или названию.</summary>
     public async Task<List<ProductChoice>> FindProductsAsync(int cabinetId, string query, int limit = 30)
     {
         // A query that is only whitespace returns an empty list without touching the database.
@@ -279,6 +279,7 @@ public class FboShipmentService
         return products
             .Where(p => p.VendorCode.Contains(query, StringComparison.CurrentCultureIgnoreCase)
                 || p.NmId.ToString() == query
+                || p.Sizes.Any(s => s.Barcode == query)
                 || p.Title.Contains(query, StringComparison.CurrentCultureIgnoreCase))
             .OrderBy(p => !p.VendorCode.StartsWith(query, StringComparison.CurrentCultureIgnoreCase))
             .ThenBy(p => p.VendorCode)
@@ -317,7 +318,7 @@ public class FboShipmentService
             || string.Equals(b.PrintCode, code, StringComparison.OrdinalIgnoreCase));
         if (boxHit is not null)
         {
-            return new ScanResult(ScanKind.BoxOpened, $"Короб {boxHit.Position} ({boxHit.WbBoxBarcode})", boxHit.Id);
+            return new ScanResult(ScanKind.BoxSelected, $"Короб {boxHit.Position} ({boxHit.WbBoxBarcode})", boxHit.Id);
         }
 
         // 2. Короб другой поставки того же кабинета.
@@ -335,7 +336,7 @@ public class FboShipmentService
         // 3. Штрихкод товара из номенклатуры кабинета.
         var product = await db.ProductBarcodes.AsNoTracking()
             .Where(b => b.CabinetId == shipment.CabinetId && b.Barcode == code)
-            .Select(b => new { b.Barcode, b.Product.VendorCode, b.TechSize })
+            .Select(b => new { b.Barcode, b.Product!.VendorCode, b.TechSize })
             .FirstOrDefaultAsync();
         if (product is null)
         {
@@ -400,7 +401,7 @@ public class FboShipmentService
             {
                 b.Barcode,
                 Info = new ProductInfo(
-                    b.Product.VendorCode,
+                    b.Product!.VendorCode,
                     b.TechSize,
                     b.Product.Title,
                     b.Product.PhotoUrl == "" ? null : b.Product.PhotoUrl),
@@ -438,7 +439,8 @@ public class FboShipmentService
         await using var db = await _dbFactory.CreateDbContextAsync();
         await db.Shipments
             .Where(s => s.Id == shipmentId)
-            .ExecuteUpdateAsync(s => s.SetProperty(x => x.CompositionJson, json));
+            .ExecuteUpdateAsync(s => s.SetProperty(x => x.CompositionJson, json)
+                .SetProperty(x => x.CompositionExportedAt, DateTime.Now));
     }
 
     /// <summary>Сличает текущий состав с тем, с которым выгружен файл.</summary>
@@ -586,7 +588,7 @@ public class FboShipmentService
         var total = shipment.Boxes.Count;
         // The suffix length is computed over all labelled barcodes together, so every label shows
         // the same number of trailing digits. 4 is passed as a parameter.
-        var digits = BoxLabelRules.SuffixLength(boxes.Select(b => b.WbBoxBarcode).ToList(), 4);
+        var digits = BoxLabelRules.SuffixLength(boxes.Select(b => b.WbBoxBarcode!).ToList(), 4);
         var mixNumbers = MixNumbers(boxes, info);
 
         return boxes
@@ -599,9 +601,9 @@ public class FboShipmentService
                     Label = new BoxLabel(
                         article ?? $"КОРОБ-{mixNumbers[b.Id]}",
                         article is null,
-                        b.PrintCode ?? b.WbBoxBarcode,
-                        b.WbBoxBarcode,
-                        BoxLabelRules.Suffix(b.WbBoxBarcode, digits),
+                        b.PrintCode ?? b.WbBoxBarcode!,
+                        b.WbBoxBarcode!,
+                        BoxLabelRules.Suffix(b.WbBoxBarcode!, digits),
                         $"{b.Position}/{total}"),
                 };
             })
@@ -682,7 +684,7 @@ public class FboShipmentService
             .Where(s => s.Id == shipmentId)
             .ExecuteUpdateAsync(s => s.SetProperty(
                 x => x.Status,
-                x => x.Status == ShipmentStatus.New ? ShipmentStatus.Ready : x.Status));
+                x => x.Status == ShipmentStatus.Draft ? ShipmentStatus.Exported : x.Status));
     }
 
     /// <summary>

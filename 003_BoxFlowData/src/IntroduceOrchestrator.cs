@@ -21,12 +21,12 @@ public class IntroduceDraft
     /// Unlike the neighbouring strings, this has no initializer, so it is null until something
     /// assigns it.
     /// </summary>
-    public string TnVed { get; set; }
+    public string? TnVed { get; set; }
     public CzPermit? Permit { get; set; }
     public string ProductGroup { get; set; } = "";
     public string TnVedSource { get; set; } = "";
     public string PermitSource { get; set; } = "";
-    public List<(int Scheme, string Code)> Codes { get; init; } = new();
+    public List<(int Id, string Code)> Codes { get; init; } = new();
     public bool IsOwn { get; init; }
     public int NotApplied { get; init; }
     public int AlreadyIntroduced { get; init; }

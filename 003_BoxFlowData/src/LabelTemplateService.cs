@@ -168,10 +168,10 @@ public class LabelTemplateService
         var characteristics = new Dictionary<long, IReadOnlyDictionary<string, string>>();
         return (await db.ProductBarcodes.AsNoTracking()
                 .Where(b => b.CabinetId == cabinetId)
-                .OrderBy(b => b.Product.VendorCode).ThenBy(b => b.TechSize)
+                .OrderBy(b => b.Product!.VendorCode).ThenBy(b => b.TechSize)
                 .Select(b => new
                 {
-                    b.Barcode, b.Product.VendorCode, b.NmId,
+                    b.Barcode, b.Product!.VendorCode, b.NmId,
                     b.Product.Title, b.Product.Brand, b.Product.SubjectName, b.Product.Color,
                     b.TechSize, b.Product.CharacteristicsJson
                 })

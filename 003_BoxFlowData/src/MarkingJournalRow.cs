@@ -27,8 +27,8 @@ public record MarkingJournalRow(
     DateTime? PrintedAt,
     long? FbsOrderId,
     DateTime? IntroducedAt,
-    string IntroduceDocId,
-    string CzStatus,
+    string? IntroduceDocId,
+    string? CzStatus,
     DateTime? CzStatusAt,
     bool OwnProduction = true,
     int? LabelNo = null)

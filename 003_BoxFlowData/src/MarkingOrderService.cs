@@ -129,7 +129,7 @@ public class MarkingOrderService
                         // complete even if some codes went unparsed or were already in the pool.
                         if (order.Received >= order.Quantity)
                         {
-                            await FinishAsync(order, MarkingOrderStatus.Completed, "");
+                            await FinishAsync(order, MarkingOrderStatus.Done, "");
                             finished.Add(order);
                         }
                         else if (buffer.Status is "EXHAUSTED" or "CLOSED" && available <= 0)

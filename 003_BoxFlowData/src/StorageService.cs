@@ -114,7 +114,7 @@ public class StorageService
         // Whole-article places have an empty barcode and no size, so they are left out of the size
         // lookup.
         var codes = here.Select(l => l.Barcode).Where(b => b.Length > 0).ToList();
-        var products = await db.Products.AsNoTracking().Where(p => nmIds.Contains(p.NmId))
+        var products = await db.Products.AsNoTracking().Where(p => p.CabinetId == cabinetId && nmIds.Contains(p.NmId))
             .Select(p => new { p.NmId, p.VendorCode, p.Title }).ToDictionaryAsync(p => p.NmId, ct);
 
         // Все адреса привязок — по nm, а размер штрихкода — через таблицу штрихкодов.
@@ -171,7 +171,7 @@ public class StorageService
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         // If the product is not in the catalogue, the binding is still made and labelled with the
         // nm.
-        var vendor = await db.Products.Where(p => p.NmId == nmId).Select(p => p.VendorCode).FirstOrDefaultAsync(ct) ?? $"nmID {nmId}";
+        var vendor = await db.Products.Where(p => p.CabinetId == cabinetId && p.NmId == nmId).Select(p => p.VendorCode).FirstOrDefaultAsync(ct) ?? $"nmID {nmId}";
         return await BindAsync(db, cabinetId, addressId, nmId, "", vendor + " (все размеры)", ct);
     }
 
@@ -269,7 +269,7 @@ public class StorageService
 }
 
 /// <summary>Адрес склада со сводкой по хранимому.</summary>
-public record AddressView(int Id, string Code, string Rack, string Shelf, string Cell, int ItemsCount);
+public record AddressView(int Id, string Code, string Rack, string Shelf, string Cell, int Items);
 
 /// <summary>Привязка товара к адресу, развёрнутая в читаемый вид.</summary>
 /// <param name="IsPrimary">Это основное место товара — его стикер идёт первым</param>
@@ -278,3 +278,9 @@ public record LocationView(int Id, long NmId, string Barcode, string Article, st
 
 /// <summary>Итог привязки товара.</summary>
 public record BindResult(bool Ok, string Message);
+
+/// <summary>Место товара для листа подбора: основной адрес и дополнительные через запятую.</summary>
+public record ProductPlace(string Address, string OtherAddresses);
+
+/// <summary>Ошибка склада: текст показывается пользователю как есть.</summary>
+public class StorageException(string message) : Exception(message);

@@ -1,10 +1,9 @@
-using BoxFlow.Core.Import;
 using BoxFlow.Core.Models;
-using BoxFlow.Data.Repositories;
 
-namespace BoxFlow.Data.Services;
+namespace BoxFlow.Data;
 
 /// <summary>
+/// Строка списка поставок: счётчики посчитаны в БД (не гружу все товары списком).
 /// FilledBoxes counts a subset of Boxes; Items totals across all boxes of the shipment.
 /// </summary>
 public record ShipmentSummary(

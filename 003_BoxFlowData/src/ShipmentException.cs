@@ -1,7 +1,7 @@
 using BoxFlow.Core.Models;
 using Microsoft.EntityFrameworkCore;
 
-namespace BoxFlow.Data.Repositories;
+namespace BoxFlow.Data;
 
 /// <summary>
 /// Raised when a shipment change cannot be made; the message is the only detail carried to the
