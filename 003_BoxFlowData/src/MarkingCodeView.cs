@@ -20,4 +20,8 @@ public record MarkingCodeView(
     DateTime? PrintedAt,
     long? FbsOrderId,
     string SourceFile,
-    int? LabelNo = null);
+    int? LabelNo = null)
+{
+    /// <summary>Код напечатан (свободные — нет).</summary>
+    public bool Printed => PrintedAt != null;
+}
