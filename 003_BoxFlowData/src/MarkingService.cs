@@ -82,7 +82,6 @@ public class MarkingService(IDbContextFactory<BoxFlowDbContext> dbFactory)
     /// <summary>Код кабинета по скану (<see cref="BoxFlow.Core.Fbs.Kiz.Normalize"/>); хвост 91/93 скана может отличаться.</summary>
     public async Task<MarkingCode?> FindAsync(int cabinetId, string normalizedCode)
     {
-        if (normalizedCode.Length < 19) return null;
         var gtin = normalizedCode.Substring(2, 14);
         var tail = normalizedCode[18..];
         // Серийный номер — начало хвоста скана: ищем среди всех его начал.
