@@ -132,7 +132,7 @@ public static class LabelPrinter
                 if (rawQueue == null)
                 {
                     var content = new PageContent();
-                    content.AddChild(page);
+                    content.Child = page;
                     document.Pages.Add(content);
                 }
             }

@@ -52,7 +52,7 @@ public sealed class LabelResolver
     /// </list>
     /// Второй элемент — true, если «маркировка» запрошена, но шаблон с ней не найден.
     /// </summary>
-    public (LabelTemplate? Template, bool WithMarking) Resolve(string subject, LabelTemplate? selected, bool byCategory, bool withMarking)
+    public (LabelTemplate? t, bool missingMarking) Resolve(string subject, LabelTemplate? selected, bool byCategory, bool withMarking)
     {
         // An empty subject skips the index entirely. A null subject throws here when byCategory is
         // true.

@@ -256,7 +256,7 @@ public sealed class ProductLabelPrinting(MarkingService marking, GtinService gti
                     ok = LabelPrinter.PrintSized(
                         dpi => labels.Select(d => ProductLabelView.Create(elements, t.WidthMm, t.HeightMm, d, dpi)).ToList(),
                         t.WidthMm, t.HeightMm, t.Rotate, AppSettings.Load(),
-                        groups.Count > 1 ? job + " — " + t.Name : job, overlapWarning: false);
+                        groups.Count > 1 ? job + " — " + t.Name : job);
                 }
                 catch
                 {
@@ -313,7 +313,7 @@ public sealed class ProductLabelPrinting(MarkingService marking, GtinService gti
         if (!LabelPrinter.PrintSized(
             dpi => codes.Select(c => ProductLabelView.Create(elements, template.WidthMm, template.HeightMm,
                 data with { MarkingCode = c.code, LabelNo = c.labelNo }, dpi)).ToList(),
-            template.WidthMm, template.HeightMm, template.Rotate, AppSettings.Load(), job, overlapWarning: false))
+            template.WidthMm, template.HeightMm, template.Rotate, AppSettings.Load(), job))
             return new Outcome(0, "", false);
 
         return new Outcome(codes.Count,

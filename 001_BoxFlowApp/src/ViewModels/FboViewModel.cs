@@ -474,7 +474,7 @@ public partial class FboViewModel : ObservableObject
 
         await _service.AddItemsAsync(box.Id, window.Result);
         await LoadShipmentAsync(box.Id);
-        ShowMessage($"Добавлено в {box.Title.ToLower()}: {window.Result.Sum(r => r.quantity)} шт.", ScanState.Ok);
+        ShowMessage($"Добавлено в {box.Title.ToLower()}: {window.Result.Sum(r => r.Quantity)} шт.", ScanState.Ok);
     }
 
     // --- скан ---

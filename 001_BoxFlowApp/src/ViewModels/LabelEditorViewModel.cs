@@ -47,7 +47,7 @@ public partial class LabelEditorViewModel : ObservableObject
     public ObservableCollection<LabelElementVm> Elements { get; } = new();
 
     public IReadOnlyList<SizeOption> Sizes { get; } = LabelLayout.StandardSizes
-        .Select(s => new SizeOption(s.w, s.h)).Append(SizeOption.Custom).ToList();
+        .Select(s => new SizeOption(s.W, s.H)).Append(SizeOption.Custom).ToList();
 
     public IReadOnlyList<LabelIcon> MarkIcons { get; } = LabelIcons.All.Where(i => i.Group == "Знаки соответствия").ToList();
     public IReadOnlyList<LabelIcon> CareIcons { get; } = LabelIcons.All.Where(i => i.Group == "Уход за изделием").ToList();
@@ -62,7 +62,7 @@ public partial class LabelEditorViewModel : ObservableObject
     public IReadOnlyList<Choice<LabelVAlign>> VAligns { get; } = new[]
     {
         new Choice<LabelVAlign>(LabelVAlign.Top, "Сверху"),
-        new Choice<LabelVAlign>(LabelVAlign.Middle, "По середине"),
+        new Choice<LabelVAlign>(LabelVAlign.Center, "По середине"),
         new Choice<LabelVAlign>(LabelVAlign.Bottom, "Снизу"),
     };
 
@@ -289,7 +289,7 @@ public partial class LabelEditorViewModel : ObservableObject
     private void AddBarcode() => Place(new LabelElement { Kind = LabelElementKind.Barcode, W = Math.Min(48, WidthMm - 4), H = 15, Text = "{штрихкод}", FontSize = 8 });
 
     [RelayCommand]
-    private void AddLine() => Place(new LabelElement { Kind = LabelElementKind.Shape, W = Math.Min(50, WidthMm - 4), H = 0.3, Filled = true });
+    private void AddLine() => Place(new LabelElement { Kind = LabelElementKind.Box, W = Math.Min(50, WidthMm - 4), H = 0.3, Filled = true });
 
     [RelayCommand]
     private void AddIcon(LabelIcon? icon)
@@ -342,7 +342,7 @@ public partial class LabelEditorViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void AddFrame() => Place(new LabelElement { Kind = LabelElementKind.Shape, W = WidthMm - 2, H = HeightMm - 2, Thickness = 0.3 });
+    private void AddFrame() => Place(new LabelElement { Kind = LabelElementKind.Box, W = WidthMm - 2, H = HeightMm - 2, Thickness = 0.3 });
 
     [RelayCommand]
     private void InsertField(LabelField? field)

@@ -69,7 +69,7 @@ public partial class LabelElementVm : ObservableObject
     /// A logo is an image element with an empty Icon; a non-empty Icon marks a built-in icon.
     /// </summary>
     public bool IsLogo => IsImage && Icon.Length == 0;
-    public bool IsMarking => Kind == LabelElementKind.DataMatrix;
+    public bool IsMarking => Kind == LabelElementKind.Marking;
 
     /// <summary>Есть шрифт и выравнивание (текст и штрихкод).</summary>
     public bool HasFont => Kind is LabelElementKind.Text or LabelElementKind.Barcode;
@@ -77,14 +77,14 @@ public partial class LabelElementVm : ObservableObject
     /// Boxes and DataMatrix marks are never rotated in the editor; the stored Rotation still
     /// travels through ToModel unchanged.
     /// </summary>
-    public bool CanRotate => Kind is not (LabelElementKind.Box or LabelElementKind.DataMatrix);
+    public bool CanRotate => Kind is not (LabelElementKind.Box or LabelElementKind.Marking);
 
     public string Caption => Kind switch
     {
         LabelElementKind.Barcode => $"Штрихкод {Text}",
         LabelElementKind.Box => Filled ? "Линия" : "Рамка",
         LabelElementKind.Image => Icon.Length > 0 ? Labels.LabelIconView.Title(Icon) : "Логотип",
-        LabelElementKind.DataMatrix => "Честный знак (DataMatrix)",
+        LabelElementKind.Marking => "Честный знак (DataMatrix)",
         _ => Text.Length == 0 ? "Текст" : Text
     };
 

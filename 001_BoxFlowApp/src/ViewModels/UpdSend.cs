@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace BoxFlow.App.ViewModels;
 
 /// <summary>Состояние шага отправки: ждёт / сейчас делает / готово / сломалось.</summary>
-public enum UpdStepState { Waiting, Doing, Done, Failed }
+public enum UpdStepState { Waiting, Running, Done, Failed }
 
 /// <summary>Шаг отправки для пошагового списка: заголовок, подсказка и состояние.</summary>
 public partial class UpdSendStep : ObservableObject
@@ -43,4 +43,4 @@ public record UpdSendInfo(
     string? FileId);
 
 /// <summary>Результат отправки: ид документа и путь сохранённой копии.</summary>
-public record UpdSendResult(string? DocId, string CopyPath);
+public record UpdSendResult(string? DocId, string? CopyPath);

@@ -236,7 +236,7 @@ public partial class WithdrawViewModel : ObservableObject
             (noFiscal > 0 ? $"\nБез чека WB: {noFiscal} — для них дата продажи = дата заказа, без первичного документа." : "") +
             $"\nДокументов в ЧЗ: не меньше {days} (продажи разных дней — разными документами), " +
             "каждый подписывается УКЭП.",
-            "Вывод из оборота", MessageBoxButton.YesNo, MessageBoxImage.Question, cancelButton: MessageBoxResult.No);
+            "Вывод из оборота", MessageBoxButton.YesNo, MessageBoxImage.Question, defaultResult: MessageBoxResult.No);
         if (answer != MessageBoxResult.Yes) return;
 
         IsBusy = true;
@@ -328,7 +328,7 @@ public partial class WithdrawViewModel : ObservableObject
         {
             if (AppDialog.Show("В Честном знаке несколько мест деятельности. Выводить из оборота с этого?\n\n" +
                                m.Address, "Место деятельности",
-                    MessageBoxButton.YesNo, MessageBoxImage.Question, cancelButton: MessageBoxResult.No) != MessageBoxResult.Yes)
+                    MessageBoxButton.YesNo, MessageBoxImage.Question, defaultResult: MessageBoxResult.No) != MessageBoxResult.Yes)
                 continue;
             SaveChosen(cabinetId, c, m);
             return m;

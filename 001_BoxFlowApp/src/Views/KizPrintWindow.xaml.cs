@@ -151,7 +151,7 @@ public partial class KizPrintWindow : Window
 
         // The first DataMatrix problem found replaces the normal caption and blocks printing.
         var oversized = elements
-            .Where(x => x.Kind == LabelElementKind.DataMatrix)
+            .Where(x => x.Kind == LabelElementKind.Marking)
             .Select(x => ProductLabelView.MarkingProblem(x, 203))
             .FirstOrDefault(p => p != null);
         var count = PrintCodes().Count;

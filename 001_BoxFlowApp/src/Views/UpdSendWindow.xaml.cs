@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows;
+using BoxFlow.App.ViewModels;
 using BoxFlow.Core.ChestnyZnak;
 using CommunityToolkit.Mvvm.ComponentModel;
 
