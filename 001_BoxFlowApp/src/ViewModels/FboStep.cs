@@ -1,5 +1,8 @@
 namespace BoxFlow.App.ViewModels;
 
+/// <summary>Состояние шага линейки ФБО: впереди, текущий, пройден.</summary>
+public enum StepState { Todo, Current, Done }
+
 /// <summary>
 /// Запись линейки статусов ФБО: номер, метка, подсказка и состояние шага.
 /// </summary>

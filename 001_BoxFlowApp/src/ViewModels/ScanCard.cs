@@ -2,6 +2,9 @@ using BoxFlow.Core.Models;
 
 namespace BoxFlow.App.ViewModels;
 
+/// <summary>Вид карточки скана: место (короб, адрес) или товар.</summary>
+public enum ScanCardKind { Place, Item }
+
 /// <summary>
 /// Карточка страницы сканирования — одна на результат обработки штрихкода.
 /// </summary>

@@ -7,6 +7,9 @@ using Microsoft.EntityFrameworkCore;
 
 namespace BoxFlow.App.Views;
 
+/// <summary>Состояние кода для ввода в оборот: не введён, документ отправлен, в обороте.</summary>
+public enum IntroduceState { NotIntroduced, Sent, Introduced }
+
 /// <summary>Строка таблицы марок для отображения и выбора в режиме ввода в оборот.</summary>
 public partial class IntroduceListRow : ObservableObject
 {

@@ -6,6 +6,9 @@ using BoxFlow.Data;
 
 namespace BoxFlow.App.Views;
 
+/// <summary>Итог запроса КИЗ: окно закрыли, товар пропустили или код сохранён.</summary>
+public enum KizResult { Cancelled, Skipped, Saved }
+
 /// <summary>
 /// Запрос КИЗ (код DataMatrix Честного знака) для товара заказа. Код сканируется в поле ввода
 /// и сохраняется по Enter или кнопке; ошибка сохранения показывается в окне, товар можно пропустить.

@@ -1,0 +1,4 @@
+namespace BoxFlow.App.Services;
+
+/// <summary>Тема интерфейса; имя значения — часть имени словаря палитры (Palette.{Тема}.xaml).</summary>
+public enum AppTheme { Light, Dark }
