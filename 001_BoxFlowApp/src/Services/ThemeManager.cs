@@ -55,7 +55,7 @@ public static class ThemeManager
     }
 
     /// <summary>
-    /// Вызывается один раз из App: каждому загружаемому окну задаёт кисть текста и размер
+    /// Вызывается один раз из App: каждому загружаемому окну задаёт фон, кисть текста и размер
     /// шрифта по умолчанию, оформление заголовка и масштаб диалогов.
     /// Главное окно масштабируется в MainWindow — его здесь не трогаем.
     /// </summary>
@@ -72,6 +72,9 @@ public static class ThemeManager
             if (Application.Current.TryFindResource("TextBrush") is Brush text
                 && window.ReadLocalValue(TextElement.ForegroundProperty) == DependencyProperty.UnsetValue)
                 window.Foreground = text;
+            // Без фона палитры окно осталось бы системно-белым под светлым текстом тёмной темы.
+            if (window.ReadLocalValue(Control.BackgroundProperty) == DependencyProperty.UnsetValue)
+                window.SetResourceReference(Control.BackgroundProperty, "WindowBrush");
 
             if (window.ReadLocalValue(Control.FontSizeProperty) == DependencyProperty.UnsetValue)
                 window.FontSize = 14;
