@@ -108,7 +108,7 @@ public class MarkingJournalService
             o.Status switch
             {
                 MarkingOrderStatus.Pending => "Ждём коды",
-                MarkingOrderStatus.Ready => "Получен",
+                MarkingOrderStatus.Done => "Получен",
                 MarkingOrderStatus.Rejected => "Отклонён",
                 _ => "Закрыт",
             } + (o.Sandbox ? " (песочница)" : ""), o.Message)).ToList();
@@ -126,7 +126,7 @@ public class MarkingJournalService
                 "LK_RECEIPT" => "Вывод из оборота (дистанционная продажа)",
                 _ => d.Type,
             }, CzProductGroup.Find(d.ProductGroup)?.Name ?? d.ProductGroup, d.CodesCount,
-            (d.Status switch { MarkingDocumentStatus.Processing => "Проверяется", MarkingDocumentStatus.Done => "Обработан", _ => "Ошибка" }) + (d.Sandbox ? " (песочница)" : ""), d.Errors)).ToList();
+            (d.Status switch { MarkingDocumentStatus.Pending => "Проверяется", MarkingDocumentStatus.Done => "Обработан", _ => "Ошибка" }) + (d.Sandbox ? " (песочница)" : ""), d.Errors)).ToList();
     }
 
     /// <summary>Выгрузка строк журнала кодов в Excel (коды — текстом, чтобы «1E+30» не сводило с ума).</summary>

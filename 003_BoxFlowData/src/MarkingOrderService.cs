@@ -44,7 +44,7 @@ public class MarkingOrderService
 
         // Заказ в ЧЗ — не наша транзакция: id сохраняется сразу, чтобы ни один код из буфера не потерялся.
         var orderId = await _cz.CreateOrderAsync(connection, group, method, normalized,
-            quantity, producerInn, ct);
+            quantity, method.AskProducerInn ? inn : null, ct);
 
         // The order is saved after the remote call succeeds; if this save fails, the remote order
         // exists with no local record.

@@ -885,9 +885,9 @@ public partial class LabelsViewModel : ObservableObject
 
                 if (result.StillPending == 0)
                 {
-                    // Finished orders build up over all polls. Any status other than Issued is
+                    // Finished orders build up over all polls. Any status other than Done is
                     // reported with its message.
-                    var problems = finished.Where(o => o.Status != MarkingOrderStatus.Issued).ToList();
+                    var problems = finished.Where(o => o.Status != MarkingOrderStatus.Done).ToList();
                     var text = $"Коды из Честного знака получены: {got}." +
                                (problems.Count > 0
                                    ? "\n" + string.Join("\n", problems.Select(o => CaptionOf(o.Barcode) + ": " + o.Message))
