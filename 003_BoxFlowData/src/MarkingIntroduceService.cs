@@ -63,7 +63,7 @@ public class MarkingIntroduceService
             .GroupBy(i => i.Gtin).ToDictionary(g => g.Key, g => g.First());
         var barcodes = codes.Select(m => m.Barcode).Distinct().ToList();
         var cards = await db.ProductBarcodes.Where(b => b.CabinetId == cabinetId && barcodes.Contains(b.Barcode))
-            .Select(b => new { b.Barcode, b.TechSize, b.Product.VendorCode, b.Product.SubjectName, b.Product.CharacteristicsJson })
+            .Select(b => new { b.Barcode, b.TechSize, b.Product!.VendorCode, b.Product.SubjectName, b.Product.CharacteristicsJson })
             .ToDictionaryAsync(b => b.Barcode, ct);
 
         var now = DateTime.Now;

@@ -31,7 +31,7 @@ public class MarkingJournalService
             .Where(o => o.ReleaseMethod == CzReleaseMethod.Production.Code)
             .Select(o => o.Id).ToHashSet();
         var sizes = await db.ProductBarcodes.Where(b => b.CabinetId == cabinetId)
-            .Select(b => new { b.Barcode, b.TechSize, VendorCode = b.Product.VendorCode })
+            .Select(b => new { b.Barcode, b.TechSize, VendorCode = b.Product!.VendorCode })
             .ToDictionaryAsync(b => b.Barcode, ct);
 
         var codes = await db.MarkingCodes.Where(m => m.CabinetId == cabinetId)
@@ -98,7 +98,7 @@ public class MarkingJournalService
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var sizes = await db.ProductBarcodes.Where(b => b.CabinetId == cabinetId)
-            .Select(b => new { b.Barcode, b.TechSize, VendorCode = b.Product.VendorCode })
+            .Select(b => new { b.Barcode, b.TechSize, VendorCode = b.Product!.VendorCode })
             .ToDictionaryAsync(b => b.Barcode, ct);
         var orders = await db.MarkingOrders.Where(o => o.CabinetId == cabinetId).OrderByDescending(o => o.Id).ToListAsync(ct);
         return orders.Select(o => new MarkingOrderRow(o.CreatedAt,
