@@ -23,8 +23,8 @@ public partial class FbsService
         var list = await q
             .Select(s => new FbsSupplyView(s.Id, s.WbSupplyId, s.Name, s.WarehouseName,
                 s.CargoType, s.CreatedAt, s.DeliveredAt,
-                s.Orders.Count(o => o.Status != FbsOrderStatus.Canceled),
-                s.Orders.Count(o => o.Status != FbsOrderStatus.Canceled && o.CollectedAt != null), s.WarehouseId, s.CreatedInWb))
+                s.Orders.Count(o => o.Status != FbsOrderStatus.Cancelled),
+                s.Orders.Count(o => o.Status != FbsOrderStatus.Cancelled && o.CollectedAt != null), s.WarehouseId, s.CreatedInWb))
             .ToListAsync(ct);
 
         // Заказы, отданные в «Сборку», но ещё без поставки объединять не в чем — они висят так,
@@ -34,7 +34,7 @@ public partial class FbsService
             // Only the collected timestamps are loaded, which is enough to count totals and
             // collected ones without materialising orders.
             var orphans = await db.FbsOrders
-                .Where(o => o.CabinetId == cabinetId && o.Status == FbsOrderStatus.OnAssembly && o.SupplyId == null &&
+                .Where(o => o.CabinetId == cabinetId && o.Status == FbsOrderStatus.Assembly && o.SupplyId == null &&
                             (warehouseId == null || o.WarehouseId == warehouseId))
                 .Select(o => o.CollectedAt)
                 .ToListAsync(ct);
@@ -85,7 +85,7 @@ public partial class FbsService
         await _supplyGate.WaitAsync(ct);
         try
         {
-            return await MoveToAssemblyCoreAsync(cabinetId, token, orderIds, targetSupplyId, ct);
+            return await AssembleNewOrdersAsync(cabinetId, orderIds, targetSupplyId, token, ct);
         }
         finally
         {
@@ -110,6 +110,19 @@ public partial class FbsService
         return order == null ? null : (await ToViewsAsync(db, cabinetId, new[] { order }, ct))[0];
     }
 
+    /// <summary>Итог поиска заказа для сборки по штрихкоду.</summary>
+    public enum CollectLookup
+    {
+        /// <summary>Есть несобранный заказ на сборке.</summary>
+        Found,
+        /// <summary>Заказы с товаром на сборке есть, но все уже собраны.</summary>
+        AlreadyCollected,
+        /// <summary>Заказ с товаром ещё в «Новых».</summary>
+        Undelivered,
+        /// <summary>Заказа с товаром нет.</summary>
+        Missing,
+    }
+
     /// <summary>
     /// Ищет первую неотправленную сборку с таким артикулом. Заказы со стикером частично уже
     /// в поставке (<see cref="FbsOrder.SupplyId"/>), а с <c>SupplyId == null</c> — в сборке,
@@ -121,12 +134,12 @@ public partial class FbsService
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var all = await db.FbsOrders.AsNoTracking()
-            .Where(o => o.CabinetId == cabinetId && o.Status == FbsOrderStatus.OnAssembly &&
+            .Where(o => o.CabinetId == cabinetId && o.Status == FbsOrderStatus.Assembly &&
                         (o.SupplyId == null || o.Supply!.DeliveredAt == null) &&
                         (warehouseId == null || o.WarehouseId == warehouseId))
             .Where(HasSku(barcode))
             .Select(WithoutStickerImage).ToListAsync(ct);
-        // With nothing on assembly, a match among new orders is reported as WrongSupply so the
+        // With nothing on assembly, a match among new orders is reported as Undelivered so the
         // user knows to send it to assembly first rather than seeing "not found".
         if (all.Count == 0)
             // Заказа нет вовсе — честно. Есть, но ещё в «Новых» — его сначала надо отдать на сборку.
@@ -134,7 +147,7 @@ public partial class FbsService
                        .Where(o => o.CabinetId == cabinetId && o.Status == FbsOrderStatus.New &&
                                    (warehouseId == null || o.WarehouseId == warehouseId))
                        .Where(HasSku(barcode)).AnyAsync(ct)
-                ? (CollectLookup.WrongSupply, null) : (CollectLookup.None, null);
+                ? (CollectLookup.Undelivered, null) : (CollectLookup.Missing, null);
 
         // Uncollected orders in the preferred batch come first, then the oldest; when
         // preferSupplyId is null, orders without a batch are preferred.
@@ -144,7 +157,7 @@ public partial class FbsService
             .FirstOrDefault();
         // Заказ есть, но уже собран — показываем его.
         if (order == null)
-            return (CollectLookup.AllCollected,
+            return (CollectLookup.AlreadyCollected,
                 (await ToViewsAsync(db, cabinetId, new[] { all[0] }, ct))[0]);
 
         return (CollectLookup.Found, (await ToViewsAsync(db, cabinetId, new[] { order }, ct))[0]);
@@ -210,7 +223,7 @@ public partial class FbsService
         var upper = code.ToUpperInvariant();
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var order = await db.FbsOrders.AsNoTracking()
-            .Where(o => o.CabinetId == cabinetId && o.Status == FbsOrderStatus.OnAssembly &&
+            .Where(o => o.CabinetId == cabinetId && o.Status == FbsOrderStatus.Assembly &&
                         (o.SupplyId == null || o.Supply!.DeliveredAt == null))
             .Where(o => (o.StickerBarcode != "" && o.StickerBarcode.ToUpper() == upper) ||
                         (o.StickerPartA != "" && o.StickerPartA + o.StickerPartB == code))
@@ -273,7 +286,7 @@ public partial class FbsService
             await using var db = await _dbFactory.CreateDbContextAsync(ct);
             var supply = await db.FbsSupplies.FirstAsync(s => s.Id == supplyId, ct);
             // Canceled orders still linked by SupplyId do not block deletion.
-            if (await db.FbsOrders.AnyAsync(o => o.SupplyId == supplyId && o.Status != FbsOrderStatus.Canceled, ct))
+            if (await db.FbsOrders.AnyAsync(o => o.SupplyId == supplyId && o.Status != FbsOrderStatus.Cancelled, ct))
                 throw new FbsException("В поставке есть заказы. WB разрешает удалить только пустую поставку.");
             // The remote delete runs before the local remove; if it throws, the local row stays
             // and the call can be repeated.
@@ -294,7 +307,7 @@ public partial class FbsService
         // Only the three fields needed are projected into a detached FbsOrder, so NeedsSgtin can
         // be evaluated in memory from RequiredMeta.
         var list = await db.FbsOrders.AsNoTracking()
-            .Where(o => o.SupplyId == supplyId && o.Status == FbsOrderStatus.OnAssembly)
+            .Where(o => o.SupplyId == supplyId && o.Status == FbsOrderStatus.Assembly)
             .Select(o => new FbsOrder { CollectedAt = o.CollectedAt, RequiredMeta = o.RequiredMeta, Sgtin = o.Sgtin })
             .ToListAsync(ct);
         // An order not yet collected and lacking a code counts in both numbers.
@@ -304,4 +317,45 @@ public partial class FbsService
     /// <summary>Пункты отгрузки WB для города и типа груза.</summary>
     public Task<List<WbShippingPoint>> GetShippingPointsAsync(string token, string city, int cargoType, CancellationToken ct = default) =>
         _wb.GetShippingPointsAsync(token, city, cargoType, ct);
+
+    /// <summary>
+    /// Передаёт поставку в доставку: пункт, способ и дата отгрузки, ЭТрН, закрытие в WB; её заказы —
+    /// «В доставке». Возвращает QR-код поставки или null, если WB его не выдал.
+    /// </summary>
+    public async Task<byte[]?> DeliverAsync(string token, int supplyId, long shippingPointId, string shippingType,
+        DateOnly date, string waybillUuid, CancellationToken ct = default)
+    {
+        await _supplyGate.WaitAsync(ct);
+        try
+        {
+            await using var db = await _dbFactory.CreateDbContextAsync(ct);
+            var supply = await db.FbsSupplies.FirstAsync(s => s.Id == supplyId, ct);
+            await _wb.SetShippingMethodAsync(token, supply.WbSupplyId, shippingPointId, shippingType, date, ct);
+            await _wb.SetWaybillAsync(token, supply.WbSupplyId, waybillUuid, ct);
+            // WbDeliverException (WB refused to close) leaves the supply open here as well.
+            await _wb.DeliverAsync(token, supply.WbSupplyId, ct);
+            var now = DateTime.Now;
+            supply.DeliveredAt = now;
+            foreach (var o in await db.FbsOrders.Where(o => o.SupplyId == supplyId && o.Status == FbsOrderStatus.Assembly).ToListAsync(ct))
+            {
+                o.Status = FbsOrderStatus.Delivery;
+                o.SupplierStatus = "complete";
+                o.UpdatedAt = now;
+            }
+            await db.SaveChangesAsync(ct);
+        }
+        finally
+        {
+            _supplyGate.Release();
+        }
+        try
+        {
+            return await GetSupplyQrAsync(token, supplyId, ct);
+        }
+        catch (Exception ex) when (ex is FbsException or WbApiException)
+        {
+            // The supply is delivered anyway; its QR can be fetched later from the delivered list.
+            return null;
+        }
+    }
 }

@@ -1,12 +1,6 @@
-using BoxFlow.Core.CargoType;
-using BoxFlow.Core.Fbs;
-using BoxFlow.Core.IncomingProducts;
 using BoxFlow.Core.Models;
-using BoxFlow.Core.Wb;
-using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 using System.Diagnostics;
-using System.IO;
 
 namespace BoxFlow.Data;
 
@@ -35,33 +29,39 @@ public partial class FbsService
     }
 
 
+    /// <summary>
+    /// Строки списка: товар (название, фото, размер, штрихкод) — из номенклатуры, место — из склада.
+    /// </summary>
     static async Task<List<FbsOrderView>> ToViewsAsync(BoxFlowDbContext db,
         int cabinetId, IReadOnlyCollection<FbsOrder> orders, CancellationToken ct)
     {
-        // Zero or negative warehouse ids are skipped, so such orders get null type and address.
-        var whIds = orders.Select(o => o.WarehouseId)
-            .Where(id => id > 0).Distinct().ToList();
-        // Empty id lists skip the query entirely and use an empty map instead.
-        var whMap = whIds.Count == 0 ? new Dictionary<long, WbWarehouse>()
-            : await db.WbWarehouses.Where(w => whIds.Contains(w.WbId))
-                .ToDictionaryAsync(w => w.WbId, ct);
-
-        var suppIds = orders.Where(o => o.SupplyId != null)
-            .Select(o => o.SupplyId!.Value).Distinct().ToList();
-        var userMap = suppIds.Count == 0 ? new Dictionary<int, string>()
-            : await db.FbsSupplies.Where(s => s.CabinetId == cabinetId && suppIds.Contains(s.Id))
-                .ToDictionaryAsync(s => s.Id, s => s.WbSupplyId, ct);
+        var nmIds = orders.Select(o => o.NmId).Distinct().ToList();
+        var skus = orders.SelectMany(o => o.Barcodes).Distinct().ToList();
+        var products = await db.Products.AsNoTracking()
+            .Where(p => p.CabinetId == cabinetId && nmIds.Contains(p.NmId))
+            .ToDictionaryAsync(p => p.NmId, ct);
+        var sizes = await db.ProductBarcodes.AsNoTracking()
+            .Where(b => b.CabinetId == cabinetId && skus.Contains(b.Barcode))
+            .ToDictionaryAsync(b => b.Barcode, b => b.TechSize, ct);
+        var places = await StorageService.ResolveAsync(db, cabinetId,
+            orders.Select(o => (o.NmId, (IReadOnlyList<string>)o.Barcodes.ToList())), ct);
 
         return orders.Select(o =>
         {
-            string? type = null, address = null;
-            if (whMap.TryGetValue(o.WarehouseId, out var wh))
+            var all = o.Barcodes.ToList();
+            // The first sku the catalogue knows gives the size; without one the first sku is shown.
+            var barcode = all.FirstOrDefault(sizes.ContainsKey) ?? all.FirstOrDefault() ?? "";
+            var product = products.GetValueOrDefault(o.NmId);
+            var place = places.GetValueOrDefault(barcode);
+            return new FbsOrderView(o.Id, o.Status, o.SupplyId, o.Article, sizes.GetValueOrDefault(barcode) ?? "",
+                product?.Title ?? "", product?.PhotoUrl ?? "", barcode, o.WarehouseName, o.CargoType,
+                o.CreatedAt, o.Price, o.NeedsSgtin, o.AllowsSgtin, o.Sgtin,
+                o.CollectedAt, $"{o.StickerPartA} {o.StickerPartB}".Trim(), o.WbStatus, o.Comment, o.IsZeroOrder)
             {
-                type = wh.Type;
-                address = wh.Address;
-            }
-            return new FbsOrderView(o, type, address,
-                o.SupplyId != null ? userMap.GetValueOrDefault(o.SupplyId.Value) : null);
+                AllBarcodes = all,
+                Address = place?.Address ?? "",
+                OtherAddresses = place?.OtherAddresses ?? "",
+            };
         }).ToList();
     }
 

@@ -1,7 +1,4 @@
-using System.Text.Json;
 using BoxFlow.Core.Models;
-using BoxFlow.Core.Services;
-using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 
 namespace BoxFlow.Data;
@@ -9,7 +6,7 @@ namespace BoxFlow.Data;
 public partial class FbsService
 {
     public async Task<List<FbsOrderView>> GetOrdersAsync(int cabinetId, FbsOrderStatus status,
-        long? warehouseId, int? supplyId, CancellationToken ct)
+        int? supplyId = null, long? warehouseId = null, CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         IQueryable<FbsOrder> q = db.FbsOrders.AsNoTracking()
@@ -18,9 +15,9 @@ public partial class FbsService
         // A supplyId of 0 selects orders not yet in any supply; null applies no supply filter.
         if (supplyId == 0) q = q.Where(o => o.SupplyId == null);
         else if (supplyId.HasValue) q = q.Where(o => o.SupplyId == supplyId);
-        // Done orders are newest-updated first and capped at 500; other statuses come
+        // Delivery orders are newest-updated first and capped at 500; other statuses come
         // oldest-created first.
-        q = status == FbsOrderStatus.Done
+        q = status == FbsOrderStatus.Delivery
             ? q.OrderByDescending(o => o.UpdatedAt).Take(500)
             : q.OrderBy(o => o.CreatedAt);
         // The projection leaves out the sticker image so each row stays small.
@@ -28,7 +25,7 @@ public partial class FbsService
         return await ToViewsAsync(db, cabinetId, orders, ct);
     }
 
-    public async Task<List<FbsWarehouseView>> GetWarehousesAsync(int cabinetId, CancellationToken ct)
+    public async Task<List<FbsWarehouseView>> GetWarehousesAsync(int cabinetId, CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var rows = await db.FbsOrders.AsNoTracking()

@@ -8,6 +8,93 @@ namespace BoxFlow.Data;
 public partial class FbsService
 {
     /// <summary>
+    /// Поставки WB: открытые, созданные в кабинете WB, заводятся и здесь; закрытые в WB закрываются, их
+    /// заказы уходят в доставку. Заказы открытых поставок привязываются к ним (новые — на сборку),
+    /// незнакомые ищутся в истории WB. Список поставок читается с курсора, целиком — раз в
+    /// <see cref="FullSuppliesEvery"/> или по запросу; заказы поставок моложе <see cref="FreshSupply"/>
+    /// сверяются каждый раз, старших — раз в <see cref="OldSupplyCheckEvery"/>. Незнакомый заказ ищется
+    /// снова по <see cref="IsTimeToSearchAgain"/>, при <paramref name="searchMissing"/> — сразу и за всю историю.
+    /// Возвращает, сколько заказов встало на сборку вне программы или найдено в истории.
+    /// </summary>
+    private async Task<int> SyncSuppliesAsync(BoxFlowDbContext db, int cabinetId, string token,
+        IReadOnlyDictionary<long, string> warehouses, DateTime now, bool searchMissing, bool full,
+        IProgress<string>? progress, StageTimer timer, CancellationToken ct)
+    {
+        progress?.Report("Поставки…");
+        var cursor = _suppliesCursor.GetValueOrDefault(cabinetId);
+        var fullPass = full || now - cursor.CheckedAt >= FullSuppliesEvery;
+        var (wbSupplies, next) = await _wb.GetSuppliesFromAsync(token, fullPass ? 0 : cursor.NextSupplyId, ct);
+        _suppliesCursor[cabinetId] = (next, fullPass ? now : cursor.CheckedAt);
+
+        var wbIds = wbSupplies.Select(s => s.Id).ToList();
+        var local = await db.FbsSupplies
+            .Where(s => s.CabinetId == cabinetId && (s.DeliveredAt == null || wbIds.Contains(s.WbSupplyId)))
+            .ToDictionaryAsync(s => s.WbSupplyId, ct);
+        var closedNow = new List<int>();
+        foreach (var s in wbSupplies)
+        {
+            var closed = s.Done || s.ClosedAt != null;
+            if (local.TryGetValue(s.Id, out var supply))
+            {
+                if (closed && supply.DeliveredAt == null)
+                {
+                    supply.DeliveredAt = s.ClosedAt?.LocalDateTime ?? now;
+                    closedNow.Add(supply.Id);
+                }
+            }
+            else if (!closed)
+                db.FbsSupplies.Add(local[s.Id] = new FbsSupply
+                {
+                    CabinetId = cabinetId, WbSupplyId = s.Id, Name = s.Name ?? s.Id, CargoType = s.CargoType,
+                    CreatedAt = s.CreatedAt?.LocalDateTime ?? now, CreatedInWb = true,
+                });
+        }
+        foreach (var o in await db.FbsOrders.Where(o => closedNow.Contains(o.SupplyId!.Value) && o.Status == FbsOrderStatus.Assembly).ToListAsync(ct))
+        {
+            o.Status = FbsOrderStatus.Delivery;
+            o.UpdatedAt = now;
+        }
+        await db.SaveChangesAsync(ct);
+        timer.Done($"поставки WB: {wbSupplies.Count}" + (fullPass ? " (все)" : "") + $", закрыты в WB {closedNow.Count}");
+
+        var olderDue = searchMissing || now - _orderIdsCheckedAt.GetValueOrDefault(cabinetId) >= OldSupplyCheckEvery;
+        var remembered = await db.FbsMissingOrders.AsNoTracking().Where(m => m.CabinetId == cabinetId).ToDictionaryAsync(m => m.OrderId, ct);
+        var missing = new Dictionary<long, FbsSupply>();
+        var checkedWbIds = new HashSet<string>();
+        var confirmed = 0;
+        foreach (var supply in local.Values.Where(s => s.DeliveredAt == null))
+        {
+            var fetch = olderDue || now - supply.CreatedAt < FreshSupply;
+            // A supply not asked this time keeps its remembered unknown orders without searching them.
+            var ids = fetch ? await _wb.GetSupplyOrderIdsAsync(token, supply.WbSupplyId, ct)
+                : remembered.Values.Where(m => m.WbSupplyId == supply.WbSupplyId).Select(m => m.OrderId).ToList();
+            var orders = await db.FbsOrders.Where(o => ids.Contains(o.Id)).ToDictionaryAsync(o => o.Id, ct);
+            foreach (var id in ids)
+            {
+                if (!orders.TryGetValue(id, out var order)) { missing[id] = supply; continue; }
+                if (order.CabinetId != cabinetId || order.SupplyId == supply.Id) continue;
+                order.SupplyId = supply.Id;
+                if (supply.WarehouseId == 0) TakeWarehouseFrom(supply, order);
+                if (order.Status != FbsOrderStatus.New) continue;
+                order.Status = FbsOrderStatus.Assembly;
+                order.SupplierStatus = "confirm";
+                order.UpdatedAt = now;
+                confirmed++;
+            }
+            if (!fetch || !searchMissing && ids.Where(id => !orders.ContainsKey(id))
+                    .All(id => remembered.TryGetValue(id, out var m) && !IsTimeToSearchAgain(m, now)))
+                checkedWbIds.Add(supply.WbSupplyId);
+        }
+        if (olderDue) _orderIdsCheckedAt[cabinetId] = now;
+        await db.SaveChangesAsync(ct);
+        timer.Done($"заказы поставок: на сборку вне программы {confirmed}, незнакомых {missing.Count}");
+
+        var imported = await ImportOrdersAsync(cabinetId, db, token, warehouses, missing, checkedWbIds, searchMissing, now, ct, progress);
+        if (imported > 0) timer.Done($"найдено в истории WB: {imported}");
+        return confirmed + imported;
+    }
+
+    /// <summary>
     /// Импортирует заказы поставок, которых ещё нет в локальной базе. История WB читается периодами
     /// не длиннее <see cref="OrdersPeriod"/> от текущего момента назад, пока не найдены все заказы или
     /// не достигнута граница поиска: самая ранняя поставка искомых заказов минус
@@ -19,7 +106,6 @@ public partial class FbsService
         int cabinetId, BoxFlowDbContext db, string token,
         IReadOnlyDictionary<long, string> warehouses,
         Dictionary<long, FbsSupply> missing,
-        HashSet<string> openWbIds,
         HashSet<string> checkedWbIds,
         bool searchAll,
         DateTime now,
@@ -78,12 +164,7 @@ public partial class FbsService
                     var inBatch = batch.Where(o => remaining.Remove(o.Id)).ToList();
                     if (inBatch.Count > 0)
                     {
-                        await SaveOrdersAsync(
-                            cabinetId, db, inBatch,
-                            inBatch.ToDictionary(o => o.Id, o => NameFromCatalog(o.Name)),
-                            inBatch.ToDictionary(o => o.Id, o => warehouses.GetValueOrDefault(o.WarehouseId)),
-                            inBatch.ToDictionary(o => o.Id, o => missing[o.Id]),
-                            ct: ct);
+                        await SaveImportedAsync(db, cabinetId, token, inBatch, missing, warehouses, now, ct);
                         imported += inBatch.Count;
                     }
                     progress?.Report($"Заказы поставок WB: { toSearch.Count - remaining.Count } из { toSearch.Count } (+{inBatch.Count})…");
@@ -123,14 +204,16 @@ public partial class FbsService
     }
 
     /// <summary>
-    /// Заполняет метаданные новых заказов с неизвестными метаданными по самому свежему заказу
-    /// того же товара, у которого метаданные уже известны.
+    /// Заполняет метаданные новых и собираемых заказов с неизвестными метаданными по самому свежему
+    /// заказу того же товара, у которого метаданные уже известны.
     /// </summary>
     private async Task FillUnknownMetaAsync(int cabinetId, BoxFlowDbContext db, CancellationToken ct)
     {
-        // Only new orders are filled; orders that moved on keep their unknown metadata.
+        // New and assembly orders are filled (imported orders arrive on assembly); delivered and
+        // cancelled ones keep their unknown metadata.
         var armed = await db.FbsOrders.AsNoTracking()
-            .Where(o => o.CabinetId == cabinetId && o.MetaUnknown && o.Status == FbsOrderStatus.New)
+            .Where(o => o.CabinetId == cabinetId && o.MetaUnknown
+                        && (o.Status == FbsOrderStatus.New || o.Status == FbsOrderStatus.Assembly))
             .Select(o => new { o.Id, o.NmId })
             .ToListAsync(ct);
         if (armed.Count == 0)

@@ -12,7 +12,7 @@ namespace BoxFlow.Data;
 public partial class FbsService
 {
     /// <summary>Собрать новые заказы кабинета в поставки WB: создать поставку и добавить в неё заказы.</summary>
-    public async Task<FbsAssemblyResult> AssembleNewOrdersAsync(int cabinetId, IReadOnlyCollection<long> orderIds,
+    private async Task<FbsAssemblyResult> AssembleNewOrdersAsync(int cabinetId, IReadOnlyCollection<long> orderIds,
         int? targetSupplyId, string token, CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
@@ -97,7 +97,7 @@ public partial class FbsService
                 await _wb.AddOrdersToSupplyAsync(token, target.WbSupplyId, chunk.Select(o => o.Id), ct);
                 foreach (var o in chunk)
                 {
-                    o.Status = FbsOrderStatus.Assigning;
+                    o.Status = FbsOrderStatus.Assembly;
                     o.SupplierStatus = "confirm";
                     o.SupplyId = target.Id;
                     o.UpdatedAt = DateTime.Now;
@@ -115,9 +115,9 @@ public partial class FbsService
         // сразу подтягиваем стикеры собранных заказов
         try
         {
-            // Only orders that reached Assigning get labels. WbApiException is swallowed so the
+            // Only orders that reached Assembly get labels. WbApiException is swallowed so the
             // assembly result is still returned, while other exceptions propagate.
-            await FetchStickersAsync(db, token, newOrders.Where(o => o.Status == FbsOrderStatus.Assigning).ToList(), ct);
+            await FetchStickersAsync(db, token, newOrders.Where(o => o.Status == FbsOrderStatus.Assembly).ToList(), ct);
         }
         catch (WbApiException)
         {

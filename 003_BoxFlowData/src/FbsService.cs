@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq.Expressions;
 using BoxFlow.Core.Models;
 using BoxFlow.Core.Wb;
-using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 
 namespace BoxFlow.Data;
@@ -42,37 +41,18 @@ public partial class FbsService
         WarehouseName = o.WarehouseName,
         CargoType = o.CargoType,
         Price = o.Price,
-        SizeLength = o.SizeLength,
-        SizeHeight = o.SizeHeight,
-        SizeWidth = o.SizeWidth,
         RequiredMeta = o.RequiredMeta,
         OptionalMeta = o.OptionalMeta,
         MetaUnknown = o.MetaUnknown,
         IsZeroOrder = o.IsZeroOrder,
-        IsEncrypted = o.IsEncrypted,
-        IsServiceAnti = o.IsServiceAnti,
-        MismatchChecked = o.MismatchChecked,
         Comment = o.Comment,
         SupplyId = o.SupplyId,
-        Position = o.Position,
-        BoxTypeId = o.BoxTypeId,
-        BoxesCount = o.BoxesCount,
-        CustomerName = o.CustomerName,
-        PVZCode = o.PVZCode,
-        RID = o.RID,
+        CollectedAt = o.CollectedAt,
+        StickerPartA = o.StickerPartA,
+        StickerPartB = o.StickerPartB,
         StickerBarcode = o.StickerBarcode,
-        StickerFileName = o.StickerFileName,
-        StickerLabelType = o.StickerLabelType,
-        StickerZplUrl = o.StickerZplUrl,
-        StickerQrContext = o.StickerQrContext,
-        StickerFontsCss = o.StickerFontsCss,
-        StickerCss = o.StickerCss,
         StickerPng = null,
-        StickerPreviewPng = null,
-        WeightKg = o.WeightKg,
-        Length = o.Length,
-        Width = o.Width,
-        Height = o.Height,
+        Sgtin = o.Sgtin,
         UpdatedAt = o.UpdatedAt,
     };
 
@@ -175,7 +155,7 @@ public partial class FbsService
 
             // Metadata, sticker cleanup and the view list run on the same context after supplies,
             // so they see the imported orders.
-            await InheritMetaAsync(db, cabinetId, ct);
+            await FillUnknownMetaAsync(cabinetId, db, ct);
 
             await DropOldStickerImagesAsync(db, cabinetId, now, ct);
             var result = await ToViewsAsync(db, cabinetId, cancelledInAssembly, ct);
@@ -196,12 +176,60 @@ public partial class FbsService
         }
     }
 
+    /// <summary>
+    /// Статусы заказов из WB: новые и собираемые — каждый раз; переданные в доставку — по поставкам
+    /// последних <see cref="RecentDelivery"/>, а раз в <see cref="OlderDeliveryEvery"/> — за <see cref="OlderDelivery"/>.
+    /// Возвращает отменённые на сборке и число новых, которые взяли на сборку вне программы.
+    /// </summary>
+    private async Task<(List<FbsOrder> CancelledInAssembly, int ConfirmedOutside)> UpdateStatusesAsync(BoxFlowDbContext db,
+        int cabinetId, string token, HashSet<long> freshIds, DateTime now, StageTimer timer, CancellationToken ct)
+    {
+        var older = now - _olderDeliveryCheckedAt.GetValueOrDefault(cabinetId) >= OlderDeliveryEvery;
+        var deliveredSince = now - (older ? OlderDelivery : RecentDelivery);
+        var orders = await db.FbsOrders
+            .Where(o => o.CabinetId == cabinetId && (o.Status == FbsOrderStatus.New || o.Status == FbsOrderStatus.Assembly
+                        || o.Status == FbsOrderStatus.Delivery && (o.Supply!.DeliveredAt == null || o.Supply.DeliveredAt > deliveredSince)))
+            .ToListAsync(ct);
+        var statuses = (await _wb.GetStatusesAsync(token, orders.Select(o => o.Id), ct))
+            .DistinctBy(s => s.Id).ToDictionary(s => s.Id);
+        if (older) _olderDeliveryCheckedAt[cabinetId] = now;
+
+        var cancelled = new List<FbsOrder>();
+        var confirmed = 0;
+        foreach (var order in orders)
+        {
+            if (!statuses.TryGetValue(order.Id, out var s)) continue;
+            var was = order.Status;
+            order.Status = StatusFromWb(was, s);
+            order.SupplierStatus = s.SupplierStatus ?? order.SupplierStatus;
+            order.WbStatus = s.WbStatus ?? "";
+            if (order.Status == was) continue;
+            order.UpdatedAt = now;
+            if (was == FbsOrderStatus.Assembly && order.Status == FbsOrderStatus.Cancelled) cancelled.Add(order);
+            // A new order WB no longer lists as new but shows as confirmed went to assembly elsewhere.
+            if (was == FbsOrderStatus.New && order.Status == FbsOrderStatus.Assembly && !freshIds.Contains(order.Id)) confirmed++;
+        }
+        await db.SaveChangesAsync(ct);
+        timer.Done($"статусы: {orders.Count}, отменены на сборке {cancelled.Count}, на сборку вне программы {confirmed}");
+        return (cancelled, confirmed);
+    }
+
+    /// <summary>Раз в день: картинки стикеров заказов старше <see cref="KeepStickerImages"/> больше не хранятся.</summary>
+    private async Task DropOldStickerImagesAsync(BoxFlowDbContext db, int cabinetId, DateTime now, CancellationToken ct)
+    {
+        if (now - _stickersCleanedAt.GetValueOrDefault(cabinetId) < TimeSpan.FromDays(1)) return;
+        var before = now - KeepStickerImages;
+        await db.FbsOrders.Where(o => o.CabinetId == cabinetId && o.StickerPng != null && o.CreatedAt < before)
+            .ExecuteUpdateAsync(u => u.SetProperty(o => o.StickerPng, (byte[]?)null), ct);
+        _stickersCleanedAt[cabinetId] = now;
+    }
+
     private static FbsOrderStatus StatusFromWb(FbsOrderStatus was, WbOrderStatus s)
     {
         // Cancellation wins over every other status, so a cancelled order never returns to
         // assembly or complete.
         if (IsCancelled(s)) return FbsOrderStatus.Cancelled;
-        if (s.SupplierStatus == "complete") return FbsOrderStatus.Complete;
+        if (s.SupplierStatus == "complete") return FbsOrderStatus.Delivery;
         // Confirm moves an order to assembly only from New; any later local status is kept.
         if (s.SupplierStatus == "confirm" && was == FbsOrderStatus.New) return FbsOrderStatus.Assembly;
         return was;
@@ -269,8 +297,9 @@ public partial class FbsService
                 SupplyId = supplyOf[o.Id].Id,
             };
             Fill(order, o, warehouses);
+            if (supplyOf[o.Id].WarehouseId == 0) TakeWarehouseFrom(supplyOf[o.Id], order);
             // The supply listing does not give the order's metadata reliably, so it is marked
-            // unknown for InheritMetaAsync to fill.
+            // unknown for FillUnknownMetaAsync to fill.
             order.MetaUnknown = true;
             if (statuses.TryGetValue(o.Id, out var s))
             {
@@ -280,7 +309,7 @@ public partial class FbsService
                 if (IsCancelled(s))
                     order.Status = FbsOrderStatus.Cancelled;
                 else if (s.SupplierStatus == "complete")
-                    order.Status = FbsOrderStatus.Complete;
+                    order.Status = FbsOrderStatus.Delivery;
             }
             db.FbsOrders.Add(order);
             // The count is taken after the status override, so cancelled and completed imports are
@@ -388,9 +417,3 @@ public partial class FbsService
         return o => ("," + o.Skus + ",").Contains(wrapped);
     }
 }
-
-public record FbsRefreshResult(
-    int AssignedByWb,
-    int NewAdded,
-    IReadOnlyList<FbsOrderView> Orders,
-    int FoundInSupplies = 0);

@@ -23,6 +23,8 @@ public partial record FbsOrderView(long Id, FbsOrderStatus Status, int? SupplyId
     /// Defaults to an empty list, so it is never null when an initializer omits it.
     /// </summary>
     public IReadOnlyList<string> AllBarcodes { get; init; } = Array.Empty<string>();
-    public string Address { get; init; } = "";          // адрес доставки заказа
-    public string OtherAddresses { get; init; } = "";   // другие адреса, если доставка разная
+    public string Address { get; init; } = "";          // место товара на складе
+    public string OtherAddresses { get; init; } = "";   // другие места этого товара
+
+    public bool IsCollected => CollectedAt != null;
 }

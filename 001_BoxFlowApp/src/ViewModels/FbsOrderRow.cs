@@ -67,7 +67,7 @@ public partial class FbsOrderRow : ObservableObject
     public string CollectedTip => View.CollectedAt is { } t ? $"Собрано в {t:HH:mm}" : "";
 
     /// <summary>Статус заказа из ответа WB — чтобы у отменённого/возвращаемого заказа не торчало «Собран».</summary>
-    public string WbStatusText => View.Status == FbsOrderStatus.Canceled
+    public string WbStatusText => View.Status == FbsOrderStatus.Cancelled
         ? (View.IsCollected ? "Отменён (был собран!)" : "Отменён") + (View.WbStatus.Length > 0 ? " · " + WbStatusName(View.WbStatus) : "")
         : WbStatusName(View.WbStatus);
 

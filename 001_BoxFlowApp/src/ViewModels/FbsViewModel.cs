@@ -1021,7 +1021,7 @@ public partial class FbsViewModel : ObservableObject
             return;
         }
         // Последний заказ годится, только если он ещё на сборке.
-        var last = LastOrder is { View.Status: FbsOrderStatus.Collecting } ? LastOrder : null;
+        var last = LastOrder is { View.Status: FbsOrderStatus.Assembly } ? LastOrder : null;
         if (row == null && SelectedAssemblyGroup is { } g)
         {
             // A group with several stickers needs an explicit choice. The last collected order is
@@ -1361,7 +1361,7 @@ public partial class FbsViewModel : ObservableObject
             return;
         }
 
-        var orders = await _service.GetOrdersAsync(cabinet.Id, FbsOrderStatus.Collecting, supply.Id, WarehouseFilter);
+        var orders = await _service.GetOrdersAsync(cabinet.Id, FbsOrderStatus.Assembly, supply.Id, WarehouseFilter);
         Replace(AssemblyOrders, orders.Select(o => new FbsOrderRow(o)));
         var selectedKey = SelectedAssemblyGroup?.Key;
         // Groups with everything collected go last, so the items still to collect stay at the top.
@@ -1387,7 +1387,7 @@ public partial class FbsViewModel : ObservableObject
             return;
         }
 
-        var sent = await _service.GetOrdersAsync(cabinet.Id, FbsOrderStatus.Delivering, supply.Id);
+        var sent = await _service.GetOrdersAsync(cabinet.Id, FbsOrderStatus.Delivery, supply.Id);
         var done = await _service.GetOrdersAsync(cabinet.Id, FbsOrderStatus.Cancelled, supply.Id);
         // Cancelled orders of the supply are shown after the sent ones, in one list.
         Replace(DeliveredOrders, sent.Concat(done).Select(o => new FbsOrderRow(o)));
