@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using BoxFlow.Core;
-using BoxFlow.Core.Interfaces;
 using BoxFlow.Core.Models;
-using BoxFlow.Core.Services;
 
 namespace BoxFlow.Data;
 

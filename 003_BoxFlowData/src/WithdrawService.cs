@@ -59,7 +59,7 @@ public class WithdrawService
                 if (x.Status?.WbStatus != SoldStatus || date is null || date < first || date >= last)
                     continue;
                 var sgtin = Sgtin(x.MetaDetails);
-                // Orders without an sgtin are counted once per id in NoMeta and are not saved.
+                // Orders without an sgtin are counted once per id in WithoutCode and are not saved.
                 if (sgtin is null) { noSgtin.Add(x.Id); continue; }
                 var fi = x.PriceInfo;
                 // Prices come in kopecks, and ConvertedPrice wins when positive. For example,
@@ -120,7 +120,7 @@ public class WithdrawService
             }
         }
 
-        var added = await SaveFbsAsync(cabinetId, sales.Values.ToList(), BoxFlow.Core.Models.SoldCodeSource.Api, ct);
+        var added = await SaveFbsAsync(cabinetId, sales.Values.ToList(), BoxFlow.Core.Models.SoldCodeSource.FbsApi, ct);
         // Total counts distinct orders found in the period, including ones already saved earlier.
         // Added counts only new rows.
         return new WithdrawLoadResult(sales.Count, added, noSgtin.Count, null, null);
@@ -130,7 +130,7 @@ public class WithdrawService
     public async Task<WithdrawLoadResult> ImportFbsExcelAsync(int cabinetId, string path, CancellationToken ct = default)
     {
         var sales = BoxFlow.Core.Fbs.FbsArchiveFile.Read(path);
-        var added = await SaveFbsAsync(cabinetId, sales, BoxFlow.Core.Models.SoldCodeSource.Excel, ct);
+        var added = await SaveFbsAsync(cabinetId, sales, BoxFlow.Core.Models.SoldCodeSource.FbsExcel, ct);
         // Each row is dated by its order date, else its receipt date. Rows with neither are
         // ignored, and both bounds are null when no row has a date.
         var dates = sales.Select(x => x.OrderDate ?? x.ReceiptDate).OfType<DateTime>().ToList();
@@ -270,20 +270,20 @@ public class WithdrawService
     public static SoldCodeState Classify(BoxFlow.Core.Models.SoldCode s, string? ourInn)
     {
         // A return is reported as such even if it also carries withdrawal fields.
-        if (s.IsReturn) return SoldCodeState.Return;
-        // Withdrawn is checked before Sent because PollAsync keeps WithdrawDocId on withdrawn
+        if (s.IsReturn) return SoldCodeState.Returned;
+        // Withdrawn is checked before Submitted because PollAsync keeps WithdrawDocId on withdrawn
         // codes.
         if (s.WithdrawnAt is not null) return SoldCodeState.Withdrawn;
-        if (s.WithdrawDocId is not null) return SoldCodeState.Sent;
+        if (s.WithdrawDocId is not null) return SoldCodeState.Submitted;
         if (s.SaleDate is null) return SoldCodeState.NoSaleDate;
         if (s.CzStatus is null) return SoldCodeState.NotChecked;    // не сверяли с ЧЗ
         var status = s.CzStatus;
-        if (Retired.Contains(status)) return SoldCodeState.AlreadyRetired;
+        if (Retired.Contains(status)) return SoldCodeState.WithdrawnSelf;
         if (status != "INTRODUCED") return SoldCodeState.NotInCirculation;
         // Without our INN, ownership cannot be decided, so the code stays NotChecked even though
         // CZ answered.
         if (string.IsNullOrEmpty(ourInn)) return SoldCodeState.NotChecked;  // ИНН профиля не задан — не с чем сверять
-        if (s.CzOwnerInn != ourInn) return SoldCodeState.NotOwner;
+        if (s.CzOwnerInn != ourInn) return SoldCodeState.NotOurs;
         // A code with no known product group cannot be withdrawn yet and is shown as not checked.
         return string.IsNullOrEmpty(s.CzProductGroup) ? SoldCodeState.NotChecked : SoldCodeState.ToWithdraw;
     }
@@ -292,25 +292,24 @@ public class WithdrawService
     private static string StateText(SoldCodeState state, BoxFlow.Core.Models.SoldCode s) => state switch
     {
         SoldCodeState.ToWithdraw => "К выводу",
-        SoldCodeState.Sent => "Отправлен, ЧЗ проверяет",
+        SoldCodeState.Submitted => "Отправлен, ЧЗ проверяет",
         SoldCodeState.Withdrawn => $"Выведен {s.WithdrawnAt:dd.MM.yyyy}",
-        SoldCodeState.AlreadyRetired => "Уже выбыл в ЧЗ",
-        SoldCodeState.NotOwner => "Владелец в ЧЗ — " + (string.IsNullOrEmpty(s.CzOwnerInn) ? "не вы" : "ИНН " + s.CzOwnerInn),
+        SoldCodeState.WithdrawnSelf => "Уже выбыл в ЧЗ",
+        SoldCodeState.NotOurs => "Владелец в ЧЗ — " + (string.IsNullOrEmpty(s.CzOwnerInn) ? "не вы" : "ИНН " + s.CzOwnerInn),
         SoldCodeState.NotInCirculation => "Не в обороте (" + BoxFlow.Core.ChestnyZnak.CzCisStatus.Name(s.CzStatus) + ")",
         SoldCodeState.NotChecked => "Не проверен в ЧЗ",
         SoldCodeState.NoSaleDate => "Нет даты заказа",
-        SoldCodeState.Return => "Возврат покупателем",
+        SoldCodeState.Returned => "Возврат покупателем",
         _ => "",
     };
 
-    /// <summary>Коды периода: строки самой загрузки кодов (источник API или Excel); возвраты ЧЗ не входят.</summary>
+    /// <summary>Коды периода: строки загрузки кодов (источник API или Excel).</summary>
     private static IQueryable<BoxFlow.Core.Models.SoldCode> InPeriod(
         BoxFlowDbContext db, int cabinetId, DateTime from, DateTime to)
     {
         var end = to.Date.AddDays(1);
-        // Rows without an order date fall back to the load time for period membership. Codes from
-        // CZ returns never appear.
-        return db.SoldCodes.Where(s => s.CabinetId == cabinetId && s.Source != BoxFlow.Core.Models.SoldCodeSource.CzReturn
+        // Rows without an order date fall back to the load time for period membership.
+        return db.SoldCodes.Where(s => s.CabinetId == cabinetId
             && (s.OrderDate != null ? s.OrderDate >= from.Date && s.OrderDate < end
                                     : s.LoadedAt >= from.Date && s.LoadedAt < end));
     }
@@ -360,7 +359,7 @@ public class WithdrawService
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         return await db.MarkingDocuments
             .Where(d => d.CabinetId == cabinetId && d.Type == "LK_RECEIPT"
-                        && d.Status == BoxFlow.Core.Models.MarkingDocumentStatus.Draft)
+                        && d.Status == BoxFlow.Core.Models.MarkingDocumentStatus.Pending)
             .OrderBy(d => d.Id).ToListAsync(ct);
     }
 
@@ -405,12 +404,12 @@ public class WithdrawService
                 // Success requires an OK status and every code retired. A request with no linked
                 // codes and CHECKED_OK counts as success.
                 doc.Status = (FinalOk.Contains(status.Status) && rows.All(r => r.WithdrawnAt is not null))
-                    ? BoxFlow.Core.Models.MarkingDocumentStatus.Success
-                    : BoxFlow.Core.Models.MarkingDocumentStatus.Error;
+                    ? BoxFlow.Core.Models.MarkingDocumentStatus.Done
+                    : BoxFlow.Core.Models.MarkingDocumentStatus.Failed;
 
                 // An error without CZ messages, for example CHECKED_OK with some codes not
                 // retired, gets a summary such as "выведено 3 из 5".
-                if (doc.Status == BoxFlow.Core.Models.MarkingDocumentStatus.Error && doc.Errors.Length == 0)
+                if (doc.Status == BoxFlow.Core.Models.MarkingDocumentStatus.Failed && doc.Errors.Length == 0)
                     doc.Errors = $"ЧЗ: {status.Status}, выведено {rows.Count(r => r.WithdrawnAt is not null)} из {rows.Count}.";
 
                 await db.SaveChangesAsync(CancellationToken.None);
@@ -419,10 +418,10 @@ public class WithdrawService
                 // undecided.
                 d.Status = doc.Status;
                 d.Errors = doc.Errors;
-                if (d.Status == BoxFlow.Core.Models.MarkingDocumentStatus.Error) failed.Add(d);
+                if (d.Status == BoxFlow.Core.Models.MarkingDocumentStatus.Failed) failed.Add(d);
             }
             // PendingLeft also counts drafts of the other environment, which were not polled.
-            return new WithdrawPollResult(done, failed, pending.Count(d => d.Status == BoxFlow.Core.Models.MarkingDocumentStatus.Draft));
+            return new WithdrawPollResult(done, failed, pending.Count(d => d.Status == BoxFlow.Core.Models.MarkingDocumentStatus.Pending));
         }
         finally
         {
@@ -437,11 +436,6 @@ public class WithdrawService
 }
 
 /// <summary>
-/// Итог загрузки выбытий.
-/// </summary>
-public record WithdrawLoadResult(int Total, int Added, int NoMeta, DateTime? From, DateTime? To);
-
-/// <summary>
 /// Состояние кода для вывода.
 /// </summary>
 public enum SoldCodeState
@@ -449,49 +443,19 @@ public enum SoldCodeState
     /// <summary>Готов к выводу: в обороте у нас, группа товара известна.</summary>
     ToWithdraw,
     /// <summary>Уже выбыл в ЧЗ.</summary>
-    AlreadyRetired,
+    WithdrawnSelf,
     /// <summary>Выведен — ЧЗ подтвердил вывод.</summary>
     Withdrawn,
     /// <summary>Вывод отправлен, ЧЗ проверяет.</summary>
-    Sent,
+    Submitted,
     /// <summary>Не в обороте по данным ЧЗ.</summary>
     NotInCirculation,
     /// <summary>Владелец в ЧЗ — другой участник.</summary>
-    NotOwner,
+    NotOurs,
     /// <summary>Возврат покупателем, не выводим.</summary>
-    Return,
+    Returned,
     /// <summary>Ещё не проверен в ЧЗ.</summary>
     NotChecked,
     /// <summary>Нет даты продажи.</summary>
     NoSaleDate,
 }
-
-/// <summary>
-/// Строка сводки кодов: атрибуты кода + состояние вывода + подсказка для ячейки.
-/// </summary>
-public record SoldCodeRow(
-    int Id,
-    long? OrderId,
-    DateTime? OrderDate,
-    DateTime? SaleDate,
-    string VendorCode,
-    string TechSize,
-    string Title,
-    string Barcode,
-    long NmId,
-    string Cis,
-    decimal? Price,
-    long? FiscalDocNumber,
-    string CzCisStatus,
-    SoldCodeState State,
-    string StateText,
-    string CzProductGroup)
-{
-    /// <summary>Код можно выводить.</summary>
-    public bool Actionable => State == SoldCodeState.ToWithdraw;
-}
-
-/// <summary>
-/// Результат опроса статусов: число выведенных кодов, заявки, завершившиеся ошибкой, число ещё ждущих решения.
-/// </summary>
-public record WithdrawPollResult(int WithdrawnDone, IReadOnlyList<BoxFlow.Core.Models.MarkingDocument> Updated, int PendingLeft);
