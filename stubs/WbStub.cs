@@ -314,7 +314,7 @@ public class WbStub : HttpMessageHandler
     }
 
     /// <summary>A small grayscale PNG: one bar column per character of the text.</summary>
-    public static byte[] Png(string text)
+    private static byte[] Png(string text)
     {
         const int width = 116, height = 80;
         var raw = new byte[(width + 1) * height];
