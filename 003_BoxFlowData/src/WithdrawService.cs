@@ -248,7 +248,7 @@ public class WithdrawService
         var barcodes = rows.Select(r => r.Barcode).Distinct().ToList();
         var nmIds = rows.Select(r => r.NmId).Distinct().ToList();
         var sizes = await db.ProductBarcodes.Where(b => b.CabinetId == cabinetId && barcodes.Contains(b.Barcode))
-            .Select(b => new { b.Barcode, b.TechSize, b.Product.VendorCode, b.Product.Title })
+            .Select(b => new { b.Barcode, b.TechSize, b.Product!.VendorCode, b.Product.Title })
             .ToDictionaryAsync(b => b.Barcode, ct);
         var products = await db.Products.Where(p => p.CabinetId == cabinetId && nmIds.Contains(p.NmId))
             .Select(p => new { p.NmId, p.VendorCode, p.Title }).ToDictionaryAsync(p => p.NmId, ct);
