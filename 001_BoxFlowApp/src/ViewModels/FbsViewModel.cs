@@ -280,6 +280,50 @@ public partial class FbsViewModel : ObservableObject
         await task;
     }
 
+    /// <summary>
+    /// Одно обновление из WB: заказы — в списки (на этом main завершается, ждущий скан идёт дальше),
+    /// стикеры — после. Ход — в SyncStatus, ошибки — в журнал FBS.
+    /// </summary>
+    private async Task RunSyncAsync(int cabinetId, string token, bool quiet, bool searchMissing, bool full,
+        TaskCompletionSource main, CancellationTokenSource cts)
+    {
+        IsSyncing = true;
+        // Stamped before the request, so a failing WB is not asked again on every scan.
+        _lastWbRefresh = DateTime.Now;
+        var progress = new Progress<string>(s => SyncStatus = s);
+        try
+        {
+            var result = await _service.RefreshAsync(cabinetId, token, progress, searchMissing, cts.Token, full);
+            TokenProblem = "";
+            LastRefresh = $"Обновлено в {DateTime.Now:HH:mm}";
+            if (result.CancelledInAssembly.Count > 0) AddCancelledAlert(result.CancelledInAssembly);
+            if (!quiet)
+                ShowMessage($"Обновлено из WB: новых заказов {result.NewTotal}, из них пришло сейчас {result.NewAdded}.", ScanState.None);
+            await ReloadWhenIdleAsync(false);
+            main.TrySetResult();
+            // Orders are on screen; stickers for the assembly tab may come after.
+            await _service.PrefetchStickersAsync(cabinetId, token, progress, cts.Token);
+        }
+        catch (OperationCanceledException) when (cts.IsCancellationRequested) { }
+        catch (WbApiException ex) when (ex.Status is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+        {
+            // The auto-refresh skips its ticks until the token is fixed.
+            TokenProblem = ex.Message;
+        }
+        catch (Exception ex) when (ex is WbApiException or HttpRequestException or TaskCanceledException)
+        {
+            AppLog.Fbs("  " + ErrorText(ex));
+            if (!quiet) ShowError(ErrorText(ex));
+        }
+        finally
+        {
+            main.TrySetResult();
+            IsSyncing = false;
+            SyncStatus = "";
+            if (_syncCts == cts) _syncCts = null;
+        }
+    }
+
     /// <summary>Дождаться свежих заказов из WB, но не дольше 20 с. true — загрузка успела закончиться.</summary>
     private async Task<bool> WaitForWbAsync()
     {
