@@ -99,7 +99,7 @@ public partial class App : Application
         var fbo = new FboShipmentService(db);
         var fbs = new FbsService(db, wbMarket) { Log = AppLog.Fbs };
         var storage = new StorageService(db);
-        var nomenclatureSync = new NomenclatureSyncService(db, wbContent);
+        var nomenclatureSync = new NomenclatureSyncService(db, wbContent) { Log = AppLog.Nomenclature };
         var printing = new ProductLabelPrinting(marking, gtins);
 
         // Экраны — в UI-потоке: FbsViewModel и LicenseViewModel заводят DispatcherTimer.
