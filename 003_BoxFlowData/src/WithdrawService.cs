@@ -349,9 +349,48 @@ public class WithdrawService
         BoxFlow.Core.ChestnyZnak.CzConnection c, CancellationToken ct = default) => _cz.GetModsAsync(c, ct);
 
     /// <summary>Зарегистрировать в ЧЗ МОД по адресу (ФИАС, КПП) и товарным группам.</summary>
-    public Task AddModAsync(BoxFlow.Core.ChestnyZnak.CzConnection c, string fiasId, string kpp,
+    public Task AddModAsync(BoxFlow.Core.ChestnyZnak.CzConnection c, string fiasId, string? kpp,
         IReadOnlyCollection<string> productGroups, CancellationToken ct = default)
         => _cz.AddModAsync(c, fiasId, kpp, productGroups, ct);
+
+    /// <summary>
+    /// Вывод из оборота (LK_RECEIPT, дистанционная продажа). Коды перед подписью сверяются с ЧЗ заново: уходят
+    /// только те, что по-прежнему к выводу. Документ — на день продажи и товарную группу, подписан УКЭП; цена — из
+    /// заказа, первичный документ — чек WB, без чека — заказ; место деятельности — МОД. Коды привязываются к
+    /// документу, документ сохраняется ожидающим — итог забирает PollAsync. Пустой список — отправлять нечего.
+    /// </summary>
+    public async Task<List<BoxFlow.Core.Models.MarkingDocument>> SubmitAsync(int cabinetId,
+        BoxFlow.Core.ChestnyZnak.CzConnection c, string inn, IReadOnlyList<int> soldCodeIds,
+        BoxFlow.Core.ChestnyZnak.CzMod mod, CancellationToken ct = default)
+    {
+        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        var rows = await db.SoldCodes.Where(s => s.CabinetId == cabinetId && soldCodeIds.Contains(s.Id)
+            && s.WithdrawnAt == null && s.WithdrawDocId == null).ToListAsync(ct);
+        await UpdateCzAsync(c, rows, ct);
+        await db.SaveChangesAsync(ct);
+
+        var docs = new List<BoxFlow.Core.Models.MarkingDocument>();
+        foreach (var g in rows.Where(r => Classify(r, inn) == SoldCodeState.ToWithdraw)
+                     .GroupBy(r => (Day: r.SaleDate!.Value.Date, Group: r.CzProductGroup!)).OrderBy(g => g.Key.Day))
+        {
+            var products = g.Select(r => new BoxFlow.Core.ChestnyZnak.SoldProduct(r.Cis, r.Price, r.SaleDate!.Value,
+                r.FiscalDocNumber, r.OrderId?.ToString() ?? r.Srid)).ToList();
+            var json = BoxFlow.Core.ChestnyZnak.IntroduceDocument.Receipt(inn, g.Key.Day, mod.Kpp, mod.FiasId, products);
+            var docId = await _cz.CreateDocumentAsync(c, g.Key.Group, "LK_RECEIPT", json, ct);
+            // The document exists in ЧЗ now, so its record is saved regardless of cancellation.
+            foreach (var r in g) r.WithdrawDocId = docId;
+            var doc = new BoxFlow.Core.Models.MarkingDocument
+            {
+                CabinetId = cabinetId, DocId = docId, Type = "LK_RECEIPT", CodesCount = products.Count,
+                ProductGroup = g.Key.Group, Status = BoxFlow.Core.Models.MarkingDocumentStatus.Pending,
+                Sandbox = c.Sandbox, CreatedAt = DateTime.Now,
+            };
+            db.MarkingDocuments.Add(doc);
+            await db.SaveChangesAsync(CancellationToken.None);
+            docs.Add(doc);
+        }
+        return docs;
+    }
 
     /// <summary>Заявки кабинета, поданные в ЧЗ, но по которым решения ещё нет — для опроса статусов.</summary>
     public async Task<List<BoxFlow.Core.Models.MarkingDocument>> ListPendingAsync(int cabinetId, CancellationToken ct = default)
