@@ -21,6 +21,7 @@ public sealed class WithdrawCzTests : IDisposable
     private readonly CzMod _mod = new(FiasStub.Addresses[1].Guid, null, FiasStub.Addresses[1].FullName, ["lp", "shoes"]);
     private readonly WithdrawService _withdraw;
     private readonly int _cab;
+    private long _orderId;
 
     public WithdrawCzTests()
     {
@@ -38,7 +39,7 @@ public sealed class WithdrawCzTests : IDisposable
         var cis = _cz.AddCode($"010460000000000821{Guid.NewGuid():N}"[..31], status, owner ?? Inn, group);
         var row = new SoldCode
         {
-            CabinetId = _cab, Source = SoldCodeSource.FbsApi, OrderId = Random.Shared.NextInt64(1, 1_000_000_000), Cis = cis,
+            CabinetId = _cab, Source = SoldCodeSource.FbsApi, OrderId = ++_orderId, Cis = cis,
             OrderDate = day, SaleDate = day, Price = 1500m, FiscalDocNumber = receipt, LoadedAt = DateTime.Now,
         };
         _db.Add(row);
