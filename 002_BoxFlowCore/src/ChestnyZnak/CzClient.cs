@@ -1,4 +1,3 @@
-using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -6,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
+using BoxFlow.Core.Wb;
 
 namespace BoxFlow.Core.ChestnyZnak;
 
@@ -167,19 +167,7 @@ public class CzClient : ICzDocuments, ICzOrders
         var url = TrueApi(c, "/api/v3/true-api/auth/simpleSignIn") + (suz ? "/" + Uri.EscapeDataString(c.OmsConnection) : "");
         var answer = await SendAsync<AuthToken>(c, Auth.None, HttpMethod.Post, url, Body(new { uuid = challenge.Uuid, data = signature }), ct);
         var token = (suz ? answer.ClientToken : answer.Token) ?? throw new CzApiException("Честный знак не выдал токен.");
-        return _tokens[key] = (token, suz ? DateTime.Now + TokenLife : ExpiresAt(token));
-    }
-
-    /// <summary>Срок токена True API — поле exp его JWT.</summary>
-    private static DateTime ExpiresAt(string jwt)
-    {
-        try
-        {
-            if (JsonSerializer.Deserialize<JwtBody>(Base64Url.DecodeFromChars(jwt.Split('.')[1]), Json)?.Exp is { } exp)
-                return DateTimeOffset.FromUnixTimeSeconds(exp).LocalDateTime;
-        }
-        catch (Exception e) when (e is FormatException or JsonException or IndexOutOfRangeException) { }
-        return DateTime.Now + TokenLife;
+        return _tokens[key] = (token, (suz ? null : WbToken.GetExpiry(token)) ?? DateTime.Now + TokenLife);
     }
 
     private static JsonContent Body<T>(T value) => JsonContent.Create(value, options: Json);
@@ -243,7 +231,6 @@ public class CzClient : ICzDocuments, ICzOrders
 
     private record AuthKey(string Uuid, string Data);
     private record AuthToken(string? Token, [property: JsonPropertyName("client_token")] string? ClientToken);
-    private record JwtBody(long? Exp);
     private record SuzPing(string? ApiVersion, string? OmsVersion);
     private record ProductAnswer(List<ProductDto>? Results);
     private record ProductDto(string Gtin, string? Name, string? Inn, string? ProductGroup, string? TnVedCode10,
