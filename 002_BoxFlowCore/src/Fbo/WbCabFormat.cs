@@ -114,7 +114,7 @@ public static class WbBoxFile
         }
     }
 
-    private static string CellText(IXLCell cell)
+    internal static string CellText(IXLCell cell)
     {
         var v = cell.Value;
         if (v.IsNumber)
@@ -122,7 +122,7 @@ public static class WbBoxFile
         return cell.GetString().Trim();
     }
 
-    private static string Normalize(string s)
+    internal static string Normalize(string s)
         => s.Trim().ToLowerInvariant().Replace('ё', 'е');
 }
 

@@ -1,4 +1,5 @@
 using System.Globalization;
+using BoxFlow.Core.Fbo;
 using ClosedXML.Excel;
 
 namespace BoxFlow.Core.Fbs;
@@ -39,7 +40,7 @@ public static class FbsArchiveFile
         {
             var ws = wb.Worksheets.First();
             var headers = ws.Row(1).CellsUsed()
-                .Select(c => (Col: c.Address.ColumnNumber, Text: c.GetString().Trim().ToLowerInvariant().Replace('ё', 'е')))
+                .Select(c => (Col: c.Address.ColumnNumber, Text: WbBoxFile.Normalize(c.GetString())))
                 .ToList();
             int? Find(string[] keys)
             {
@@ -59,7 +60,7 @@ public static class FbsArchiveFile
             var last = ws.LastRowUsed()?.RowNumber() ?? 1;
             for (var r = 2; r <= last; r++)
             {
-                string Text(int? col) => col is { } c ? CellText(ws.Cell(r, c)) : "";
+                string Text(int? col) => col is { } c ? WbBoxFile.CellText(ws.Cell(r, c)) : "";
                 var cis = Text(cisCol);
                 // Rows without a code or with no readable order number can't be withdrawn.
                 if (cis.Length == 0 || !long.TryParse(Text(orderCol), out var orderId))
@@ -75,15 +76,6 @@ public static class FbsArchiveFile
             }
             return list;
         }
-    }
-
-    private static string CellText(IXLCell cell)
-    {
-        var v = cell.Value;
-        // Long numbers are written without exponent or fraction, as Excel shows them.
-        return v.IsNumber
-            ? ((decimal)v.GetNumber()).ToString(CultureInfo.InvariantCulture)
-            : cell.GetString().Trim();
     }
 
     private static DateTime? CellDate(IXLWorksheet ws, int row, int? col)
