@@ -31,13 +31,9 @@ public class LicenseApi
     public const string BaseUrl = "https://boxflow.example/api/license/";
 
     private readonly HttpClient _http;
-    private readonly Uri _base;
+    private readonly Uri _base = new(BaseUrl);
 
-    public LicenseApi(HttpClient http, string baseUrl = BaseUrl)
-    {
-        _http = http;
-        _base = new Uri(baseUrl);
-    }
+    public LicenseApi(HttpClient http) => _http = http;
 
     /// <summary>Случайный nonce запроса; сервер возвращает его внутри подписанной лицензии.</summary>
     public static string NewNonce() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
