@@ -37,13 +37,13 @@ public class CzStub : HttpMessageHandler
     private string[]? _rejectDocument;
 
     /// <summary>The participant: codes of its orders belong to this INN.</summary>
-    public string Inn { get; set; } = SignerStub.Certificate.Inn;
+    private string Inn { get; } = SignerStub.Certificate.Inn;
 
     /// <summary>How many status reads of a new order or document answer PENDING / IN_PROGRESS first.</summary>
     public int PendingReads { get; set; }
 
     /// <summary>Lifetime of the True API tokens it issues.</summary>
-    public TimeSpan TokenLife { get; set; } = TimeSpan.FromHours(10);
+    private static readonly TimeSpan TokenLife = TimeSpan.FromHours(10);
 
     public record EdoUpload(string Id, string FileName, string Receiver, byte[] Content, string Signature);
 

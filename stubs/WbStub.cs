@@ -25,11 +25,11 @@ public class WbStub : HttpMessageHandler
     private long _lastOrderId = 5_000_000_000, _lastSupply;
     private DateTimeOffset _clock;
 
-    public string Token { get; set; } = "wb-token";
+    public string Token { get; } = "wb-token";
 
-    public Dictionary<long, string> Warehouses { get; } = new() { [Warehouse] = "Склад на Лесной" };
+    private Dictionary<long, string> Warehouses { get; } = new() { [Warehouse] = "Склад на Лесной" };
 
-    public List<WbShippingPoint> ShippingPoints { get; } =
+    private List<WbShippingPoint> ShippingPoints { get; } =
     [
         new() { Id = 101, Name = "Пункт приёма Север", Address = "Москва, Дмитровское ш., 81" },
         new() { Id = 102, Name = "Пункт приёма Юг", Address = "Москва, Варшавское ш., 170" },
@@ -38,7 +38,7 @@ public class WbStub : HttpMessageHandler
 
     /// <summary>A new order of one unit; returns its id.</summary>
     public long AddOrder(string article, long nmId, string sku, bool sgtinRequired = false,
-        DateTimeOffset? createdAt = null, long warehouseId = Warehouse, int cargoType = 1, long price = 150000)
+        DateTimeOffset? createdAt = null, int cargoType = 1)
     {
         lock (_lock)
         {
@@ -46,8 +46,8 @@ public class WbStub : HttpMessageHandler
             _orders[id] = new Order(new WbNewOrder
             {
                 Id = id, Rid = $"r{id}", OrderUid = $"u{id}", Article = article, NmId = nmId, ChrtId = nmId * 10, Skus = [sku],
-                CreatedAt = createdAt ?? DateTimeOffset.Now, WarehouseId = warehouseId, CargoType = cargoType,
-                Price = price, ConvertedPrice = price, RequiredMeta = sgtinRequired ? ["sgtin"] : [], OptionalMeta = sgtinRequired ? [] : ["sgtin"],
+                CreatedAt = createdAt ?? DateTimeOffset.Now, WarehouseId = Warehouse, CargoType = cargoType,
+                Price = 150000, ConvertedPrice = 150000, RequiredMeta = sgtinRequired ? ["sgtin"] : [], OptionalMeta = sgtinRequired ? [] : ["sgtin"],
             });
             return id;
         }
