@@ -453,13 +453,13 @@ public class WithdrawService
 
                 await db.SaveChangesAsync(CancellationToken.None);
 
-                // The in-memory copy is updated so PendingLeft below counts only requests still
+                // The in-memory copy is updated so StillPending below counts only requests still
                 // undecided.
                 d.Status = doc.Status;
                 d.Errors = doc.Errors;
                 if (d.Status == BoxFlow.Core.Models.MarkingDocumentStatus.Failed) failed.Add(d);
             }
-            // PendingLeft also counts drafts of the other environment, which were not polled.
+            // StillPending also counts pending requests of the other environment, which were not polled.
             return new WithdrawPollResult(done, failed, pending.Count(d => d.Status == BoxFlow.Core.Models.MarkingDocumentStatus.Pending));
         }
         finally
