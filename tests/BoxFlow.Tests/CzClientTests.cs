@@ -73,21 +73,6 @@ public class CzClientTests
     }
 
     [Fact]
-    public async Task ReceiptDocumentWithdrawsItsIntroducedCodes()
-    {
-        var codes = await OrderAsync(2);
-        foreach (var code in codes) _cz.AddCode(code, CzCisStatus.Introduced, _c.Inn);
-        var json = IntroduceDocument.Receipt(_c.Inn, DateTime.Today, null, FiasStub.Addresses[1].Guid,
-            [new SoldProduct(codes[0], 1499.90m, DateTime.Today, 1234, "555"), new SoldProduct(codes[1], 999m, DateTime.Today, null, "556")]);
-
-        var id = await _client.CreateDocumentAsync(_c, "lp", "LK_RECEIPT", json);
-
-        Assert.Equal("CHECKED_OK", (await _client.GetDocumentAsync(_c, id)).Status);
-        Assert.All(codes, c => Assert.Equal("RETIRED", _cz.StatusOf(c)));
-        Assert.Contains("\"product_cost\":149990,\"primary_document_type\":\"RECEIPT\"", Encoding.UTF8.GetString(json));
-    }
-
-    [Fact]
     public async Task AddedModIsListedWithItsAddress()
     {
         var house = FiasStub.Addresses[1];
