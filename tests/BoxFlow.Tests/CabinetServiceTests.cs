@@ -33,7 +33,7 @@ public class CabinetServiceTests
         Assert.Equal(Token(exp, "a"), cabinets.ActiveToken);
         Assert.Equal(exp.ToLocalTime(), first.TokenExpiresAt);
         // The token is kept only through the protector: the stored bytes are not the text.
-        Assert.DoesNotContain("ES256", Encoding.UTF8.GetString(first.TokenEncrypted));
+        Assert.DoesNotContain(Token(exp, "a"), Encoding.UTF8.GetString(first.TokenEncrypted));
         Assert.Equal(Token(exp, "b"), cabinets.GetToken(second.Id));
 
         await cabinets.RenameAsync(second.Id, "Склад");
