@@ -9,11 +9,8 @@ namespace BoxFlow.Tests;
 public class CabinetServiceTests
 {
     /// <summary>A WB token shaped as a JWT whose payload carries exp (Unix seconds).</summary>
-    private static string Token(DateTime expUtc, string id)
-    {
-        static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        return $"{B64("{\"alg\":\"ES256\"}")}.{B64($"{{\"id\":\"{id}\",\"exp\":{new DateTimeOffset(expUtc).ToUnixTimeSeconds()}}}")}.sig";
-    }
+    private static string Token(DateTime expUtc, string id) =>
+        TestSupport.Jwt($"{{\"id\":\"{id}\",\"exp\":{new DateTimeOffset(expUtc).ToUnixTimeSeconds()}}}");
 
     [Fact]
     public async Task Cabinets_AddedRenamedActivatedTokenReplacedAndDeleted()

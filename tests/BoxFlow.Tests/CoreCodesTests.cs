@@ -1,4 +1,3 @@
-using System.Text;
 using BoxFlow.Core.ChestnyZnak;
 using BoxFlow.Core.Fbo;
 using BoxFlow.Core.Fbs;
@@ -135,8 +134,7 @@ public class CoreCodesTests
     [InlineData("not json", null)]
     public void WbTokenExpiry(string payload, long? exp)
     {
-        var token = $"{B64("{\"alg\":\"ES256\"}")}.{B64(payload)}.c2ln";
-        Assert.Equal(exp is { } s ? DateTimeOffset.FromUnixTimeSeconds(s).LocalDateTime : null, WbToken.GetExpiry(token));
+        Assert.Equal(exp is { } s ? DateTimeOffset.FromUnixTimeSeconds(s).LocalDateTime : null, WbToken.GetExpiry(TestSupport.Jwt(payload)));
     }
 
     [Theory]
@@ -144,8 +142,6 @@ public class CoreCodesTests
     [InlineData("plain-token")]
     [InlineData("a.%%%.b")]
     public void WbTokenExpiryOfNonJwtIsNull(string token) => Assert.Null(WbToken.GetExpiry(token));
-
-    private static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>Draws the modules 4 px each with a 4-module quiet zone and reads them back.</summary>
     private static string Decode(bool[,] m, Reader reader)

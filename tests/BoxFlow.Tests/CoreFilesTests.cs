@@ -200,17 +200,7 @@ public class CoreFilesTests : IDisposable
         Assert.Contains(message, Assert.Throws<FormatException>(() => FbsArchiveFile.Read(path)).Message);
     }
 
-    private string Sheet(string name, params object?[][] rows)
-    {
-        var path = File(name);
-        using var wb = new XLWorkbook();
-        var ws = wb.Worksheets.Add("Sheet1");
-        for (var r = 0; r < rows.Length; r++)
-            for (var c = 0; c < rows[r].Length; c++)
-                ws.Cell(r + 1, c + 1).Value = XLCellValue.FromObject(rows[r][c]);
-        wb.SaveAs(path);
-        return path;
-    }
+    private string Sheet(string name, params object?[][] rows) => TestSupport.Sheet(File(name), rows);
 
     /// <summary>Text cells as text, numbers as double: a barcode stored as a number fails.</summary>
     private static object[][] Rows(string path, int cols)

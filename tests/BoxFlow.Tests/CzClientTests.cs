@@ -109,17 +109,12 @@ public class CzClientTests
         var upd = UpdFile.Load(Encoding.UTF8.GetBytes("<Файл ИдФайл=\"\" ВерсФорм=\"5.03\"><Документ КНД=\"1115131\" Функция=\"СЧФДОП\">"
             + "<СвСчФакт НомерДок=\"7\" ДатаДок=\"05.03.2024\"/><ТаблСчФакт/></Документ></Файл>"));
         var fileId = upd.MakeFileId("2BM-7721546864-772101001", "2LT-7701234567", Guid.NewGuid());
-        var stages = new Stages();
+        var stages = new Reports<EdoSendStage>();
 
         var id = await _client.SendUpdAsync(_c, fileId, upd.Build(fileId, new UpdSigner("Иванов", "Иван", null, "Директор")), stages);
 
         var upload = Assert.Single(_cz.Uploads);
         Assert.Equal((id, fileId + ".xml", "2BM-7721546864-772101001"), (upload.Id, upload.FileName, upload.Receiver));
         Assert.Equal([EdoSendStage.Authenticating, EdoSendStage.Signing, EdoSendStage.Uploading], stages);
-    }
-
-    private sealed class Stages : List<EdoSendStage>, IProgress<EdoSendStage>
-    {
-        public void Report(EdoSendStage value) => Add(value);
     }
 }

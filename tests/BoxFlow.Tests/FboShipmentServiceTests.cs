@@ -1,7 +1,6 @@
 using BoxFlow.Core.Fbo;
 using BoxFlow.Core.Models;
 using BoxFlow.Data;
-using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
 
 namespace BoxFlow.Tests;
@@ -22,19 +21,8 @@ public class FboShipmentServiceTests
     /// <summary>A WB box-code file (box code and its print code "P…"), read back with WbBoxFile.</summary>
     private static List<WbBoxRow> BoxFile(params string[] boxes)
     {
-        var path = Path.Combine(Path.GetTempPath(), $"boxes-{Guid.NewGuid():N}.xlsx");
-        using (var wb = new XLWorkbook())
-        {
-            var ws = wb.AddWorksheet("Sheet1");
-            ws.Cell(1, 1).Value = WbBoxFile.ColBox;
-            ws.Cell(1, 2).Value = WbBoxFile.ColPrintCode;
-            for (var i = 0; i < boxes.Length; i++)
-            {
-                ws.Cell(i + 2, 1).Value = boxes[i];
-                ws.Cell(i + 2, 2).Value = "P" + boxes[i];
-            }
-            wb.SaveAs(path);
-        }
+        var path = TestSupport.Sheet(Path.Combine(Path.GetTempPath(), $"boxes-{Guid.NewGuid():N}.xlsx"),
+            [[WbBoxFile.ColBox, WbBoxFile.ColPrintCode], .. boxes.Select(b => new object?[] { b, "P" + b })]);
         try { return WbBoxFile.Read(path); }
         finally { File.Delete(path); }
     }

@@ -244,16 +244,4 @@ public sealed class MarkingJobsTests : IDisposable
 
         Assert.Equal(detected, Assert.Single((await gtins.GetAllAsync(_cab))[Barcode]).Kind);
     }
-
-    /// <summary>Keeps the bodies of the requests it passes on.</summary>
-    private sealed class Spy(HttpMessageHandler inner) : DelegatingHandler(inner)
-    {
-        public List<string> Bodies { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            if (request.Content is not null) Bodies.Add(await request.Content.ReadAsStringAsync(ct));
-            return await base.SendAsync(request, ct);
-        }
-    }
 }

@@ -32,17 +32,12 @@ public class NomenclatureSyncServiceTests : IDisposable
     private Task<NomenclatureSyncResult> SyncAsync(bool full = false, IProgress<int>? progress = null) =>
         _sync.SyncAsync(_cab, _wb.Token, progress, CancellationToken.None, full);
 
-    private sealed class Reports : List<int>, IProgress<int>
-    {
-        public void Report(int value) => Add(value);
-    }
-
     [Fact]
     public async Task Sync_LoadsCards_ThenTheirChanges_ThenAllDroppingCardsGoneFromWb()
     {
         _wb.AddCard(Card(1, "ART-1", ("S", "2000000000011"), ("M", "2000000000028")));
         _wb.AddCard(Card(2, "ART-2", ("", "2000000000035")));
-        var reports = new Reports();
+        var reports = new Reports<int>();
 
         Assert.Equal(new NomenclatureSyncResult(true, 2, 3, 0), await SyncAsync(progress: reports));
         Assert.Equal([2], reports);
@@ -74,7 +69,7 @@ public class NomenclatureSyncServiceTests : IDisposable
     {
         for (var nm = 1; nm <= 230; nm++)
             _wb.AddCard(Card(nm, $"A{nm}", ("", $"20000{nm:D8}")));
-        var reports = new Reports();
+        var reports = new Reports<int>();
 
         Assert.Equal((230, 230), ((await SyncAsync(progress: reports)).Products, (await _t.Open().ProductBarcodes.CountAsync())));
         Assert.Equal([100, 200, 230], reports);

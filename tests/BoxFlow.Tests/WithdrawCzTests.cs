@@ -115,16 +115,4 @@ public sealed class WithdrawCzTests : IDisposable
         Assert.Equal((0, "Место деятельности не найдено", 0), (result.Withdrawn, Assert.Single(result.Failed).Errors, result.StillPending));
         Assert.Equal([SoldCodeState.ToWithdraw], await StatesAsync());
     }
-
-    /// <summary>Keeps the bodies of the requests it passes on.</summary>
-    private sealed class Spy(HttpMessageHandler inner) : DelegatingHandler(inner)
-    {
-        public List<string> Bodies { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            if (request.Content is not null) Bodies.Add(await request.Content.ReadAsStringAsync(ct));
-            return await base.SendAsync(request, ct);
-        }
-    }
 }

@@ -3,7 +3,6 @@ using BoxFlow.Core.Models;
 using BoxFlow.Core.Wb;
 using BoxFlow.Data;
 using BoxFlow.Stubs;
-using ClosedXML.Excel;
 
 namespace BoxFlow.Tests;
 
@@ -54,21 +53,10 @@ public class WithdrawServiceTests : IDisposable
     [Fact]
     public async Task ImportExcel_AddsTheArchiveFileSales_Once()
     {
-        var path = Path.Combine(Path.GetTempPath(), $"fbs-archive-{Guid.NewGuid():N}.xlsx");
-        using (var wb = new XLWorkbook())
-        {
-            var ws = wb.Worksheets.Add("Архив");
-            object[][] rows =
-            [
-                ["Номер задания", "КИЗ", "Цена", "Дата заказа", "Номер чека", "Дата чека", "Баркод", "Артикул WB"],
-                [777.0, KiA + Tail, 1500.0, new DateTime(2025, 3, 3, 10, 0, 0), "", "", S, 1.0],
-                [778.0, KiB, "990,50", new DateTime(2025, 3, 9, 12, 0, 0), 41.0, new DateTime(2025, 3, 10, 9, 0, 0), S, 1.0],
-            ];
-            for (var r = 0; r < rows.Length; r++)
-                for (var c = 0; c < rows[r].Length; c++)
-                    ws.Cell(r + 1, c + 1).Value = XLCellValue.FromObject(rows[r][c]);
-            wb.SaveAs(path);
-        }
+        var path = TestSupport.Sheet(Path.Combine(Path.GetTempPath(), $"fbs-archive-{Guid.NewGuid():N}.xlsx"),
+            ["Номер задания", "КИЗ", "Цена", "Дата заказа", "Номер чека", "Дата чека", "Баркод", "Артикул WB"],
+            [777.0, KiA + Tail, 1500.0, new DateTime(2025, 3, 3, 10, 0, 0), "", "", S, 1.0],
+            [778.0, KiB, "990,50", new DateTime(2025, 3, 9, 12, 0, 0), 41.0, new DateTime(2025, 3, 10, 9, 0, 0), S, 1.0]);
 
         var result = await _withdraw.ImportFbsExcelAsync(_cab, path);
 
