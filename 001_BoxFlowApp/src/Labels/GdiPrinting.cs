@@ -59,7 +59,6 @@ public static class GdiPrinting
                 },
             },
         };
-        window.SetResourceReference(Control.BackgroundProperty, "WindowBrush");
         void Choose() { if (list.SelectedItem != null) window.DialogResult = true; }
         ok.Click += (_, _) => Choose();
         list.MouseDoubleClick += (_, _) => Choose();
