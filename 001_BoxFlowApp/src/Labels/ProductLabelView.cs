@@ -4,6 +4,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Path = System.Windows.Shapes.Path;
+using BoxFlow.Core.ChestnyZnak;
 using BoxFlow.Core.Labels;
 using BoxFlow.Core.Models;
 using ZXing.OneD;
@@ -167,7 +168,7 @@ public static class ProductLabelView
             return null;
         }
         // «Авто»: 13 цифр с верной контрольной — EAN-13, всё остальное — Code-128.
-        var ean = el.Format == BarcodeFormat.Ean13 || (el.Format == BarcodeFormat.Auto && IsEan13(value));
+        var ean = el.Format == BarcodeFormat.Ean13 || (el.Format == BarcodeFormat.Auto && value.Length == 13 && Gtin.Normalize(value) != null);
         try
         {
             return ean ? new EAN13Writer().encode(value) : new Code128Writer().encode(value);
@@ -179,15 +180,6 @@ public static class ProductLabelView
                 : $"Штрихкод {value}: такие символы Code-128 не кодирует.";
             return null;
         }
-    }
-
-    private static bool IsEan13(string value)
-    {
-        if (value.Length != 13 || !value.All(char.IsAsciiDigit)) return false;
-        // Weights alternate 1 and 3 from the left; the 13th digit tops the sum up to a multiple of 10.
-        var sum = 0;
-        for (var i = 0; i < 12; i++) sum += (value[i] - '0') * (i % 2 == 0 ? 1 : 3);
-        return (10 - sum % 10) % 10 == value[12] - '0';
     }
 
     /// <summary>Точек на модуль не меньше <see cref="MinModuleMm"/>: 2 при 203 dpi, 3 при 300.</summary>
