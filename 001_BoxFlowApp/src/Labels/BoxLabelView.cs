@@ -113,9 +113,11 @@ public static class BoxLabelView
     }
 
     /// <summary>QR-матрица одной геометрией: каждый модуль — квадрат.</summary>
-    public static FrameworkElement QrShape(string payload, double size)
+    public static FrameworkElement QrShape(string payload, double size) => MatrixShape(QrMatrix.Create(payload), size);
+
+    /// <summary>Матрица модулей (QR, DataMatrix) одной геометрией: каждый модуль — квадрат.</summary>
+    public static FrameworkElement MatrixShape(bool[,] bits, double size)
     {
-        var bits = QrMatrix.Create(payload);
         // Only the first dimension is read, so the matrix is taken to be square.
         var n = bits.GetLength(0);
 

@@ -372,24 +372,11 @@ public static class ProductLabelView
         var module = Math.Max(1, Math.Floor(sideDots / n));
         var size = n * module * dot;
 
-        var geometry = new StreamGeometry();
-        using (var ctx = geometry.Open())
-            for (var row = 0; row < n; row++)
-                for (var col = 0; col < n; col++)
-                {
-                    if (!bits[row, col]) continue;
-                    ctx.BeginFigure(new Point(col, row), isFilled: true, isClosed: true);
-                    ctx.LineTo(new Point(col + 1, row), false, false);
-                    ctx.LineTo(new Point(col + 1, row + 1), false, false);
-                    ctx.LineTo(new Point(col, row + 1), false, false);
-                }
-        geometry.Freeze();
-
         var cell = new Canvas { Width = Mm(el.W), Height = Mm(el.H) };
         // The finder pattern fills the whole left column and bottom row, so the filled bounds
         // are the full symbol and Fill keeps each module at whole dots. The symbol stands at the
         // top, centred across the width.
-        var symbol = new Path { Data = geometry, Fill = Brushes.Black, Stretch = Stretch.Fill, Width = size, Height = size };
+        var symbol = BoxLabelView.MatrixShape(bits, size);
         Canvas.SetLeft(symbol, Math.Max(0, Math.Floor((Mm(el.W) / dot - n * module) / 2)) * dot);
         cell.Children.Add(symbol);
 
