@@ -50,7 +50,6 @@ public partial class UpdViewModel : ObservableObject
 
     [ObservableProperty] private string _status = "";
     [ObservableProperty] private bool _isError;
-    [ObservableProperty] private bool _isBusy;
 
     private UpdReceiver _receiver;
 
@@ -121,7 +120,6 @@ public partial class UpdViewModel : ObservableObject
         var codes = _file.Lines.SelectMany(l => l.Codes).Distinct().ToList();
         if (codes.Count == 0) return;
 
-        IsBusy = true;
         Ok("Проверяем коды в Честном знаке… КриптоПро может спросить PIN-код.");
         try
         {
@@ -136,10 +134,6 @@ public partial class UpdViewModel : ObservableObject
         catch (Exception ex) when (ex is CzApiException or CzSignException)
         {
             Fail(ex.Message);
-        }
-        finally
-        {
-            IsBusy = false;
         }
     }
 
