@@ -34,13 +34,16 @@ public static class LocationLabelView
         // Text is only shrunk, never enlarged, so a short code stays at 60 and a long one is
         // scaled down to fit the 29×17 mm box.
         text.Children.Add(Fit(Text(address.Code, 60, FontWeights.Black), Mm(29), Mm(17)));
-        var where = "Стеллаж " + address.Rack + " · Полка " + address.Shelf +
-                    (address.Cell.Length > 0 ? " · Ячейка " + address.Cell : "");
-        text.Children.Add(Fit(Text(where, 12, FontWeights.SemiBold), Mm(29), Mm(4)));
+        text.Children.Add(Fit(Text(Where(address), 12, FontWeights.SemiBold), Mm(29), Mm(4)));
         Grid.SetColumn(text, 1);
         grid.Children.Add(text);
         return grid;
     }
+
+    /// <summary>Где адрес: стеллаж, полка и ячейка (если есть).</summary>
+    public static string Where(AddressView address) =>
+        "Стеллаж " + address.Rack + " · Полка " + address.Shelf +
+        (address.Cell.Length > 0 ? " · Ячейка " + address.Cell : "");
 
     private static TextBlock Text(string text, double size, FontWeight weight) =>
         new() { Text = text, FontFamily = new FontFamily("Arial"), FontSize = size,

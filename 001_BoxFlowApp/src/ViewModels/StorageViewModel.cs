@@ -170,7 +170,7 @@ public partial class StorageViewModel : ObservableObject
         {
             await OpenAsync(address);
             ShowMessage("", ScanState.Ok, new ScanCard(
-                ScanCardKind.Place, address.Code, Where(address), "Адрес открыт — сканируйте товары",
+                ScanCardKind.Place, address.Code, LocationLabelView.Where(address), "Адрес открыт — сканируйте товары",
                 CounterValue: Items.Count.ToString(), CounterLabel: "мест на адресе"));
             ScanSounds.Box();
             return;
@@ -269,9 +269,6 @@ public partial class StorageViewModel : ObservableObject
                 Items.Add(item);
         FocusScanRequested?.Invoke();
     }
-
-    private static string Where(AddressView a) =>
-        $"Стеллаж {a.Rack} · Полка {a.Shelf}" + (a.Cell.Length > 0 ? $" · Ячейка {a.Cell}" : "");
 
     // --- сообщения ---
 
