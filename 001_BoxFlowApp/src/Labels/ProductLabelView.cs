@@ -4,6 +4,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Path = System.Windows.Shapes.Path;
+using BoxFlow.Core.ChestnyZnak;
 using BoxFlow.Core.Labels;
 using BoxFlow.Core.Models;
 using ZXing.OneD;
@@ -167,7 +168,7 @@ public static class ProductLabelView
             return null;
         }
         // «Авто»: 13 цифр с верной контрольной — EAN-13, всё остальное — Code-128.
-        var ean = el.Format == BarcodeFormat.Ean13 || (el.Format == BarcodeFormat.Auto && IsEan13(value));
+        var ean = el.Format == BarcodeFormat.Ean13 || (el.Format == BarcodeFormat.Auto && value.Length == 13 && Gtin.Normalize(value) != null);
         try
         {
             return ean ? new EAN13Writer().encode(value) : new Code128Writer().encode(value);
@@ -179,15 +180,6 @@ public static class ProductLabelView
                 : $"Штрихкод {value}: такие символы Code-128 не кодирует.";
             return null;
         }
-    }
-
-    private static bool IsEan13(string value)
-    {
-        if (value.Length != 13 || !value.All(char.IsAsciiDigit)) return false;
-        // Weights alternate 1 and 3 from the left; the 13th digit tops the sum up to a multiple of 10.
-        var sum = 0;
-        for (var i = 0; i < 12; i++) sum += (value[i] - '0') * (i % 2 == 0 ? 1 : 3);
-        return (10 - sum % 10) % 10 == value[12] - '0';
     }
 
     /// <summary>Точек на модуль не меньше <see cref="MinModuleMm"/>: 2 при 203 dpi, 3 при 300.</summary>
@@ -380,24 +372,11 @@ public static class ProductLabelView
         var module = Math.Max(1, Math.Floor(sideDots / n));
         var size = n * module * dot;
 
-        var geometry = new StreamGeometry();
-        using (var ctx = geometry.Open())
-            for (var row = 0; row < n; row++)
-                for (var col = 0; col < n; col++)
-                {
-                    if (!bits[row, col]) continue;
-                    ctx.BeginFigure(new Point(col, row), isFilled: true, isClosed: true);
-                    ctx.LineTo(new Point(col + 1, row), false, false);
-                    ctx.LineTo(new Point(col + 1, row + 1), false, false);
-                    ctx.LineTo(new Point(col, row + 1), false, false);
-                }
-        geometry.Freeze();
-
         var cell = new Canvas { Width = Mm(el.W), Height = Mm(el.H) };
         // The finder pattern fills the whole left column and bottom row, so the filled bounds
         // are the full symbol and Fill keeps each module at whole dots. The symbol stands at the
         // top, centred across the width.
-        var symbol = new Path { Data = geometry, Fill = Brushes.Black, Stretch = Stretch.Fill, Width = size, Height = size };
+        var symbol = BoxLabelView.MatrixShape(bits, size);
         Canvas.SetLeft(symbol, Math.Max(0, Math.Floor((Mm(el.W) / dot - n * module) / 2)) * dot);
         cell.Children.Add(symbol);
 
