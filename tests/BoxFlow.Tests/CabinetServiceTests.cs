@@ -1,5 +1,6 @@
 using System.Text;
 using BoxFlow.Core.Models;
+using BoxFlow.Core.Wb;
 using BoxFlow.Data;
 using BoxFlow.Stubs;
 using Microsoft.EntityFrameworkCore;
@@ -106,5 +107,19 @@ public class CabinetServiceTests
         Assert.Single(await db.FbsSupplies.ToListAsync());
         Assert.Single(await db.FbsOrders.ToListAsync());
         Assert.Single(await db.MarkingCodes.ToListAsync());
+    }
+
+    [Fact]
+    public async Task WbToken_PassesMarketplaceAndContentChecks_WrongOneRefused()
+    {
+        var wb = new WbStub();
+        var marketplace = new WbMarketplaceClient(new HttpClient(wb));
+        var content = new WbContentClient(new HttpClient(wb));
+
+        await marketplace.CheckTokenAsync(wb.Token);
+        await content.CheckTokenAsync(wb.Token);
+
+        foreach (var check in new Func<Task>[] { () => marketplace.CheckTokenAsync("wrong"), () => content.CheckTokenAsync("wrong") })
+            Assert.Contains("не принял токен", (await Assert.ThrowsAsync<WbApiException>(check)).Message);
     }
 }

@@ -132,16 +132,13 @@ public class CoreCodesTests
     [InlineData("{\"exp\":\"soon\"}", null)]
     [InlineData("[1]", null)]
     [InlineData("not json", null)]
-    public void WbTokenExpiry(string payload, long? exp)
+    [InlineData("", null, false)]
+    [InlineData("plain-token", null, false)]
+    [InlineData("a.%%%.b", null, false)]
+    public void WbTokenExpiry(string payload, long? exp, bool jwt = true)
     {
-        Assert.Equal(exp is { } s ? DateTimeOffset.FromUnixTimeSeconds(s).LocalDateTime : null, WbToken.GetExpiry(TestSupport.Jwt(payload)));
+        Assert.Equal(exp is { } s ? DateTimeOffset.FromUnixTimeSeconds(s).LocalDateTime : null, WbToken.GetExpiry(jwt ? TestSupport.Jwt(payload) : payload));
     }
-
-    [Theory]
-    [InlineData("")]
-    [InlineData("plain-token")]
-    [InlineData("a.%%%.b")]
-    public void WbTokenExpiryOfNonJwtIsNull(string token) => Assert.Null(WbToken.GetExpiry(token));
 
     /// <summary>Draws the modules 4 px each with a 4-module quiet zone and reads them back.</summary>
     private static string Decode(bool[,] m, Reader reader)

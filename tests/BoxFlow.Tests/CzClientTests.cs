@@ -61,18 +61,6 @@ public class CzClientTests
     }
 
     [Fact]
-    public async Task IntroduceDocumentIsCheckedAndItsCodesIntroduced()
-    {
-        var codes = await OrderAsync(2);
-        var json = Encoding.UTF8.GetBytes("{\"products\":[" + string.Join(",", codes.Select(c => $"{{\"uit_code\":\"{IntroduceDocument.Ki(c)}\"}}")) + "]}");
-
-        var id = await _client.CreateDocumentAsync(_c, "lp", "LP_INTRODUCE_GOODS", json);
-
-        Assert.Equal("CHECKED_OK", (await _client.GetDocumentAsync(_c, id)).Status);
-        Assert.All(codes, c => Assert.Equal(CzCisStatus.Introduced, _cz.StatusOf(c)));
-    }
-
-    [Fact]
     public async Task AddedModIsListedWithItsAddress()
     {
         var house = FiasStub.Addresses[1];

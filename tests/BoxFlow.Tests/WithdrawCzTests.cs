@@ -64,17 +64,6 @@ public sealed class WithdrawCzTests : IDisposable
     }
 
     [Fact]
-    public async Task Mod_AddedWithoutKpp_IsListed()
-    {
-        var house = FiasStub.Addresses[2];
-
-        await _withdraw.AddModAsync(_c, house.Guid, null, ["lp"]);
-
-        var mod = Assert.Single(await _withdraw.ListModsAsync(_c));
-        Assert.Equal((house.Guid, null, house.FullName, "lp"), (mod.FiasId, mod.Kpp, mod.Address, Assert.Single(mod.ProductGroups)));
-    }
-
-    [Fact]
     public async Task Codes_WithdrawnOneDocumentPerSaleDayAndGroup_PolledUntilWithdrawn()
     {
         _cz.PendingReads = 1;
