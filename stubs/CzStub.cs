@@ -102,7 +102,8 @@ public class CzStub : HttpMessageHandler
                     return Error(HttpStatusCode.Unauthorized, "Токен недействителен или истёк.");
                 return (request.Method.Method, path) switch
                 {
-                    ("GET", "/api/v3/ping") => Ok(new { omsId = query["omsId"], apiVersion = ApiVersion, omsVersion = OmsVersion }),
+                    ("GET", "/api/v3/ping") => string.IsNullOrEmpty(query["omsId"]) ? Error(HttpStatusCode.BadRequest, "Не указан omsId.")
+                        : Ok(new { omsId = query["omsId"], apiVersion = ApiVersion, omsVersion = OmsVersion }),
                     ("POST", "/api/v3/order") => CreateOrder(JsonNode.Parse(body!)!, query["omsId"]),
                     ("GET", "/api/v3/buffer/status") => Buffer(query["orderId"]!),
                     ("GET", "/api/v3/codes") => TakeCodes(query["orderId"]!, int.Parse(query["quantity"]!)),
@@ -135,7 +136,8 @@ public class CzStub : HttpMessageHandler
         var answer = JsonNode.Parse(body!)!;
         if (!_challenges.Remove((string)answer["uuid"]!) || string.IsNullOrEmpty((string?)answer["data"]))
             return Error(HttpStatusCode.Unauthorized, "Подпись не принята.");
-        if (!path.EndsWith("/auth/simpleSignIn"))
+        // With no connection id after "simpleSignIn/" it is the True API sign-in: no СУЗ client token.
+        if (!path.TrimEnd('/').EndsWith("/auth/simpleSignIn"))
         {
             var clientToken = Guid.NewGuid().ToString();
             _clientTokens.Add(clientToken);

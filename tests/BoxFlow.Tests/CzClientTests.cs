@@ -37,6 +37,16 @@ public class CzClientTests
     }
 
     [Fact]
+    public async Task CheckFailsWithItsReasonWhenSuzConnectionIdOrOmsIdIsBlank()
+    {
+        _c.OmsConnection = "";
+        Assert.Equal("Честный знак не выдал токен.", (await Assert.ThrowsAsync<CzApiException>(() => _client.CheckAsync(_c))).Message);
+
+        (_c.OmsConnection, _c.OmsId) = ("conn-1", "");
+        Assert.Equal(HttpStatusCode.BadRequest, (await Assert.ThrowsAsync<CzApiException>(() => _client.CheckAsync(_c))).Status);
+    }
+
+    [Fact]
     public async Task OrderFillsBufferThatTakingCodesDrains()
     {
         var id = await _client.CreateOrderAsync(_c, CzProductGroup.Clothes, CzReleaseMethod.Production, Gtin, 3, null);

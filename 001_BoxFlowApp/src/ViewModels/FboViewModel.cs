@@ -40,7 +40,8 @@ public partial class FboViewModel : ObservableObject
 
     partial void OnSelectedShipmentChanged(ShipmentSummary? value)
     {
-        // Programmatic selection during a reload must not clear the undo stack or reload again.
+        // Programmatic selection during a reload must not reload again; the reload keeps the undo
+        // stack only for the same shipment.
         if (_loading) return;
         // Undo entries hold box ids from the previous shipment, so they are dropped when the
         // shipment changes.
@@ -589,8 +590,9 @@ public partial class FboViewModel : ObservableObject
 
         var list = cabinet is null ? [] : await _service.ListAsync(cabinet.Id);
 
-        // Guarded so that setting SelectedShipment here does not fire LoadShipmentAsync and clear
-        // undo. The one explicit load follows after the guard is released.
+        // Guarded so that setting SelectedShipment here does not fire LoadShipmentAsync. The one
+        // explicit load follows after the guard is released.
+        var before = SelectedShipment?.Id;
         _loading = true;
         try
         {
@@ -600,6 +602,8 @@ public partial class FboViewModel : ObservableObject
             // Falls back to the first shipment when selectId is null or no longer present, for
             // example after a delete.
             SelectedShipment = Shipments.FirstOrDefault(s => s.Id == selectId) ?? Shipments.FirstOrDefault();
+            // Undo entries hold box ids of the shipment selected before.
+            if (SelectedShipment?.Id != before) _undo.Clear();
         }
         finally
         {

@@ -251,7 +251,9 @@ public partial class UpdViewModel : ObservableObject
         {
             // Без списка сертификатов ФИО вводят вручную.
         }
-        return new UpdSigner(certificate?.LastName ?? "", certificate?.FirstName ?? "", null, settings.UpdSignerPosition ?? "");
+        // FirstName сертификата — имя и отчество вместе.
+        var names = (certificate?.FirstName ?? "").Trim().Split(' ', 2, StringSplitOptions.TrimEntries);
+        return new UpdSigner(certificate?.LastName ?? "", names[0], names.ElementAtOrDefault(1), settings.UpdSignerPosition ?? "");
     }
 
     /// <summary>Копия отправленного УПД в папке УПД; null — сохранить не удалось.</summary>

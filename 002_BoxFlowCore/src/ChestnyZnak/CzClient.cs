@@ -158,7 +158,7 @@ public class CzClient : ICzDocuments, ICzOrders
     /// </summary>
     private async Task<(string Token, DateTime ExpiresAt)> TokenAsync(CzConnection c, bool suz, CancellationToken ct)
     {
-        var key = string.Join('|', c.Sandbox, c.CertThumbprint, suz ? c.OmsConnection : "");
+        var key = string.Join('|', c.Sandbox, c.CertThumbprint, suz ? "suz|" + c.OmsConnection : "true-api");
         if (_tokens.TryGetValue(key, out var kept) && kept.ExpiresAt > DateTime.Now.AddMinutes(1))
             return kept;
 
