@@ -65,6 +65,18 @@ public class NomenclatureSyncServiceTests : IDisposable
     // ---- rules the job rests on
 
     [Fact]
+    public async Task Sync_TakesCharacteristicNamesThatDifferInCaseAsOne()
+    {
+        var card = Card(1, "ART-1", ("S", "2000000000011"));
+        card.Characteristics = [new() { Name = "Цвет", Value = "белый" }, new() { Name = "цвет", Value = "синий" }];
+        _wb.AddCard(card);
+
+        await SyncAsync();
+
+        Assert.Equal("синий", (await _t.Open().Products.SingleAsync()).Color);
+    }
+
+    [Fact]
     public async Task Sync_ReadsAllPages_AndChangesOnlyFromTheNewestPage()
     {
         for (var nm = 1; nm <= 230; nm++)

@@ -52,11 +52,12 @@ public static class ProductCharacteristics
         try
         {
             // Non-string values in the JSON throw JsonException and make the whole object parse as
-            // empty.
+            // empty. Names that differ only in case keep the later value, as in Serialize.
             var values = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
             return values is null
                 ? Empty
-                : new Dictionary<string, string>(values, StringComparer.OrdinalIgnoreCase);
+                : values.GroupBy(p => p.Key, StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(g => g.Key, g => g.Last().Value, StringComparer.OrdinalIgnoreCase);
         }
         catch (JsonException)
         {
