@@ -585,7 +585,8 @@ public class FboShipmentService
             shipment.CabinetId, boxes.SelectMany(b => b.Items).Select(i => i.Barcode));
         // The "n/total" count uses all boxes, including empty ones. Only non-empty boxes get
         // labels, so with 5 boxes where 2 are empty, labels may show 3/5 with no 2/5 printed.
-        var total = shipment.Boxes.Count;
+        // The total is the last position, so a box deleted without renumbering leaves n ≤ total.
+        var total = shipment.Boxes.Max(b => b.Position);
         // The suffix length is computed over all labelled barcodes together, so every label shows
         // the same number of trailing digits. 4 is passed as a parameter.
         var digits = BoxLabelRules.SuffixLength(boxes.Select(b => b.WbBoxBarcode!).ToList(), 4);

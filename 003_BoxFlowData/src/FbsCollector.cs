@@ -22,7 +22,8 @@ public sealed class SizeComparer : IComparer<string>
         // одежда: XXS XS S M L XL XXL … по реальному порядку размеров
         int xi = Array.IndexOf(Letters, x.ToUpperInvariant()), yi = Array.IndexOf(Letters, y.ToUpperInvariant());
         if (xi >= 0 && yi >= 0) return xi.CompareTo(yi);
-        // This fallback is used when either size is not in the list, and the result depends on the
+        if (xi >= 0 != yi >= 0) return xi >= 0 ? -1 : 1;   // размеры из списка раньше прочего текста
+        // This fallback is used when neither size is in the list, and the result depends on the
         // current culture.
         return string.Compare(x, y, StringComparison.CurrentCultureIgnoreCase);
     }

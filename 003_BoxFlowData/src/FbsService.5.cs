@@ -194,7 +194,7 @@ public partial class FbsService
         // Remembered orders found in this search are dropped; those not searched at all are kept
         // untouched.
         db.FbsMissingOrders.RemoveRange(remembered.Values
-            .Where(m => missing.ContainsKey(m.OrderId) && !remaining.Contains(m.OrderId)));
+            .Where(m => toSearch.Contains(m.OrderId) && !remaining.Contains(m.OrderId)));
         await db.SaveChangesAsync(ct);
 
         if (remaining.Count > 0)

@@ -59,7 +59,8 @@ public class WithdrawService
                 if (x.Status?.WbStatus != SoldStatus || date is null || date < first || date >= last)
                     continue;
                 var sgtin = Sgtin(x.MetaDetails);
-                // Orders without an sgtin are counted once per id in WithoutCode and are not saved.
+                // Orders without an sgtin are counted once per id in WithoutCode and are not saved,
+                // unless the recent API below finds their code.
                 if (sgtin is null) { noSgtin.Add(x.Id); continue; }
                 var fi = x.PriceInfo;
                 // Prices come in kopecks, and ConvertedPrice wins when positive. For example,
@@ -116,6 +117,7 @@ public class WithdrawService
                     sales[id] = new BoxFlow.Core.Fbs.FbsSale(id, o.Rid ?? "", BoxFlow.Core.ChestnyZnak.IntroduceDocument.Ki(s),
                         price / 100m, false, o.CreatedAt.LocalDateTime, null, null, null,
                         o.NmId, o.Skus?.FirstOrDefault() ?? "");
+                    noSgtin.Remove(id);
                 }
             }
         }

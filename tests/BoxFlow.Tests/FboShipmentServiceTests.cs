@@ -190,4 +190,14 @@ public class FboShipmentServiceTests
         Assert.StartsWith("У коробов 1 ещё нет ШК", (await Assert.ThrowsAsync<ShipmentException>(() => fbo.BuildBoxLabelsAsync(s.Id))).Message);
         Assert.StartsWith("У коробов 1 ещё нет ШК", (await Assert.ThrowsAsync<ShipmentException>(() => fbo.BuildFillRowsAsync(s.Id))).Message);
     }
+
+    [Fact]
+    public async Task FindProducts_ListsSizesNumbersThenLettersThenOtherText()
+    {
+        var (t, fbo, cab) = Setup();
+        using var _ = t;
+        t.AddProduct(cab, 3, "TEE", ("2000000000042", "M"), ("2000000000059", "ONE SIZE"), ("2000000000066", "S"), ("2000000000073", "44"));
+
+        Assert.Equal(["44", "S", "M", "ONE SIZE"], Assert.Single(await fbo.FindProductsAsync(cab, "TEE")).Sizes.Select(x => x.TechSize));
+    }
 }

@@ -193,6 +193,21 @@ public class FbsServiceTests : IDisposable
     // ---- rules the jobs rest on
 
     [Fact]
+    public async Task Refresh_KeepsTheMissingOrderOfASupplyNotSearchedThisTime()
+    {
+        var first = _wb.AddOrder("ART-1", 1, S, createdAt: DateTimeOffset.Now.AddDays(-20));
+        await _client.AddOrdersToSupplyAsync(T, await _client.CreateSupplyAsync(T, "A"), [first]);
+        await _fbs.RefreshAsync(_cab, T);
+        var second = _wb.AddOrder("ART-1", 1, M, createdAt: DateTimeOffset.Now.AddDays(-20));
+        await _client.AddOrdersToSupplyAsync(T, await _client.CreateSupplyAsync(T, "B"), [second]);
+
+        // The first order waits an hour before its next search; only the second is searched and missed.
+        await _fbs.RefreshAsync(_cab, T);
+
+        Assert.Equal(2, await _fbs.GetMissingOrdersCountAsync(_cab));
+    }
+
+    [Fact]
     public async Task CollectLookup_TellsAnOrderStillNewFromNone()
     {
         Order(S);
