@@ -243,7 +243,8 @@ public static class LabelPrinter
                 using var server = new LocalPrintServer();
                 // Matching is by full name. If the queue is not found, the dialog keeps its
                 // default printer, so the check in PrintSized opens the dialog.
-                var queue = server.GetPrintQueues().FirstOrDefault(q => q.FullName == saved);
+                var queue = server.GetPrintQueues(new[] { EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections })
+                    .FirstOrDefault(q => q.FullName == saved);
                 if (queue != null) dialog.PrintQueue = queue;
             }
             catch (PrintSystemException) { }

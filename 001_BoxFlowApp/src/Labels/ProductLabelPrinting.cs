@@ -246,6 +246,12 @@ public sealed class ProductLabelPrinting(MarkingService marking, GtinService gti
                     // alongside the error.
                     return new Outcome(printed, (printed > 0 ? $"Напечатано {printed} из {total}. " : "") + ex.Message, true);
                 }
+                catch
+                {
+                    // Any other failure returns this group's codes too before it goes on up.
+                    await _marking.ReleaseAsync(taken.Select(c => c.Id));
+                    throw;
+                }
 
                 // Группа — одно задание печати под размер её шаблона.
                 bool ok;

@@ -67,7 +67,7 @@ public partial class ChestnyZnakSettingsViewModel : ObservableObject
         HasCabinet = cabinet is not null;
         CabinetName = cabinet?.Name ?? "";
         Message = "";
-        LoadCertificates();
+        var loaded = LoadCertificates();
 
         // Without an active cabinet, every field falls back to empty and Sandbox to false.
         var connection = cabinet is null
@@ -83,8 +83,8 @@ public partial class ChestnyZnakSettingsViewModel : ObservableObject
                 StringComparison.OrdinalIgnoreCase));
 
         // The warning appears only when a thumbprint was saved and no listed certificate matches
-        // it.
-        if (connection is { CertThumbprint.Length: > 0 }
+        // it; a failed listing keeps its own error.
+        if (loaded && connection is { CertThumbprint.Length: > 0 }
             && Certificate is null)
         {
             Fail("Сертификат, выбранный раньше, не найден или истёк. "
@@ -92,18 +92,21 @@ public partial class ChestnyZnakSettingsViewModel : ObservableObject
         }
     }
 
-    private void LoadCertificates()
+    private bool LoadCertificates()
     {
-        // A failed listing leaves the collection empty and shows the exception text as an error.
+        // A failed listing leaves the collection empty, shows the exception text as an error and
+        // returns false.
         Certificates.Clear();
         try
         {
             foreach (var certificate in _signer.ListCertificates())
                 Certificates.Add(certificate);
+            return true;
         }
         catch (Exception ex) when (ex is CzSignException or CryptographicException)
         {
             Fail(ex.Message);
+            return false;
         }
     }
 
@@ -111,10 +114,11 @@ public partial class ChestnyZnakSettingsViewModel : ObservableObject
     private void RefreshCertificates()
     {
         var selected = Certificate?.Thumbprint;
-        LoadCertificates();
+        var loaded = LoadCertificates();
         // Reselection here is a case-sensitive match on the previous thumbprint, unlike in Load.
         Certificate = Certificates.FirstOrDefault(x => x.Thumbprint == selected);
-        ShowInfo(Certificates.Count == 0
+        // A failed listing keeps its error instead of the count.
+        if (loaded) ShowInfo(Certificates.Count == 0
             ? "Действующих сертификатов ГОСТ 2012 не найдено. "
                 + "Установите личный сертификат через КриптоПро."
             : $"Найдено сертификатов: {Certificates.Count}.");

@@ -24,6 +24,7 @@ public partial class FboViewModel : ObservableObject
     private readonly CabinetService _cabinets;
 
     private bool _loading;
+    private int _itemLoads;
 
     public ObservableCollection<ShipmentSummary> Shipments { get; } = [];
     public ObservableCollection<BoxRow> Boxes { get; } = [];
@@ -715,6 +716,7 @@ public partial class FboViewModel : ObservableObject
     private async Task LoadItemsAsync(Shipment? shipment = null)
     {
         Items.Clear();
+        var load = ++_itemLoads;
 
         // Focus is returned to the scan field even when there is nothing to show.
         if (CurrentBox is not { } box || _cabinets.Active is not { } cabinet || SelectedShipment is null)
@@ -731,6 +733,8 @@ public partial class FboViewModel : ObservableObject
 
         var info = await _service.GetProductInfoAsync(
             cabinet.Id, items.Select(i => i.Barcode));
+        // A load overtaken by a newer one (another box, a reload) leaves the list to it.
+        if (load != _itemLoads) return;
 
         foreach (var item in items)
         {

@@ -152,6 +152,8 @@ public partial class NomenclatureViewModel : ObservableObject
                              b.Product.Brand, b.Product.Title, b.Product.SubjectName, b.Product.Color))
                 .ToListAsync();
         }
+        // A load for a cabinet no longer active is dropped: the switch started the load that shows.
+        if (_cabinets.Active?.Id != cabId) return;
         _all = all;
 
         // Duplicate GTIN barcodes are dropped by card, size and barcode before anything is
@@ -164,6 +166,7 @@ public partial class NomenclatureViewModel : ObservableObject
         int products = _all.Select(r => r.NmId).Distinct().Count();
         var updated = await db.Products.Where(p => p.CabinetId == cabId)
             .MaxAsync(p => (DateTime?)p.UpdatedAt);
+        if (_cabinets.Active?.Id != cabId) return;
         Summary = cabId != null
             ? _all.Count == 0
                 ? "Номенклатура кабинета пуста. Нажмите «Обновить из WB»."

@@ -261,6 +261,10 @@ public partial class SettingsViewModel : ObservableObject
         {
             card.CheckResult = "Нет связи с WB.";
         }
+        catch (TaskCanceledException)
+        {
+            card.CheckResult = "WB долго не отвечает. Попробуйте ещё раз.";
+        }
     }
 
     [RelayCommand]
@@ -293,6 +297,10 @@ public partial class SettingsViewModel : ObservableObject
         catch (HttpRequestException)
         {
             card.CheckResult = "Нет связи с WB.";
+        }
+        catch (TaskCanceledException)
+        {
+            card.CheckResult = "WB долго не отвечает. Попробуйте ещё раз.";
         }
     }
 

@@ -38,6 +38,7 @@ public partial class WithdrawViewModel : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(WithdrawText), nameof(CanWithdraw))]
     private int _toWithdrawCount;
     private bool _suppressReload;
+    private int _reloads;
 
     public string WithdrawText => ToWithdrawCount > 0 ? $"Вывести из оборота ({ToWithdrawCount})" : "Вывести из оборота";
     public bool CanWithdraw => ToWithdrawCount > 0 && !IsBusy;
@@ -53,7 +54,7 @@ public partial class WithdrawViewModel : ObservableObject
 
     /// <summary>
     /// Changing either date reloads the table unless _suppressReload is set. The call is not
-    /// awaited, so a reload can overlap with one already running, and the one that finishes last
+    /// awaited, so a reload can overlap with one already running; only the one started last
     /// decides _all.
     /// </summary>
     partial void OnDateFromChanged(DateTime value) { if (!_suppressReload) ReloadAsync(); }
@@ -428,6 +429,7 @@ public partial class WithdrawViewModel : ObservableObject
 
     private async Task ReloadAsync()
     {
+        var reload = ++_reloads;
         if (_cabinets.Active is not { } cabinet)
         {
             _all = new List<SoldCodeRow>();
@@ -438,7 +440,10 @@ public partial class WithdrawViewModel : ObservableObject
         // With no connection or no INN, an empty INN is passed to the service along with the
         // period.
         var inn = Connection(cabinet.Id)?.Inn ?? "";
-        _all = await _withdraw.ListAsync(cabinet.Id, DateFrom, DateTo, inn);
+        var all = await _withdraw.ListAsync(cabinet.Id, DateFrom, DateTo, inn);
+        // A reload overtaken by a newer one (another period or cabinet) leaves the table to it.
+        if (reload != _reloads) return;
+        _all = all;
         Fill();
     }
 

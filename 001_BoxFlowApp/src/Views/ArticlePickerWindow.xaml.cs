@@ -89,7 +89,10 @@ public partial class ArticlePickerWindow : Window
 
     private async Task RunSearchAsync()
     {
-        var found = await _search(SearchBox.Text);
+        var text = SearchBox.Text;
+        var found = await _search(text);
+        // Text typed meanwhile has its own search coming; this older answer is dropped.
+        if (text != SearchBox.Text) return;
         ProductsList.ItemsSource = found;
         FoundText.Text = found.Count > 0 ? $"НАЙДЕНО: {found.Count}" : string.Empty;
         EmptyText.Text = SearchBox.Text.Trim().Length == 0

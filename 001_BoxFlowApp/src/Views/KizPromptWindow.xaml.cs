@@ -42,6 +42,8 @@ public partial class KizPromptWindow : Window
             : "Для этого товара КИЗ можно указать (WB не требует его обязательно).");
 
         Loaded += (_, _) => InputBox.Focus();
+        // While a save is awaited the window stays open, so its result is never lost as Cancelled.
+        Closing += (_, e) => e.Cancel = _saving && _result != KizResult.Saved;
     }
 
     public static KizResult Ask(FbsOrderView order, Func<string, Task<string?>> save, string? progress = null)

@@ -176,10 +176,10 @@ public partial class ModWindow : Window
             SetBusy(false);
             ShowStatus("Честный знак принял адрес, но ещё проверяет его. Закройте окно и нажмите "
                 + "«Вывести из оборота» через несколько минут — программа найдёт место деятельности сама.");
-            // The add itself succeeded, so Add stays off to avoid registering the same address
-            // twice.
+            // The add itself succeeded, so Add and the address list stay off to avoid registering
+            // the same address twice.
             CancelButton.Content = "Закрыть";
-            AddButton.IsEnabled = false;
+            AddButton.IsEnabled = Results.IsEnabled = false;
         }
         catch (Exception ex) when (ex is FiasException or CzApiException or CzSignException or HttpRequestException)
         {
