@@ -67,7 +67,7 @@ public partial class ChestnyZnakSettingsViewModel : ObservableObject
         HasCabinet = cabinet is not null;
         CabinetName = cabinet?.Name ?? "";
         Message = "";
-        var loaded = LoadCertificates();
+        LoadCertificates();
 
         // Without an active cabinet, every field falls back to empty and Sandbox to false.
         var connection = cabinet is null
@@ -83,8 +83,8 @@ public partial class ChestnyZnakSettingsViewModel : ObservableObject
                 StringComparison.OrdinalIgnoreCase));
 
         // The warning appears only when a thumbprint was saved and no listed certificate matches
-        // it; a failed listing keeps its own error.
-        if (loaded && connection is { CertThumbprint.Length: > 0 }
+        // it.
+        if (connection is { CertThumbprint.Length: > 0 }
             && Certificate is null)
         {
             Fail("Сертификат, выбранный раньше, не найден или истёк. "
@@ -92,21 +92,18 @@ public partial class ChestnyZnakSettingsViewModel : ObservableObject
         }
     }
 
-    private bool LoadCertificates()
+    private void LoadCertificates()
     {
-        // A failed listing leaves the collection empty, shows the exception text as an error and
-        // returns false.
+        // A failed listing leaves the collection empty and shows the exception text as an error.
         Certificates.Clear();
         try
         {
             foreach (var certificate in _signer.ListCertificates())
                 Certificates.Add(certificate);
-            return true;
         }
         catch (Exception ex) when (ex is CzSignException or CryptographicException)
         {
             Fail(ex.Message);
-            return false;
         }
     }
 
@@ -114,11 +111,10 @@ public partial class ChestnyZnakSettingsViewModel : ObservableObject
     private void RefreshCertificates()
     {
         var selected = Certificate?.Thumbprint;
-        var loaded = LoadCertificates();
+        LoadCertificates();
         // Reselection here is a case-sensitive match on the previous thumbprint, unlike in Load.
         Certificate = Certificates.FirstOrDefault(x => x.Thumbprint == selected);
-        // A failed listing keeps its error instead of the count.
-        if (loaded) ShowInfo(Certificates.Count == 0
+        ShowInfo(Certificates.Count == 0
             ? "Действующих сертификатов ГОСТ 2012 не найдено. "
                 + "Установите личный сертификат через КриптоПро."
             : $"Найдено сертификатов: {Certificates.Count}.");
