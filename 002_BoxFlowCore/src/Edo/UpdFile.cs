@@ -46,13 +46,13 @@ public class UpdFile
         _table = _document.Element("ТаблСчФакт")
             ?? throw new UpdFormatException("В УПД нет таблицы товаров.");
 
-        var doc5 = _document.Element("СвСчФакт")
+        var invoice = _document.Element("СвСчФакт")
             ?? throw new UpdFormatException("В УПД нет сведений о документе (СвСчФакт).");
 
-        Number = (string?)doc5.Attribute("НомерДок") ?? "";
-        Date = (string?)doc5.Attribute("ДатаДок") ?? "";
+        Number = (string?)invoice.Attribute("НомерДок") ?? "";
+        Date = (string?)invoice.Attribute("ДатаДок") ?? "";
 
-        var seller = doc5.Element("СвПрод")?.Element("ИдСв");
+        var seller = invoice.Element("СвПрод")?.Element("ИдСв");
         // An individual entrepreneur's ИННФЛ is preferred, then the organisation's ИННЮЛ; if
         // neither exists the result is an empty string.
         SellerInn = (string?)seller?.Element("СвИП")?.Attribute("ИННФЛ")
@@ -60,18 +60,18 @@ public class UpdFile
         // The seller's name is taken from the document's НаимЭконСубСост attribute, not from
         // СвПрод.
         SellerName = (string?)_document.Attribute("НаимЭконСубСост") ?? "";
-        SellerAddress = AddressOf(doc5.Element("СвПрод"));
+        SellerAddress = AddressOf(invoice.Element("СвПрод"));
 
-        var buyer = doc5.Element("СвПокуп");
-        var buyerLaw = buyer?.Element("ИдСв")?.Element("СвЮЛУч");
-        BuyerInn = (string?)buyerLaw?.Attribute("ИННЮЛ") ?? "";
-        BuyerKpp = (string?)buyerLaw?.Attribute("КПП") ?? "";
-        BuyerName = (string?)buyerLaw?.Attribute("НаимОрг") ?? "";
+        var buyer = invoice.Element("СвПокуп");
+        var buyerCompany = buyer?.Element("ИдСв")?.Element("СвЮЛУч");
+        BuyerInn = (string?)buyerCompany?.Attribute("ИННЮЛ") ?? "";
+        BuyerKpp = (string?)buyerCompany?.Attribute("КПП") ?? "";
+        BuyerName = (string?)buyerCompany?.Attribute("НаимОрг") ?? "";
         BuyerAddress = AddressOf(buyer);
 
         Function = (string?)_document.Attribute("Функция") ?? "";
         Format = (string?)file.Attribute("ВерсФорм") ?? "";
-        CirculationCode = (string?)doc5.Element("ДопСвФХЖ1")?.Attribute("СпОбстФДОП") ?? "";
+        CirculationCode = (string?)invoice.Element("ДопСвФХЖ1")?.Attribute("СпОбстФДОП") ?? "";
 
         var basis = _document.Element("СвПродПер")?.Element("СвПер")?.Element("ОснПер");
         BasisName = (string?)basis?.Attribute("РеквНаимДок") ?? "";
@@ -92,9 +92,9 @@ public class UpdFile
         if (address is null)
             return "";
 
-        var total = (string?)address.Element("АдрИнф")?.Attribute("АдрТекст");
-        if (total is { Length: > 0 })
-            return total.Trim();
+        var text = (string?)address.Element("АдрИнф")?.Attribute("АдрТекст");
+        if (text is { Length: > 0 })
+            return text.Trim();
 
         var ru = address.Element("АдрРФ");
         if (ru is not null)
@@ -326,12 +326,12 @@ public class UpdFile
 
     private static UpdLine ToLine(XElement item)
     {
-        var trade = item.Element("ДопСведТов");
+        var details = item.Element("ДопСведТов");
         return new UpdLine(
             LineNumber(item),
             (string?)item.Attribute("НаимТов") ?? "",
-            (string?)trade?.Attribute("КодТов") ?? "",
-            (string?)trade?.Attribute("АртикулТов") ?? "",
+            (string?)details?.Attribute("КодТов") ?? "",
+            (string?)details?.Attribute("АртикулТов") ?? "",
             ParseQuantity(item),
             CodeElements(item).Select(c => c.Value.Trim()).ToList());
     }
