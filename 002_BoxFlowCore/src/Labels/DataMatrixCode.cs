@@ -110,16 +110,16 @@ public static class DataMatrixCode
                     bits[y, x] = x % 2 == 0;
                 y++;
             }
-            var x2 = 0;
+            var column = 0;
             for (var regionColumn = 0; regionColumn < symbol.getSymbolDataWidth(); regionColumn++)
             {
                 // Every region column begins with a solid dark finder module.
                 if (regionColumn % symbol.matrixWidth == 0)
-                    bits[y, x2++] = true;
-                bits[y, x2++] = placement.getBit(regionColumn, region);
+                    bits[y, column++] = true;
+                bits[y, column++] = placement.getBit(regionColumn, region);
                 // The right edge of each region alternates dark and light by data row.
                 if (regionColumn % symbol.matrixWidth == symbol.matrixWidth - 1)
-                    bits[y, x2++] = region % 2 == 0;
+                    bits[y, column++] = region % 2 == 0;
             }
             y++;
             // Each region ends with a solid dark bottom row, so the total row count matches

@@ -62,7 +62,7 @@ public static class KizLabel
         var h = o.HeightMm;
         var lines = Lines(o, code);
         var list = new List<LabelElement>();
-        var line = LineMm(o.FontSize);
+        var lineHeight = LineMm(o.FontSize);
 
         // With no text, the code takes the largest centred square. For example, on 58×40: side =
         // 40 − 3 = 37 mm.
@@ -81,7 +81,7 @@ public static class KizLabel
             var textX = Margin + side + Gap;
             var textW = w - textX - Margin;
             // Lines are shrunk when they do not all fit the inner height.
-            var fontH = Math.Min(line, (h - 2 * Margin) / lines.Count);
+            var fontH = Math.Min(lineHeight, (h - 2 * Margin) / lines.Count);
             // The text block is centred vertically within the margins.
             var y = Margin + (h - 2 * Margin - fontH * lines.Count) / 2;
             foreach (var s in lines)
@@ -94,7 +94,7 @@ public static class KizLabel
         {
             // Text takes at most half the inner height. The code square gets the rest after the
             // gap.
-            var textBlock = Math.Min(line * lines.Count, (h - 2 * Margin) / 2);
+            var textBlock = Math.Min(lineHeight * lines.Count, (h - 2 * Margin) / 2);
             // On a very low label this side can become zero or negative.
             var side = Math.Min(w - 2 * Margin, h - 2 * Margin - textBlock - Gap);
             list.Add(Marking((w - side) / 2, Margin, side));

@@ -141,7 +141,7 @@ public static class LabelLayout
         var row = Math.Max(2.5, Math.Round((h - 2 * pad) / 9, 1));
         var fs = Math.Round(Math.Clamp(row * 2.2, 5, 12));
         var y = pad;
-        List<LabelElement> e =
+        List<LabelElement> elements =
         [
             new LabelElement
             {
@@ -152,7 +152,7 @@ public static class LabelLayout
             },
         ];
         y += row * 1.8;
-        e.Add(new LabelElement
+        elements.Add(new LabelElement
         {
             Kind = LabelElementKind.Text, X = pad, Y = y, W = inner, H = row,
             Text = "{бренд}", FontSize = fs, Bold = true,
@@ -163,25 +163,25 @@ public static class LabelLayout
         y += row + 0.5;
         // Штрихкод занимает место между брендом и нижними строками.
         var barcodeH = Math.Round(h - y - 2 * row - pad - 0.5, 1);
-        e.Add(new LabelElement
+        elements.Add(new LabelElement
         {
             Kind = LabelElementKind.Barcode, X = pad, Y = y, W = inner,
             H = barcodeH, Text = "{штрихкод}", FontSize = fs,
         });
         y += barcodeH + 0.5;
-        e.Add(new LabelElement
+        elements.Add(new LabelElement
         {
             Kind = LabelElementKind.Text, X = pad, Y = y, W = inner, H = row,
             Text = "Артикул: {артикул}", FontSize = fs, Bold = true,
         });
         y += row;
-        e.Add(new LabelElement
+        elements.Add(new LabelElement
         {
             Kind = LabelElementKind.Text, X = pad, Y = y, W = inner / 2, H = row,
             Text = "Цвет: {цвет}", FontSize = fs,
         });
         // Colour and size share one row, each half of the inner width, with size right-aligned.
-        e.Add(new LabelElement
+        elements.Add(new LabelElement
         {
             Kind = LabelElementKind.Text, X = pad + inner / 2, Y = y,
             W = inner / 2, H = row, Text = "Размер: {размер}", FontSize = fs,
@@ -189,13 +189,13 @@ public static class LabelLayout
         });
         // Rounding runs only once positions are final, so accumulated error in y never shifts
         // later rows.
-        foreach (var t in e)
+        foreach (var t in elements)
         {
             t.X = Math.Round(t.X, 1);
             t.Y = Math.Round(t.Y, 1);
             t.W = Math.Round(t.W, 1);
             t.H = Math.Round(t.H, 1);
         }
-        return e;
+        return elements;
     }
 }
