@@ -122,10 +122,10 @@ public class CzClient : ICzDocuments, ICzOrders
 
     public async Task<CzBuffer> GetBufferAsync(CzConnection c, string orderId, string gtin, CancellationToken ct = default)
     {
-        var b = await SendAsync<BufferDto>(c, Auth.Suz, HttpMethod.Get,
+        var buffer = await SendAsync<BufferDto>(c, Auth.Suz, HttpMethod.Get,
             Suz(c, $"buffer/status?orderId={Uri.EscapeDataString(orderId)}&gtin={Uri.EscapeDataString(gtin)}"), null, ct);
         // The reason stays null when СУЗ gives none: the caller words it then.
-        return new CzBuffer(b.BufferStatus, b.AvailableCodes, b.TotalCodes, b.TotalPassed, b.RejectionReason!);
+        return new CzBuffer(buffer.BufferStatus, buffer.AvailableCodes, buffer.TotalCodes, buffer.TotalPassed, buffer.RejectionReason!);
     }
 
     public async Task<IReadOnlyList<string>> GetCodesAsync(CzConnection c, string orderId, string gtin, int quantity, CancellationToken ct = default) =>

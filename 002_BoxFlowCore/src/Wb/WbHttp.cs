@@ -68,9 +68,9 @@ public static class WbHttp
             // because attempts ran out.
             if (status == HttpStatusCode.TooManyRequests && onLimit is not null)
             {
-                var sec = RetryAfter(response);
+                var retryAfter = RetryAfter(response);
                 response.Dispose();
-                throw onLimit(sec);
+                throw onLimit(retryAfter);
             }
 
             var body = await response.Content.ReadAsStringAsync(ct);
