@@ -62,7 +62,7 @@ public static class MarkingFile
         // The layout assumed is "01" + 14-digit GTIN + "21" + serial, so positions 0–1 and 16–17
         // hold the tags; they are not checked here.
         var gtin = normalized.Substring(2, 14);
-        var end = normalized.IndexOf('\u001D', 18);
+        var end = normalized.IndexOf(Kiz.Gs, 18);
         // A GS right at position 18 or no GS after it both give an empty serial, and the line is
         // rejected.
         var serial = end > 18 ? normalized.Substring(18, end - 18) : "";
@@ -85,7 +85,7 @@ public static class MarkingFile
         var rest = scan[(18 + serial.Length)..];
         // Any other character right after the serial means the scanned serial is longer, so a
         // prefix match is refused.
-        return rest.Length == 0 || rest[0] == '\u001D'
+        return rest.Length == 0 || rest[0] == Kiz.Gs
             || rest.StartsWith("91") || rest.StartsWith("93");
     }
 
