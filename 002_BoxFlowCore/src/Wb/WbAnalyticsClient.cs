@@ -57,7 +57,7 @@ public class WbAnalyticsClient
         using var response = await WbHttp.SendAsync(
             _http, token, Category,
             () => new HttpRequestMessage(HttpMethod.Get, BaseUrl + "/ping"),
-            ct, null, true, null);
+            ct);
     }
 
     /// <summary>Выгрузить фискальные данные по реализациям за период.</summary>
@@ -77,10 +77,10 @@ public class WbAnalyticsClient
                     "WB не дал отчёт: у токена нет категории «Аналитика» или токен истёк. "
                     + "Создайте токен с категориями «Контент» и «Аналитика» (для FBS — ещё «Маркетплейс») "
                     + "и замените его в «Настройках» → «Заменить токен».",
-                    status, null)
+                    status)
                 : null,
             false,
-            wait => new WbApiException(LimitMessage(wait), HttpStatusCode.TooManyRequests, null));
+            wait => new WbApiException(LimitMessage(wait), HttpStatusCode.TooManyRequests));
 
         ExciseResponse? report;
         try
@@ -89,7 +89,7 @@ public class WbAnalyticsClient
         }
         catch (JsonException)
         {
-            throw new WbApiException("WB вернул непонятный ответ. Попробуйте ещё раз через минуту.", null, null);
+            throw new WbApiException("WB вернул непонятный ответ. Попробуйте ещё раз через минуту.");
         }
 
         var result = new List<WbExciseOperation>();

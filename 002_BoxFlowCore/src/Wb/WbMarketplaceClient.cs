@@ -190,7 +190,7 @@ public class WbMarketplaceClient
         // A success response without an id is treated as an error, so callers never get an empty
         // supply number.
         return string.IsNullOrEmpty(data.Id)
-            ? throw new WbApiException("WB не вернул номер новой поставки.", null, null)
+            ? throw new WbApiException("WB не вернул номер новой поставки.")
             : data.Id;
     }
 
@@ -354,11 +354,11 @@ public class WbMarketplaceClient
             // A JSON null body becomes an error instead of a null return, so callers never receive
             // null.
             return await response.Content.ReadFromJsonAsync<T>(ct)
-                ?? throw new WbApiException("WB вернул пустой ответ.", null, null);
+                ?? throw new WbApiException("WB вернул пустой ответ.");
         }
         catch (JsonException)
         {
-            throw new WbApiException("WB вернул непонятный ответ. Попробуйте ещё раз через минуту.", null, null);
+            throw new WbApiException("WB вернул непонятный ответ. Попробуйте ещё раз через минуту.");
         }
     }
 
@@ -368,7 +368,7 @@ public class WbMarketplaceClient
         // there is at most one result to check.
         var failed = results.Results.FirstOrDefault(r => !r.Success);
         if (failed is not null)
-            throw new WbApiException($"WB не принял {what}: {failed.Error?.Detail ?? "причина не указана"}", null, null);
+            throw new WbApiException($"WB не принял {what}: {failed.Error?.Detail ?? "причина не указана"}");
     }
 
     // 409 на закрытии поставки: тело разбирается отдельно — там код ошибки и список заказов,
