@@ -70,7 +70,7 @@ public class WbMarketplaceClient
         for (int page = 0; page < 200; page++)
         {
             using var response = await SendAsync(token, HttpMethod.Get,
-                $"/api/v3/orders?limit={1000}&next={next}&dateFrom={from.ToUnixTimeSeconds()}&dateTo={to.ToUnixTimeSeconds()}", null, ct);
+                $"/api/v3/orders?limit=1000&next={next}&dateFrom={from.ToUnixTimeSeconds()}&dateTo={to.ToUnixTimeSeconds()}", null, ct);
             var data = await ReadAsync<WbOrdersPage>(response, ct);
 
             // The page is handed over before the stop checks, so the last short page is still
@@ -118,7 +118,7 @@ public class WbMarketplaceClient
         for (int page = 0; page < 500; page++)
         {
             using var response = await SendAsync(token, HttpMethod.Get,
-                $"/api/marketplace/v3/fbs/orders/archive?year={year}&month={month}&limit={1000}&next={next}", null, ct);
+                $"/api/marketplace/v3/fbs/orders/archive?year={year}&month={month}&limit=1000&next={next}", null, ct);
             var data = await ReadAsync<WbArchiveOrdersPage>(response, ct);
 
             result.AddRange(data.Orders);
@@ -206,7 +206,7 @@ public class WbMarketplaceClient
 
         for (int page = 0; page < 200; page++)
         {
-            using var response = await SendAsync(token, HttpMethod.Get, $"/api/v3/supplies?limit={1000}&next={next}", null, ct);
+            using var response = await SendAsync(token, HttpMethod.Get, $"/api/v3/supplies?limit=1000&next={next}", null, ct);
             var data = await ReadAsync<WbSuppliesPage>(response, ct);
             result.AddRange(data.Supplies);
             // The 1000 must match the limit in the query. It follows the same stop rules as the
