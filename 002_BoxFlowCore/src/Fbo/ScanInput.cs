@@ -17,7 +17,7 @@ public static class ScanInput
 
     private static readonly System.Collections.Generic.Dictionary<char, char> RuToEn =
         System.Linq.Enumerable.Zip(Ru, En)
-            .ToDictionary(_ => _.First, _ => _.Second);
+            .ToDictionary(p => p.First, p => p.Second);
 
     public static string Normalize(string raw)
     {
