@@ -80,8 +80,8 @@ public class LabelElement
     public LabelElement Clone() => (LabelElement)MemberwiseClone();
 }
 
-/// <summary>Макет элементов этикетки: сериализация в payload_json шаблона
-/// INF_LAB_TEMPLATES — ту же структуру разбирает рендерер на клиенте.</summary>
+/// <summary>Макет элементов этикетки: сериализация в ElementsJson шаблона
+/// (LabelTemplate) — ту же структуру разбирает рендерер при печати.</summary>
 public static class LabelLayout
 {
     /// <summary>Стандартные размеры в мм.</summary>
@@ -100,7 +100,7 @@ public static class LabelLayout
         Converters = { new JsonStringEnumConverter() },
     };
 
-    /// <summary>Разбор payload_json; при сбое — пустой макет.</summary>
+    /// <summary>Разбор ElementsJson; при сбое — пустой макет.</summary>
     public static List<LabelElement> Parse(string? json)
     {
         // Null, empty or whitespace JSON gives an empty layout without calling the serializer.

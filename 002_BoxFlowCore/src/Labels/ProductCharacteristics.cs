@@ -3,8 +3,8 @@ using System.Text.Json;
 namespace BoxFlow.Core.Labels;
 
 /// <summary>Характеристики карточки WB: набор «имя: значение» для этикетки
-/// и печатной формы. На сервер — одна JSON-строка в characteristics_json
-/// таблицы INF_PRODUCT_CARDS.</summary>
+/// и печатной формы. В базе — одна JSON-строка в CharacteristicsJson
+/// карточки (Product).</summary>
 public static class ProductCharacteristics
 {
     /// <summary>

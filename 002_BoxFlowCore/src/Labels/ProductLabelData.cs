@@ -9,7 +9,7 @@ namespace BoxFlow.Core.Labels;
 /// <param name="Subject">Категория (предмет).</param>
 /// <param name="Color">Цвет.</param>
 /// <param name="Size">Русский размер.</param>
-/// <param name="Characteristics">Все характеристики карточки (как в catalog-cards/search),
+/// <param name="Characteristics">Все характеристики карточки,
 /// например Состав/Страна/Плотность; без бренда/импортёра/логотипа.</param>
 /// <param name="MarkingCode">Код маркировки Честного знака КИЗ для DataMatrix этикетки; "" — маркировки нет.</param>
 /// <param name="LabelNo">Порядковый номер ярлыка в партии (бейдж в левом нижнем углу). null — не печатать.</param>
