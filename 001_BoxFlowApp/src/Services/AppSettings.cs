@@ -18,47 +18,47 @@ public class AppSettings
     /// <summary>Имя принтера Windows для печати наклеек; пусто — диалог выбора.</summary>
     public string? LabelPrinter { get; set; }
 
-    /// <summary>Тема оформления: "Light" или "Dark" (§30-4).</summary>
+    /// <summary>Тема оформления: "Light" или "Dark".</summary>
     public string Theme { get; set; } = "Light";
 
-    /// <summary>Звуки сканирования (§30-6).</summary>
+    /// <summary>Звуки сканирования.</summary>
     public bool ScanSounds { get; set; } = true;
 
-    /// <summary>Поворот наклейки (§30-5).</summary>
+    /// <summary>Поворот наклейки.</summary>
     public bool LabelRotate { get; set; } = true;
-    /// <summary>Масштаб интерфейса, доли от 100% (§30-2).</summary>
+    /// <summary>Масштаб интерфейса, доли от 100%.</summary>
     public double UiScale { get; set; } = 1.0;
 
-    /// <summary>ФБО: номера печатных форм, уже напечатанных на этой машине (§29-2 п.1).</summary>
+    /// <summary>ФБО: номера печатных форм, уже напечатанных на этой машине.</summary>
     public List<int> FboLabelsPrinted { get; set; } = new();
 
-    /// <summary>ФБС: запрашивать код маркировки у сканера, если отсканирован только обычный штрихкод (§28-3-б).</summary>
+    /// <summary>ФБС: запрашивать код маркировки у сканера, если отсканирован только обычный штрихкод.</summary>
     public bool FbsAskKiz { get; set; }
 
-    /// <summary>ФБС: печатать наклейку сразу при каждом новом скане (§26.1).</summary>
+    /// <summary>ФБС: печатать наклейку сразу при каждом новом скане.</summary>
     public bool FbsPrintOnNewScan { get; set; }
 
-    /// <summary>ФБС: соединение с «Честным знаком» по фирме (ключ — Company.Id, §28).</summary>
+    /// <summary>ФБС: соединение с «Честным знаком» по фирме (ключ — Company.Id).</summary>
     public Dictionary<int, CzConnection> ChestnyZnak { get; set; } = new();
 
-    /// <summary>ФБС: товарные группы маркировки по субъекту (§28-3).</summary>
+    /// <summary>ФБС: товарные группы маркировки по субъекту.</summary>
     public Dictionary<string, string> CzSubjectGroups { get; set; } = new();
 
-    /// <summary>ФБС: наклейки с кодом маркировки (§28.1).</summary>
+    /// <summary>ФБС: наклейки с кодом маркировки.</summary>
     public bool FbsLabelsWithMarking { get; set; }
 
-    /// <summary>Наклейки с кодом маркировки (§30-8).</summary>
+    /// <summary>Наклейки с кодом маркировки.</summary>
     public bool LabelsWithMarking { get; set; }
 
-    /// <summary>Разбивка наклеек по категориям (§27.9).</summary>
+    /// <summary>Разбивка наклеек по категориям.</summary>
     public bool LabelsByCategory { get; set; } = true;
-    /// <summary>ФБС: проверка наклейки (§34).</summary>
+    /// <summary>ФБС: проверка наклейки.</summary>
     public bool FbsVerifySticker { get; set; }
 
-    /// <summary>Напоминание о новинке (§32.2): момент последнего показа приглашения докупить.</summary>
+    /// <summary>Напоминание о новинке: момент последнего показа приглашения докупить.</summary>
     public System.DateTime LastUpsellUtc { get; set; }
 
-    /// <summary>Боковое меню свёрнуто до иконок (§30-10).</summary>
+    /// <summary>Боковое меню свёрнуто до иконок.</summary>
     public bool MenuCollapsed { get; set; }
 
     /// <summary>
@@ -68,16 +68,16 @@ public class AppSettings
     public string? FbsShippingCity { get; set; }
     public long? FbsShippingPointId { get; set; }
 
-    /// <summary>Тип доставки (§35.11).</summary>
+    /// <summary>Тип доставки.</summary>
     public string? FbsShippingType { get; set; }
 
-    /// <summary>Настройки печати наклейки кода маркировки KIZ (§28.1).</summary>
+    /// <summary>Настройки печати наклейки кода маркировки KIZ.</summary>
     public KizLabelOptions KizLabel { get; set; } = new();
 
     /// <summary>Склад отгрузки FBS по продавцу (номеру аккаунта).</summary>
     public Dictionary<int, long> FbsWarehouse { get; set; } = new();
 
-    // ---- настройки УПД (§35.7) ----
+    // ---- настройки УПД ----
 
     /// <summary>Грузополучатель: код варианта.</summary>
     public string? UpdReceiver { get; set; }

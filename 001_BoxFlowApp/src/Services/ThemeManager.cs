@@ -9,7 +9,7 @@ namespace BoxFlow.App.Services;
 
 /// <summary>
 /// Тема и масштаб интерфейса. Палитра — словари цветов с одинаковыми ключами; смена темы
-/// заменяет подключённые словари ресурсов (decisions #47). Масштаб диалогов — <c>LayoutTransform</c>
+/// заменяет подключённые словари ресурсов. Масштаб диалогов — <c>LayoutTransform</c>
 /// поверх содержимого окна.
 /// </summary>
 public static class ThemeManager
