@@ -1,63 +1,93 @@
-using System.Collections.Generic;
-using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using BoxFlow.App.Services;
 using BoxFlow.Core.ChestnyZnak;
-using BoxFlow.Data;
-using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace BoxFlow.App.Views;
 
-/// <summary>Одна строка заказа кодов: ШК → товар, GTIN и способ выпуска.</summary>
-public partial class OrderCodeLine : ObservableObject
+public partial class OrderCodesWindow : Window
 {
-    public string Caption { get; }
-    public string Barcode { get; }
-    public string Subject { get; }
-    public IReadOnlyList<GtinInfo> Gtins { get; }
-
-    public IReadOnlyList<CzProductGroup> Groups => CzProductGroup.All;
     /// <summary>
-    /// Recomputed from Group on every read; the group setter raises change notifications for it.
+    /// Upper bound per size line; the order button rejects any line outside 0..10000 before asking
+    /// for confirmation.
     /// </summary>
-    public IReadOnlyList<CzReleaseMethod> Methods => CzReleaseMethod.For(Group);
-    public bool ShowProducerInn => Method.AskProducerInn;
+    private const int MaxCodesPerSize = 10000;
 
-    [ObservableProperty] private GtinInfo _gtin;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(Methods))] private CzProductGroup _group;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowProducerInn))] private CzReleaseMethod _method;
-    [ObservableProperty] private string _producerInn = "";
-    [ObservableProperty] private int _quantity;
+    private readonly IReadOnlyList<OrderCodeLine> _lines;
 
-    public OrderCodeLine(string caption, string barcode, string subject, IReadOnlyList<GtinInfo> gtins,
-        CzProductGroup group, int quantity)
+    private OrderCodesWindow(string intro, IReadOnlyList<OrderCodeLine> lines, bool sandbox)
     {
-        Caption = caption;
-        Barcode = barcode;
-        Subject = subject;
-        Gtins = gtins;
-        _group = group;
-        _quantity = quantity;
-        // The GTIN with the lowest Kind is preselected; with no GTINs it stays null.
-        _gtin = gtins.OrderBy(g => g.Kind).FirstOrDefault();
-        // Without a GTIN the method defaults to Production, even if the group's list does not
-        // contain it.
-        _method = _gtin == null ? CzReleaseMethod.Production : Allowed(CzReleaseMethod.DefaultFor(_gtin.Kind));
+        InitializeComponent();
+        _lines = lines;
+        Intro.Text = intro;
+        Lines.ItemsSource = lines;
+        SandboxNote.Visibility = sandbox ? Visibility.Visible : Visibility.Collapsed;
+        UpdateTotal();
     }
 
     /// <summary>
-    /// Falls back to the group's first method when the preferred one is not allowed; assumes every
-    /// group has at least one method.
+    /// Окно заказа. Возвращает позиции с количеством &gt; 0 или <c>null</c>, если отменили.
+    /// Платно — требует явного подтверждения.
     /// </summary>
-    private CzReleaseMethod Allowed(CzReleaseMethod m) => Methods.Contains(m) ? m : Methods[0];
-
-    partial void OnGtinChanged(GtinInfo value)
+    public static IReadOnlyList<OrderCodeLine>? Ask(string intro, IReadOnlyList<OrderCodeLine> lines, bool sandbox)
     {
-        // Picking a GTIN resets the method to that GTIN kind's default, discarding a manual
-        // choice.
-        if (value != null) Method = Allowed(CzReleaseMethod.DefaultFor(value.Kind));
+        var window = new OrderCodesWindow(intro, lines, sandbox) { Owner = Application.Current.MainWindow };
+        // Filters the caller's own list, so the returned lines are the same objects whose Quantity
+        // the bindings edited; a cancel or close without DialogResult gives null.
+        return window.ShowDialog() != true ? null : lines.Where(l => l.Quantity > 0).ToList();
     }
 
-    partial void OnGroupChanged(CzProductGroup value)
+    private void OnQtyChanged(object sender, TextChangedEventArgs e) => UpdateTotal();
+
+    private void UpdateTotal()
     {
-        if (!Methods.Contains(Method)) Method = Methods[0];   // у категории другой набор способов
+        // Negative quantities count as zero here so the total never shrinks while a bad value is
+        // still shown; OnOrder rejects them separately.
+        Total.Text = $"Всего кодов: {_lines.Sum(l => Math.Max(l.Quantity, 0))}";
+    }
+
+    private void OnOrder(object sender, RoutedEventArgs e)
+    {
+        // Range check runs on every line, including unchosen ones, so a stray negative blocks the
+        // order too.
+        if (_lines.Any(l => l.Quantity < 0 || l.Quantity > MaxCodesPerSize))
+        {
+            Error.Text = $"Количество — от 0 до {MaxCodesPerSize} на размер.";
+            return;
+        }
+
+        var chosen = _lines.Where(l => l.Quantity > 0).ToList();
+        if (chosen.Count == 0)
+        {
+            Error.Text = "Укажите количество кодов.";
+            return;
+        }
+
+        // Every chosen line must have a GTIN before the kind check below reads Gtin.Kind.
+        var noGtin = chosen.FirstOrDefault(l => l.Gtin == null);
+        if (noGtin != null)
+        {
+            Error.Text = $"{noGtin.Caption}: выберите GTIN.";
+            return;
+        }
+
+        // Покупным GTIN можно заказывать только перемаркировку — проще остановить здесь,
+        // рядом с полем.
+        var boughtWrong = chosen.FirstOrDefault(l =>
+            l.Gtin.Kind == GtinKind.Bought && l.Method != CzReleaseMethod.Remark);
+        if (boughtWrong != null)
+        {
+            Error.Text = $"{boughtWrong.Caption}: GTIN покупной — по нему можно заказать только перемаркировку.";
+            return;
+        }
+
+        // Default answer is No, so Enter on the prompt does not place a paid order.
+        if (AppDialog.Show($"Заказать в Честном знаке {chosen.Sum(l => l.Quantity)} кодов? " +
+                "Отменить заказ после этого нельзя — коды будут оплачены.",
+            "Заказ кодов", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
+            return;
+
+        // Setting DialogResult closes the modal window and makes Ask return the chosen lines.
+        DialogResult = true;
     }
 }
