@@ -280,7 +280,7 @@ public static class LabelPrinter
         var elements = labels.Select(l => (FrameworkElement)BoxLabelView.Create(l)).ToList();
         // The box label is 40 wide and 58 high. The printer is always asked for here, so the
         // dialog opens on every print.
-        return PrintSized(_ => elements, 40, 58,
+        return PrintSized(_ => elements, BoxLabelView.WidthMm, BoxLabelView.HeightMm,
             settings.LabelRotate, settings, jobName, askPrinter: true);
     }
 

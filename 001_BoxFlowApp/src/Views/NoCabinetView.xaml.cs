@@ -11,5 +11,5 @@ public partial class NoCabinetView
     /// Without a cabinet, the user is sent to settings to connect one.
     /// </summary>
     private void OnAddClick(object sender, System.Windows.RoutedEventArgs e)
-        => Services.AppNav.Go("settings");
+        => Services.AppNav.Go(Services.AppNav.Settings);
 }
