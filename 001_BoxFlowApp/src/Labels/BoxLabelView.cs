@@ -52,8 +52,8 @@ public static class BoxLabelView
 
         // Uniform stretch in both directions enlarges short text and shrinks long text to fit its
         // slot.
-        var layout = Fit(Text(label.Title, 30, FontWeights.Bold), Mm(14.25), Mm(3.05));
-        Place(container, layout, 0, new Thickness(Mm(2.5), Mm(2.0), Mm(2.5), 0));
+        var title = Fit(Text(label.Title, 30, FontWeights.Bold), Mm(14.25), Mm(3.05));
+        Place(container, title, 0, new Thickness(Mm(2.5), Mm(2.0), Mm(2.5), 0));
 
         // The 30 mm QR sits in a 31 mm row.
         var qr = QrShape(label.QrPayload, Mm(30));

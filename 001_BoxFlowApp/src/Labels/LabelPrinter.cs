@@ -99,7 +99,7 @@ public static class LabelPrinter
         }
 
         var elements = build(dpi);
-        var views = new List<FixedPage>();
+        var pages = new List<FixedPage>();
         var document = new FixedDocument();
         document.DocumentPaginator.PageSize = new Size(pageWidth, pageHeight);
 
@@ -128,7 +128,7 @@ public static class LabelPrinter
             {
                 // Pages are kept for GDI either way, so the fallback after a failed PrintDocument
                 // below can reuse them.
-                views.Add(page);
+                pages.Add(page);
                 if (rawQueue == null)
                 {
                     var content = new PageContent();
@@ -141,7 +141,7 @@ public static class LabelPrinter
 
         if (rawQueue != null)
         {
-            GdiPrinting.Print(rawQueue, views, pageWidth, pageHeight, dpi, jobName);
+            GdiPrinting.Print(rawQueue, pages, pageWidth, pageHeight, dpi, jobName);
             return true;
         }
         try
@@ -152,7 +152,7 @@ public static class LabelPrinter
         {
             var raw = dialog.PrintQueue?.FullName ?? settings.LabelPrinter;
             if (raw == null) throw;
-            GdiPrinting.Print(raw, views, pageWidth, pageHeight, dpi, jobName);
+            GdiPrinting.Print(raw, pages, pageWidth, pageHeight, dpi, jobName);
         }
         return true;
     }
@@ -198,9 +198,9 @@ public static class LabelPrinter
         page.UpdateLayout();
         // This is the scale from WPF units (1/96 inch) to pixels. At 192 dpi it is 2, so a 58 mm
         // page about 219 units wide becomes 439 pixels.
-        var size = TestImageDpi / 96.0;
-        var bitmap = new RenderTargetBitmap((int)Math.Ceiling(page.Width * size),
-            (int)Math.Ceiling(page.Height * size), TestImageDpi, TestImageDpi, PixelFormats.Pbgra32);
+        var scale = TestImageDpi / 96.0;
+        var bitmap = new RenderTargetBitmap((int)Math.Ceiling(page.Width * scale),
+            (int)Math.Ceiling(page.Height * scale), TestImageDpi, TestImageDpi, PixelFormats.Pbgra32);
         bitmap.Render(page);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));

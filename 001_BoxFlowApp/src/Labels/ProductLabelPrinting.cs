@@ -109,12 +109,12 @@ public sealed class ProductLabelPrinting(MarkingService marking, GtinService gti
                 if (g.Sum(OrderFreeNeed) == 0) continue;   // на эти этикетки ничего не брать
                 // На одном штрихкоде несколько GTIN — спрашиваем, из какого брать,
                 // до начала печати.
-                if (!byGtin.TryGetValue(g.Key, out var byVid) || byVid.Count <= 1) continue;
+                if (!byGtin.TryGetValue(g.Key, out var freeByGtin) || freeByGtin.Count <= 1) continue;
                 // Loaded lazily, only once a barcode with several GTINs is found, and reused for
                 // later barcodes.
                 allGtins ??= await _gtins.GetAllAsync(cabinetId);
                 var kinds = allGtins.GetValueOrDefault(g.Key) ?? [];
-                var options = byVid.OrderByDescending(x => x.Value)
+                var options = freeByGtin.OrderByDescending(x => x.Value)
                     .Select(x => (code: x.Key,
                         title: $"{x.Key} — {kinds.FirstOrDefault(k => k.Gtin == x.Key)?.KindText ?? "вид не указан"}, свободно {x.Value}"))
                     .ToList();

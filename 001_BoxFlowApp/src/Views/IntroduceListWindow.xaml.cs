@@ -154,19 +154,19 @@ public partial class IntroduceListWindow : Window
                 Show("Отмеченные коды уже в обороте или ЧЗ ещё не отметил их нанесёнными.", error: true);
                 return;
             }
-            var dialog = IntroduceWindow.Ask(drafts, _connection.Inn, _connection.Sandbox);
+            var answer = IntroduceWindow.Ask(drafts, _connection.Inn, _connection.Sandbox);
             // A null result means the dialog was cancelled. An empty draft list means every
             // product was left out. In both cases nothing is sent.
-            if (dialog == null || dialog.Value.Drafts.Count == 0)
+            if (answer == null || answer.Value.Drafts.Count == 0)
             {
                 Show("", false);
                 return;
             }
             Show("Отправляю документ ввода в оборот… (КриптоПро может спросить PIN-код)", false);
-            await _introduce.SubmitAsync(_cabinetId, _connection, dialog.Value.Drafts, dialog.Value.Date);
+            await _introduce.SubmitAsync(_cabinetId, _connection, answer.Value.Drafts, answer.Value.Date);
             // Recorded only after SubmitAsync succeeds, so a failed submit leaves these codes
             // filtered as before.
-            _sentHere.UnionWith(dialog.Value.Drafts.SelectMany(d => d.Codes.Select(c => c.Id)));
+            _sentHere.UnionWith(answer.Value.Drafts.SelectMany(d => d.Codes.Select(c => c.Id)));
             await ReloadAsync();
         }
         catch (Exception ex) when (ex is CzApiException or CzSignException or MarkingException)
