@@ -277,7 +277,7 @@ public static class LabelPrinter
     /// <summary>Печать этикеток коробов; false — если печать отменили.</summary>
     public static bool Print(IReadOnlyList<BoxLabel> labels, AppSettings settings, string jobName)
     {
-        var elements = labels.Select(l => (FrameworkElement)BoxLabelView.Create(l)).ToList();
+        var elements = labels.Select(l => BoxLabelView.Create(l)).ToList();
         // The box label is 40 wide and 58 high. The printer is always asked for here, so the
         // dialog opens on every print.
         return PrintSized(_ => elements, BoxLabelView.WidthMm, BoxLabelView.HeightMm,

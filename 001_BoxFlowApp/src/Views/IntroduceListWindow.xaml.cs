@@ -127,7 +127,7 @@ public partial class IntroduceListWindow : Window
     {
         // Iterates only what the grid currently shows, which is either _rows or the filtered copy.
         // CanCheck keeps rows that cannot be sent from being checked.
-        foreach (IntroduceListRow row in (System.Collections.IEnumerable)Codes.ItemsSource!)
+        foreach (IntroduceListRow row in Codes.ItemsSource!)
             if (row.CanCheck)
                 row.IsChecked = value;
         UpdateSummary();
