@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 namespace BoxFlow.Data;
 
 /// <summary>
-/// Кабинеты приложения (Мультиаккаунт.md): добавить, переименовать, удалить, выбрать активный.
+/// Кабинеты приложения: добавить, переименовать, удалить, выбрать активный.
 /// Активный кабинет кешируется в памяти — указывая ему токен, интерфейс берёт его отсюда.
 /// </summary>
 public class CabinetService
@@ -60,8 +60,8 @@ public class CabinetService
     }
 
     /// <summary>
-    /// Добавляет кабинет. Если токен WB читается — срок действия берём из него (1.10.5), ручной ввод не просим.
-    /// Первый добавленный кабинет становится активным (1.10.7).
+    /// Добавляет кабинет. Если токен WB читается — срок действия берём из него, ручной ввод не просим.
+    /// Первый добавленный кабинет становится активным.
     /// </summary>
     public async Task<Cabinet> AddAsync(string name, string token)
     {
@@ -114,7 +114,7 @@ public class CabinetService
         return cabinet;
     }
 
-    /// <summary>1.10.8 — переименование. Токен не трогаем (1.10.6).</summary>
+    /// <summary>Переименование. Токен не трогаем.</summary>
     public async Task RenameAsync(int cabinetId, string newName)
     {
         newName = newName.Trim();
@@ -140,7 +140,7 @@ public class CabinetService
     }
 
     /// <summary>
-    /// 1.10.15: токен уже истёк или больше недействителен — указываем новый, кабинет остаётся со своим названием.
+    /// Токен уже истёк или больше недействителен — указываем новый, кабинет остаётся со своим названием.
     /// </summary>
     public async Task ReplaceTokenAsync(int cabinetId, string token)
     {
@@ -176,7 +176,7 @@ public class CabinetService
         CabinetsChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    /// <summary>1.10.9 — выбор активного кабинета.</summary>
+    /// <summary>Выбор активного кабинета.</summary>
     public async Task SetActiveAsync(int cabinetId)
     {
         // Choosing the already active cabinet writes nothing and raises no events.
@@ -197,7 +197,7 @@ public class CabinetService
         CabinetsChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    /// <summary>1.10.9 — удалить кабинет.</summary>
+    /// <summary>Удалить кабинет.</summary>
     public async Task DeleteAsync(int cabinetId)
     {
         await using var db = await _dbFactory.CreateDbContextAsync();
