@@ -92,7 +92,7 @@ public partial class FbsService
                 await db.SaveChangesAsync(ct); // фиксируем поставку, даже если часть заказов не добавится
             }
 
-            foreach (var chunk in group.Chunk(100)) // лимит WB — 100 заказов за раз
+            foreach (var chunk in group.Chunk(WbMarketplaceClient.BatchSize)) // лимит WB — 100 заказов за раз
             {
                 await _wb.AddOrdersToSupplyAsync(token, target.WbSupplyId, chunk.Select(o => o.Id), ct);
                 foreach (var o in chunk)

@@ -245,7 +245,7 @@ public partial class FbsService
     {
         // Orders that already have stickers are skipped, and each chunk of 100 is saved before the
         // next request, so a failure later keeps earlier chunks.
-        foreach (var chunk in orders.Where(NeedsSticker).Chunk(100))
+        foreach (var chunk in orders.Where(NeedsSticker).Chunk(WbMarketplaceClient.BatchSize))
         {
             var stickers = await _wb.GetStickersAsync(token, chunk.Select(o => o.Id), ct);
             // DistinctBy guards ToDictionary against duplicate order ids in the reply; the first

@@ -336,7 +336,7 @@ public partial class FbsService
 
         var fetched = 0;
         var failed = 0;
-        foreach (var chunk in ids.Chunk(100))
+        foreach (var chunk in ids.Chunk(WbMarketplaceClient.BatchSize))
         {
             progress?.Report($"Стикеры заказов на сборке: {fetched} из {ids.Count}…");
             try
