@@ -322,15 +322,15 @@ public class FboShipmentService
         }
 
         // 2. Короб другой поставки того же кабинета.
-        var otherBox = await db.Boxes.AsNoTracking()
+        var otherShipment = await db.Boxes.AsNoTracking()
             .Where(b => b.ShipmentId != shipmentId
                 && b.Shipment.CabinetId == shipment.CabinetId
                 && (b.WbBoxBarcode == code || b.PrintCode == code))
             .Select(b => b.Shipment.Name)
             .FirstOrDefaultAsync();
-        if (otherBox is not null)
+        if (otherShipment is not null)
         {
-            return new ScanResult(ScanKind.Error, $"Это короб из другой поставки: «{otherBox}».");
+            return new ScanResult(ScanKind.Error, $"Это короб из другой поставки: «{otherShipment}».");
         }
 
         // 3. Штрихкод товара из номенклатуры кабинета.

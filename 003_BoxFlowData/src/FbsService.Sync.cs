@@ -211,15 +211,15 @@ public partial class FbsService
     {
         // New and assembly orders are filled (imported orders arrive on assembly); delivered and
         // cancelled ones keep their unknown metadata.
-        var armed = await db.FbsOrders.AsNoTracking()
+        var unknown = await db.FbsOrders.AsNoTracking()
             .Where(o => o.CabinetId == cabinetId && o.MetaUnknown
                         && (o.Status == FbsOrderStatus.New || o.Status == FbsOrderStatus.Assembly))
             .Select(o => new { o.Id, o.NmId })
             .ToListAsync(ct);
-        if (armed.Count == 0)
+        if (unknown.Count == 0)
             return;
 
-        var nmIds = armed.Select(o => o.NmId).Distinct().ToList();
+        var nmIds = unknown.Select(o => o.NmId).Distinct().ToList();
         var knownNm = await db.FbsOrders.AsNoTracking()
             .Where(o => o.CabinetId == cabinetId && !o.MetaUnknown && nmIds.Contains(o.NmId))
             .Select(o => new { o.NmId, o.RequiredMeta, o.OptionalMeta, o.UpdatedAt })
@@ -229,7 +229,7 @@ public partial class FbsService
         var known = knownNm.GroupBy(o => o.NmId)
             .ToDictionary(g => g.Key, g => g.MaxBy(o => o.UpdatedAt)!);
 
-        var ids = armed
+        var ids = unknown
             .Where(o => known.ContainsKey(o.NmId))
             .Select(o => o.Id)
             .ToList();

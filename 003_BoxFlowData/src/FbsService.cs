@@ -158,9 +158,9 @@ public partial class FbsService
             await FillUnknownMetaAsync(cabinetId, db, ct);
 
             await DropOldStickerImagesAsync(db, cabinetId, now, ct);
-            var result = await ToViewsAsync(db, cabinetId, cancelledInAssembly, ct);
+            var cancelledViews = await ToViewsAsync(db, cabinetId, cancelledInAssembly, ct);
 
-            return new FbsRefreshResult(fresh.Count, added, result, confirmedOutside);
+            return new FbsRefreshResult(fresh.Count, added, cancelledViews, confirmedOutside);
         }
         catch (Exception ex)
         {

@@ -150,8 +150,8 @@ public class LabelTemplateService
         // A template that is missing counts as one without marking.
         bool marking = json is not null && LabelLayout.HasMarking(json);
         var otherIds = all.Select(x => x.TemplateId).ToList();
-        var ofKind = await db.LabelTemplates.Where(t => otherIds.Contains(t.Id)).Select(t => new { t.Id, t.ElementsJson }).ToListAsync(ct);
-        var sameKind = ofKind.Where(t => LabelLayout.HasMarking(t.ElementsJson) == marking).Select(t => t.Id).ToHashSet();
+        var linked = await db.LabelTemplates.Where(t => otherIds.Contains(t.Id)).Select(t => new { t.Id, t.ElementsJson }).ToListAsync(ct);
+        var sameKind = linked.Where(t => LabelLayout.HasMarking(t.ElementsJson) == marking).Select(t => t.Id).ToHashSet();
         // A category holds at most one template of each kind. Linking replaces the earlier
         // template of the same kind and keeps the one of the other kind.
         db.LabelTemplateSubjects.RemoveRange(all.Where(x => sameKind.Contains(x.TemplateId)));
@@ -196,13 +196,13 @@ public class LabelTemplateService
         Dictionary<(long, string), ProductLabelData> bySize = products
             .GroupBy(p => (p.NmId, p.Size)).ToDictionary(g => g.Key, g => g.First());
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
-        var letters = await db.ProductBarcodes.AsNoTracking()
+        var barcodes = await db.ProductBarcodes.AsNoTracking()
             .Where(b => b.CabinetId == cabinetId)
             .Select(b => new { b.Barcode, b.NmId, b.TechSize })
             .ToListAsync(ct);
         // Barcodes dropped by WithoutGtinDuplicates are mapped to the kept product with the same
         // NmId and size, so every cabinet barcode still resolves to its product.
-        foreach (var b in letters)
+        foreach (var b in barcodes)
             if (!result.ContainsKey(b.Barcode) && bySize.TryGetValue((b.NmId, b.TechSize), out var data))
                 result[b.Barcode] = data;
         return result;

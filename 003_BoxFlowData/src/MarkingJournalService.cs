@@ -26,7 +26,7 @@ public class MarkingJournalService
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
         var orderList = await db.MarkingOrders.Where(o => o.CabinetId == cabinetId).ToListAsync(ct);
         // An unknown release method code is shown as the raw code.
-        var orders = orderList.ToDictionary(o => o.Id, o => CzReleaseMethod.Find(o.ReleaseMethod)?.Name ?? o.ReleaseMethod);
+        var methodNames = orderList.ToDictionary(o => o.Id, o => CzReleaseMethod.Find(o.ReleaseMethod)?.Name ?? o.ReleaseMethod);
         var production = orderList
             .Where(o => o.ReleaseMethod == CzReleaseMethod.Production.Code)
             .Select(o => o.Id).ToHashSet();
@@ -41,7 +41,7 @@ public class MarkingJournalService
             var b = sizes.GetValueOrDefault(m.Barcode);
             // An order id missing from the dictionary yields an empty method name after the
             // prefix.
-            var source = m.MarkingOrderId is int s ? "Заказ ЧЗ · " + orders.GetValueOrDefault(s, "") : "Файл · " + m.SourceFile;
+            var source = m.MarkingOrderId is int s ? "Заказ ЧЗ · " + methodNames.GetValueOrDefault(s, "") : "Файл · " + m.SourceFile;
             return new MarkingJournalRow(m.Id, m.ImportedAt, b?.VendorCode ?? "", b?.TechSize ?? "", m.Barcode, m.Gtin,
                 m.Serial, m.Code, source, m.PrintedAt, m.FbsOrderId, m.IntroducedAt, m.IntroduceDocId, m.CzStatus,
                 m.CzStatusAt, m.MarkingOrderId == null || production.Contains(m.MarkingOrderId.Value), m.LabelNo);

@@ -62,10 +62,10 @@ public class WithdrawService
                 // Orders without an sgtin are counted once per id in WithoutCode and are not saved,
                 // unless the recent API below finds their code.
                 if (sgtin is null) { noSgtin.Add(x.Id); continue; }
-                var fi = x.PriceInfo;
+                var priceInfo = x.PriceInfo;
                 // Prices come in kopecks, and ConvertedPrice wins when positive. For example,
                 // ConvertedPrice 0 and Price 12345 give 123.45.
-                var price = fi is not null ? (fi.ConvertedPrice > 0 ? fi.ConvertedPrice : fi.Price) / 100m : 0;
+                var price = priceInfo is not null ? (priceInfo.ConvertedPrice > 0 ? priceInfo.ConvertedPrice : priceInfo.Price) / 100m : 0;
                 sales[x.Id] = new BoxFlow.Core.Fbs.FbsSale(x.Id, x.Rid ?? "", sgtin, price, false, date,
                     null, null, null, x.Product?.NmId ?? 0, x.Product?.Skus?.FirstOrDefault() ?? "");
             }
@@ -102,16 +102,16 @@ public class WithdrawService
             var metaById = meta.GroupBy(m => m.Id).ToDictionary(g => g.Key, g => Sgtin(g.First().MetaDetails));
 
             // меты, которых метод не вернул, — из прежней загрузки (кэш в базе)
-            await using (var md = await _dbFactory.CreateDbContextAsync(ct))
+            await using (var db = await _dbFactory.CreateDbContextAsync(ct))
             {
-                var bySgtin = await md.FbsOrders.Where(o => o.CabinetId == cabinetId && soldIds.Contains(o.Id)
+                var cachedSgtin = await db.FbsOrders.Where(o => o.CabinetId == cabinetId && soldIds.Contains(o.Id)
                         && o.Sgtin != null).ToDictionaryAsync(o => o.Id, o => o.Sgtin, ct);
                 foreach (var id in soldIds)
                 {
                     var o = recent[id];
                     // Freshly returned meta takes priority, and the sgtin cached in FbsOrders is
                     // used only when the meta call gave nothing.
-                    var s = metaById.GetValueOrDefault(id) ?? bySgtin.GetValueOrDefault(id);
+                    var s = metaById.GetValueOrDefault(id) ?? cachedSgtin.GetValueOrDefault(id);
                     if (string.IsNullOrEmpty(s)) { noSgtin.Add(id); continue; }
                     var price = o.ConvertedPrice > 0 ? o.ConvertedPrice : o.Price;
                     sales[id] = new BoxFlow.Core.Fbs.FbsSale(id, o.Rid ?? "", BoxFlow.Core.ChestnyZnak.IntroduceDocument.Ki(s),
@@ -320,10 +320,10 @@ public class WithdrawService
     private async Task UpdateCzAsync(BoxFlow.Core.ChestnyZnak.CzConnection c, List<BoxFlow.Core.Models.SoldCode> rows, CancellationToken ct)
     {
         if (rows.Count == 0) return;
-        var withCodes = await _cz.GetCisInfoAsync(c, rows.Select(r => r.Cis).Distinct().ToList(), ct);
+        var answer = await _cz.GetCisInfoAsync(c, rows.Select(r => r.Cis).Distinct().ToList(), ct);
         // CZ may return codes in another form, so keys are normalized to match the stored Cis.
         // Duplicate answers keep the first.
-        var info = withCodes.GroupBy(i => BoxFlow.Core.ChestnyZnak.IntroduceDocument.Ki(i.Cis))
+        var info = answer.GroupBy(i => BoxFlow.Core.ChestnyZnak.IntroduceDocument.Ki(i.Cis))
             .ToDictionary(g => g.Key, g => g.First());
         var at = DateTime.Now;
         foreach (var r in rows)
