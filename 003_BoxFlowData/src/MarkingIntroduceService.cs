@@ -208,7 +208,7 @@ public class MarkingIntroduceService
                         m.CzStatus = st;
                         m.CzStatusAt = now;
                     }
-                    if (statuses.GetValueOrDefault(IntroduceDocument.Ki(m.Code)) == "INTRODUCED")
+                    if (statuses.GetValueOrDefault(IntroduceDocument.Ki(m.Code)) == CzCisStatus.Introduced)
                     {
                         m.IntroducedAt = now;
                         promoted++;

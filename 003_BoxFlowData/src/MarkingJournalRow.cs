@@ -53,7 +53,7 @@ public record MarkingJournalRow(
     /// <summary>
     /// Код введён в оборот — по журналу или по статусу ГИС МТ.
     /// </summary>
-    public bool IsIntroduced => IntroducedAt is not null || CzStatus == "INTRODUCED";
+    public bool IsIntroduced => IntroducedAt is not null || CzStatus == CzCisStatus.Introduced;
 
     /// <summary>Поиск по журналу: подстрока код/GTIN/серийник, либо «артикул N» — код с таким порядковым.</summary>
     public bool Matches(string q)

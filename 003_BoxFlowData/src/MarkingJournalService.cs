@@ -78,7 +78,7 @@ public class MarkingJournalService
                 m.CzStatusAt = now;
                 // The introduction date is set only the first time INTRODUCED is seen and is never
                 // moved forward on later checks.
-                if (status == "INTRODUCED" && m.IntroducedAt == null) m.IntroducedAt = now;
+                if (status == CzCisStatus.Introduced && m.IntroducedAt == null) m.IntroducedAt = now;
                 found++;
             }
             // Once a chunk's statuses are fetched they are always saved, even if the token was

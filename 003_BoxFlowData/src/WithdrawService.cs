@@ -281,7 +281,7 @@ public class WithdrawService
         if (s.CzStatus is null) return SoldCodeState.NotChecked;    // не сверяли с ЧЗ
         var status = s.CzStatus;
         if (Retired.Contains(status)) return SoldCodeState.WithdrawnSelf;
-        if (status != "INTRODUCED") return SoldCodeState.NotInCirculation;
+        if (status != BoxFlow.Core.ChestnyZnak.CzCisStatus.Introduced) return SoldCodeState.NotInCirculation;
         // Without our INN, ownership cannot be decided, so the code stays NotChecked even though
         // CZ answered.
         if (string.IsNullOrEmpty(ourInn)) return SoldCodeState.NotChecked;  // ИНН профиля не задан — не с чем сверять
@@ -335,7 +335,7 @@ public class WithdrawService
             {
                 // A code missing from the answer becomes NOT_FOUND, and its previous owner and
                 // group are kept.
-                r.CzStatus = "NOT_FOUND"; continue;
+                r.CzStatus = BoxFlow.Core.ChestnyZnak.CzCisStatus.NotFound; continue;
             }
             r.CzStatus = i.Status;
             r.CzOwnerInn = i.OwnerInn;
