@@ -164,7 +164,7 @@ public partial class FbsService
     }
 
     /// <summary>
-    /// Записывает SGTIN honest-знака, отсканированный комплектовщиком на входе в сборку.
+    /// Записывает SGTIN Честного знака, отсканированный комплектовщиком на входе в сборку.
     /// Код вносится дважды: в WB и локально — чтобы одну марку не наклеили на два заказа.
     /// </summary>
     public async Task SetSgtinAsync(string token, long orderId, string code, CancellationToken ct = default)
