@@ -164,7 +164,7 @@ public partial class FbsService
     }
 
     /// <summary>
-    /// Записывает SGTIN honest-знака, отсканированный комплектовщиком на входе в сборку.
+    /// Записывает SGTIN Честного знака, отсканированный комплектовщиком на входе в сборку.
     /// Код вносится дважды: в WB и локально — чтобы одну марку не наклеили на два заказа.
     /// </summary>
     public async Task SetSgtinAsync(string token, long orderId, string code, CancellationToken ct = default)
@@ -245,7 +245,7 @@ public partial class FbsService
     {
         // Orders that already have stickers are skipped, and each chunk of 100 is saved before the
         // next request, so a failure later keeps earlier chunks.
-        foreach (var chunk in orders.Where(NeedsSticker).Chunk(100))
+        foreach (var chunk in orders.Where(NeedsSticker).Chunk(WbMarketplaceClient.BatchSize))
         {
             var stickers = await _wb.GetStickersAsync(token, chunk.Select(o => o.Id), ct);
             // DistinctBy guards ToDictionary against duplicate order ids in the reply; the first
