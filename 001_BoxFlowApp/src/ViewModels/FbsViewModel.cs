@@ -27,8 +27,8 @@ public partial class FbsViewModel : ObservableObject
     private readonly FbsService _service;
     private readonly CabinetService _cabinets;
     private readonly LabelTemplateService _templates;
-    private readonly BoxFlow.Data.MarkingService _marking;
-    private readonly BoxFlow.App.Labels.ProductLabelPrinting _printing;
+    private readonly MarkingService _marking;
+    private readonly ProductLabelPrinting _printing;
 
     // Обновление из WB идёт фоном раз в 10 минут, не мешая сканировать и собирать.
     private readonly System.Windows.Threading.DispatcherTimer _autoRefresh;
@@ -146,7 +146,7 @@ public partial class FbsViewModel : ObservableObject
     private readonly List<string> _cancelledLines = new();
 
     public FbsViewModel(FbsService service, CabinetService cabinets, LabelTemplateService templates,
-        BoxFlow.Data.MarkingService marking, BoxFlow.App.Labels.ProductLabelPrinting printing)
+        MarkingService marking, ProductLabelPrinting printing)
     {
         _service = service;
         _cabinets = cabinets;
@@ -446,14 +446,14 @@ public partial class FbsViewModel : ObservableObject
         }
 
         var map = await _templates.GetProductsByBarcodeAsync(cabinet.Id);
-        var items = new List<BoxFlow.App.Labels.LabelPrintItem>();
+        var items = new List<LabelPrintItem>();
         var unknown = new List<string>();
         foreach (var g in groups)
         {
             // Products are matched by barcode. A barcode missing from the catalogue is skipped and
             // listed in the message, and does not stop printing the rest.
             if (map.TryGetValue(g.Barcode, out var product))
-                items.Add(new BoxFlow.App.Labels.LabelPrintItem(product, g.Count, g.OrderIds.ToList()));
+                items.Add(new LabelPrintItem(product, g.Count, g.OrderIds.ToList()));
             else
                 unknown.Add($"{g.Article} {g.TechSize}".Trim());
         }
@@ -465,8 +465,8 @@ public partial class FbsViewModel : ObservableObject
 
         var templates = await _templates.ListAsync();
         var subjects = await _templates.GetSubjectsAsync();
-        var resolver = new BoxFlow.App.Labels.LabelResolver(templates, subjects);
-        var settings = BoxFlow.App.Services.AppSettings.Load();
+        var resolver = new LabelResolver(templates, subjects);
+        var settings = AppSettings.Load();
         var outcome = await _printing.PrintAsync(cabinet.Id, items, resolver,
             templates.FirstOrDefault(t => t.IsDefault && t.HasMarking == LabelsWithMarking)
             ?? templates.FirstOrDefault(t => t.IsDefault) ?? templates.FirstOrDefault(),
@@ -520,7 +520,7 @@ public partial class FbsViewModel : ObservableObject
     [RelayCommand]
     private void Scan()
     {
-        var code = BoxFlow.Core.Fbo.ScanInput.Normalize(ScanText);
+        var code = ScanInput.Normalize(ScanText);
         ScanText = "";
         if (code.Length == 0) return;
         // The queue is capped at 20. A scan over the cap is dropped with an error, so the operator
@@ -562,7 +562,7 @@ public partial class FbsViewModel : ObservableObject
             }
             catch (Exception ex)
             {
-                BoxFlow.App.Services.AppLog.Error(ex);
+                AppLog.Error(ex);
                 ShowError("Скан " + code + " не обработан: " + ex.Message);
             }
             finally { _scanning = false; }
@@ -579,7 +579,7 @@ public partial class FbsViewModel : ObservableObject
     private async Task ScanCoreAsync(string code)
     {
         // Код «Честного знака», уже известный программе, ведёт к своему товару — скан работает как штрихкод.
-        var sgtin = BoxFlow.Core.Fbs.Kiz.Normalize(code);
+        var sgtin = Kiz.Normalize(code);
         // A code scanned while stickers are awaited never counts as a product. Only a WB sticker
         // can be accepted then, so this branch is skipped and the error below explains why.
         if (sgtin != null && _awaitingSticker.Count == 0 && _cabinets.Active is { } kizCabinet &&
@@ -920,7 +920,7 @@ public partial class FbsViewModel : ObservableObject
         string title = orders.Count == 1 ? $"Стикер {first.Id}" : $"Стикеры {first.Article} ×{orders.Count}";
         // A false result from the printer means nothing was printed, so the orders must not be
         // marked collected.
-        if (!LabelPrinter.PrintImages(pngs, Services.AppSettings.Load(), title))
+        if (!LabelPrinter.PrintImages(pngs, AppSettings.Load(), title))
         {
             ShowError("Стикер не напечатан: принтер не выбран. Заказ не отмечен собранным.");
             return false;
@@ -1056,7 +1056,7 @@ public partial class FbsViewModel : ObservableObject
             {
                 var pngs = new List<byte[]>();
                 foreach (var o in pending) pngs.Add(await _service.GetStickerAsync(token, o.Id));
-                if (LabelPrinter.PrintImages(pngs, BoxFlow.App.Services.AppSettings.Load(), $"Стикер {pending[0].Id}"))
+                if (LabelPrinter.PrintImages(pngs, AppSettings.Load(), $"Стикер {pending[0].Id}"))
                     ShowMessage((pending.Count == 1
                                     ? "Стикер напечатан ещё раз. Старый снимите, наклейте новый и отсканируйте. "
                                     : $"Непроверенные стикеры ({pending.Count}) напечатаны ещё раз. Замените нечитаемые и отсканируйте. ") +
@@ -1088,7 +1088,7 @@ public partial class FbsViewModel : ObservableObject
         await Busy(async (_, token) =>
         {
             var png = await _service.GetStickerAsync(token, row.Id);
-            if (LabelPrinter.PrintImages(new[] { png }, BoxFlow.App.Services.AppSettings.Load(), $"Стикер {row.Id}"))
+            if (LabelPrinter.PrintImages(new[] { png }, AppSettings.Load(), $"Стикер {row.Id}"))
                 ShowMessage($"Стикер {row.StickerNumber} для {Describe(row.View)} отправлен на печать.", ScanState.Ok);
         });
     }
@@ -1101,7 +1101,7 @@ public partial class FbsViewModel : ObservableObject
         if (row == null)
         {
             // Пробный стикер взять не из чего — сохранённый принтер стирается: при следующей печати диалог спросит его заново.
-            var s = BoxFlow.App.Services.AppSettings.Load();
+            var s = AppSettings.Load();
             // No order exists to print a test sticker, so the saved printer is cleared. The
             // printer dialog then appears on the next real print.
             s.LabelPrinter = null;
@@ -1112,7 +1112,7 @@ public partial class FbsViewModel : ObservableObject
         await Busy(async (_, token) =>
         {
             var png = await _service.GetStickerAsync(token, row.Id);
-            if (LabelPrinter.PrintImages(new[] { png }, BoxFlow.App.Services.AppSettings.Load(), $"Стикер {row.Id}", true))
+            if (LabelPrinter.PrintImages(new[] { png }, AppSettings.Load(), $"Стикер {row.Id}", true))
                 ShowMessage($"Принтер выбран, пробный стикер {row.StickerNumber} отправлен на печать.", ScanState.Ok);
         });
     }
@@ -1159,7 +1159,7 @@ public partial class FbsViewModel : ObservableObject
                 await ReloadAllAsync();
                 // QR-код поставки от WB печатается сразу, как стикер.
                 var qrPrinted = qr != null &&
-                                LabelPrinter.PrintImages(new[] { qr }, BoxFlow.App.Services.AppSettings.Load(), "QR " + supply.WbSupplyId);
+                                LabelPrinter.PrintImages(new[] { qr }, AppSettings.Load(), "QR " + supply.WbSupplyId);
                 ShowMessage($"Поставка {supply.WbSupplyId} передана в доставку." +
                             (qrPrinted ? " QR-код поставки отправлен на печать." : " QR-код поставки — во вкладке «В доставке»."), ScanState.Ok);
             }
@@ -1203,7 +1203,7 @@ public partial class FbsViewModel : ObservableObject
         await Busy(async (_, token) =>
         {
             var png = await _service.GetSupplyQrAsync(token, supply.Id);
-            if (LabelPrinter.PrintImages(new[] { png }, BoxFlow.App.Services.AppSettings.Load(), "QR " + supply.WbSupplyId))
+            if (LabelPrinter.PrintImages(new[] { png }, AppSettings.Load(), "QR " + supply.WbSupplyId))
                 ShowMessage($"QR-код поставки {supply.WbSupplyId} отправлен на печать.", ScanState.Ok);
         });
     }
