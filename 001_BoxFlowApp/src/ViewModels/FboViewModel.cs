@@ -887,14 +887,14 @@ public partial class FboViewModel : ObservableObject
 
         // Step 1 also counts as done when every filled box already has a code. That happens with
         // shipments created from a WB file, where the composition was never exported from here.
-        var step1Done = shipment.CompositionExportedAt is not null || (allFilledHaveCodes && anyCode);
-        var step2Done = allFilledHaveCodes && LabelsPrinted(shipment.Id);
-        var step3Done = allFilledHaveCodes && shipment.Status == ShipmentStatus.Exported;
+        var compositionDone = shipment.CompositionExportedAt is not null || (allFilledHaveCodes && anyCode);
+        var labelsDone = allFilledHaveCodes && LabelsPrinted(shipment.Id);
+        var fillFileDone = allFilledHaveCodes && shipment.Status == ShipmentStatus.Exported;
 
         // Array index 0..3 matches step numbers 1..4 minus one; index 1 is step 2 (box codes) and
         // needs no separate flag. If every step is done, IndexOf returns -1 and no step is marked
         // current.
-        var done = new[] { step1Done, allFilledHaveCodes, step2Done, step3Done };
+        var done = new[] { compositionDone, allFilledHaveCodes, labelsDone, fillFileDone };
         var current = filledCount == 0 ? -1 : Array.IndexOf(done, false);
 
         StepState State(int number)
@@ -906,16 +906,16 @@ public partial class FboViewModel : ObservableObject
         Steps.Add(new FboStep(1, "Состав для WB",
             shipment.CompositionExportedAt is { } exported
                 ? $"выгружен {exported:dd.MM HH:mm}"
-                : step1Done ? "не нужен: ШК уже есть" : "Excel: штрихкод и количество", State(0),
+                : compositionDone ? "не нужен: ШК уже есть" : "Excel: штрихкод и количество", State(0),
             "Штрихкоды и количество — загрузить в кабинете WB на первом шаге создания поставки"));
         Steps.Add(new FboStep(2, "ШК коробов из WB",
             filledCount == 0 ? "файл из кабинета WB" : $"привязано {filledWithCode} из {filledCount}", State(1),
             "Файл ШК коробов из кабинета WB: ШК раздаются коробам с товаром по порядку номеров"));
         Steps.Add(new FboStep(3, "Этикетки коробов",
-            step2Done ? "отправлены на печать" : "40×58, любой принтер", State(2),
+            labelsDone ? "отправлены на печать" : "40×58, любой принтер", State(2),
             "Этикетки 40×58: артикул для моно-коробов, «КОРОБ-N» для микса"));
         Steps.Add(new FboStep(4, "Файл наполнения",
-            step3Done ? "выгружен" : "Excel для кабинета WB", State(3),
+            fillFileDone ? "выгружен" : "Excel для кабинета WB", State(3),
             "Файл наполнения коробов — загрузить в кабинете WB"));
     }
 

@@ -718,17 +718,17 @@ public partial class FbsViewModel : ObservableObject
 
             // With PrintOnNewScan, the sticker needs the order's local state after the move, so
             // the lookup is repeated. If it returns a different order, the one just moved is used.
-            var result2 = await _service.MoveToAssemblyAsync(cabinetId, token, new[] { order.Id }, TargetSupplyId);
+            var moved = await _service.MoveToAssemblyAsync(cabinetId, token, new[] { order.Id }, TargetSupplyId);
             LastOrder = new FbsOrderRow(order);
             if (PrintOnNewScan)
             {
                 // Стикер сразу: заказ берётся уже из локальной базы, где он после переноса на сборке.
-                var (__, local) = await _service.FindOrderToCollectAsync(cabinetId, barcode, null, WarehouseFilter);
+                var (_, local) = await _service.FindOrderToCollectAsync(cabinetId, barcode, null, WarehouseFilter);
                 await CollectCoreAsync(token, local?.Id == order.Id ? local : order, marking);
             }
-            else ShowMessage($"На сборку: {Describe(order)} → поставка {result2.Supplies.FirstOrDefault()}." + NotInTargetNote(result2) +
+            else ShowMessage($"На сборку: {Describe(order)} → поставка {moved.Supplies.FirstOrDefault()}." + NotInTargetNote(moved) +
                              (marking != null ? " Код ЧЗ уйдёт в WB, когда отсканируете его во вкладке «На сборке»." : ""),
-                result2.NotInTarget > 0 ? ScanState.Error : ScanState.Ok);
+                moved.NotInTarget > 0 ? ScanState.Error : ScanState.Ok);
             // Only the moved order leaves «Новые», and the list is not reloaded, so the operator's
             // check marks and scroll stay.
             RemoveFromNew(new[] { order.Id });
