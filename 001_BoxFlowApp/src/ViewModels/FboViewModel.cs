@@ -671,7 +671,6 @@ public partial class FboViewModel : ObservableObject
 
             var filledBoxes = Boxes.Count(b => b.Quantity > 0);
             var totalItems = Boxes.Sum(b => b.Quantity);
-            var withCodes = Boxes.Count(b => b.Quantity > 0 && b.WbBoxBarcode is not null);
 
             Totals = shipment is null
                 ? ""
