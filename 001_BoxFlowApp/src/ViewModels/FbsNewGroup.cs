@@ -19,7 +19,7 @@ public partial class FbsNewGroup : ObservableObject
         First = orders.MinBy(o => o.CreatedAt)!;
     }
 
-    /// <summary>Ключ группы — строка таблицы заказов парсера, он же ключ склейки.</summary>
+    /// <summary>Ключ группы — артикул, размер и штрихкод, он же ключ склейки.</summary>
     public static string KeyOf(FbsOrderView o) => $"{o.Article}\u0001{o.TechSize}\u0001{o.Barcode}";
 
     public List<FbsOrderView> Orders { get; }

@@ -1,6 +1,6 @@
 namespace BoxFlow.App.ViewModels;
 
-/// <summary>Строка чекелиста для отображения.</summary>
+/// <summary>Строка номенклатуры для отображения.</summary>
 public record NomenclatureRow(
     string Barcode, string VendorCode, string TechSize,
     long NmId, string? Brand, string? Title,

@@ -61,7 +61,7 @@ public partial class UpdViewModel : ObservableObject
 
         var settings = AppSettings.Load();
         _customReceiverId = settings.UpdCustomReceiverId ?? "";
-        // Получатели WB у операторов ЭДО в исходниках не заданы: есть только свой ИД получателя.
+        // Получатели WB у операторов ЭДО в программе не заданы: есть только свой ИД получателя.
         _receiver = new UpdReceiver("Свой получатель", _customReceiverId);
         Receivers.Add(new UpdReceiverOption(_receiver, true, r => _receiver = r));
     }
