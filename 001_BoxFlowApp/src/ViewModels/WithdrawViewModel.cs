@@ -294,10 +294,10 @@ public partial class WithdrawViewModel : ObservableObject
         }
 
         // Подходят места без списка групп или зарегистрированные на все группы товаров.
-        var ok = all.Where(m => m.ProductGroups.Count == 0 || groups.All(
+        var fitting = all.Where(m => m.ProductGroups.Count == 0 || groups.All(
             g => m.ProductGroups.Contains(g, StringComparer.OrdinalIgnoreCase))).ToList();
 
-        if (ok.Count == 0)
+        if (fitting.Count == 0)
         {
             var names = string.Join(", ", groups.Select(g => CzProductGroup.Find(g)?.Name ?? g));
             var reason = all.Count == 0
@@ -316,16 +316,16 @@ public partial class WithdrawViewModel : ObservableObject
             SaveChosen(cabinetId, c, added);
             return added;
         }
-        if (ok.Count == 1) return ok[0];
+        if (fitting.Count == 1) return fitting[0];
 
         // When there are several fitting places, the remembered FIAS id picks one without asking.
         // If the remembered place no longer fits, the user is asked about each fitting place in
         // turn. The first "Yes" wins and is remembered.
-        var remembered = ok.FirstOrDefault(m =>
+        var remembered = fitting.FirstOrDefault(m =>
             string.Equals(m.FiasId, c.WithdrawFiasId, StringComparison.OrdinalIgnoreCase));
         if (remembered is not null) return remembered;
 
-        foreach (var m in ok)
+        foreach (var m in fitting)
         {
             if (AppDialog.Show("В Честном знаке несколько мест деятельности. Выводить из оборота с этого?\n\n" +
                                m.Address, "Место деятельности",
