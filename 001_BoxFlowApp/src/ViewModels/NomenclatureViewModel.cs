@@ -158,7 +158,7 @@ public partial class NomenclatureViewModel : ObservableObject
 
         // Duplicate GTIN barcodes are dropped by card, size and barcode before anything is
         // counted, so the totals match the visible rows.
-        _all = SizeBarcodes.WithoutGtinDuplicates<NomenclatureRow>(_all,
+        _all = SizeBarcodes.WithoutGtinDuplicates(_all,
             r => r.NmId, r => r.TechSize, r => r.Barcode);
 
         // Cards are counted by distinct NmId: 3 cards with 2 sizes each give 3 cards and 6
