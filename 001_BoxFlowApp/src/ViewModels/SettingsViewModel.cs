@@ -15,7 +15,7 @@ namespace BoxFlow.App.ViewModels;
 public partial class SettingsViewModel : ObservableObject
 {
     private readonly CabinetService _cabinets;
-    private readonly WbContentClient _wb;
+    private readonly WbContentClient _content;
     private readonly WbMarketplaceClient _marketplace;
     private readonly WbAnalyticsClient _analytics;
 
@@ -127,14 +127,14 @@ public partial class SettingsViewModel : ObservableObject
 
     public SettingsViewModel(
         CabinetService cabinets,
-        WbContentClient wb,
+        WbContentClient content,
         WbMarketplaceClient marketplace,
         WbAnalyticsClient analytics,
         ChestnyZnakSettingsViewModel chestnyZnak)
     {
         _cabinets = cabinets;
         ChestnyZnak = chestnyZnak;
-        _wb = wb;
+        _content = content;
         _marketplace = marketplace;
         _analytics = analytics;
         // Any change to the cabinet list rebuilds the cards, including changes made by this
@@ -163,7 +163,7 @@ public partial class SettingsViewModel : ObservableObject
 
         try
         {
-            await _wb.CheckTokenAsync(token.Trim());
+            await _content.CheckTokenAsync(token.Trim());
             var categories = await CheckCategoriesAsync(token.Trim());
 
             // The cabinet is added only on an explicit Yes. Closing the dialog counts as
@@ -248,7 +248,7 @@ public partial class SettingsViewModel : ObservableObject
                 return;
             }
 
-            await _wb.CheckTokenAsync(token);
+            await _content.CheckTokenAsync(token);
             var categories = await CheckCategoriesAsync(token);
             card.CheckOk = true;
             card.CheckResult = "Токен работает.\n" + categories;
@@ -279,7 +279,7 @@ public partial class SettingsViewModel : ObservableObject
 
         try
         {
-            await _wb.CheckTokenAsync(token);
+            await _content.CheckTokenAsync(token);
             var categories = await CheckCategoriesAsync(token);
             // The token is stored only after it has passed the WB check, so a rejected token
             // leaves the old one in place.
@@ -312,7 +312,7 @@ public partial class SettingsViewModel : ObservableObject
         var analytics = await HasAccessAsync(() => _analytics.CheckTokenAsync(token));
         var marketplace = await HasAccessAsync(() => _marketplace.CheckTokenAsync(token));
 
-        // The Content line is always a tick because every caller runs _wb.CheckTokenAsync first,
+        // The Content line is always a tick because every caller runs _content.CheckTokenAsync first,
         // and that call has already succeeded by the time this runs.
         return "✓ «Контент» — номенклатура\n"
                + (analytics
