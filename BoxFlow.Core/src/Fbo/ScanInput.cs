@@ -15,15 +15,15 @@ public static class ScanInput
     private const string Ru = "йцукенгшщзхъфывапролджэячсмитьбю.ёЙЦУКЕНГШЩЗХЪФЫВАПРОЛДЖЭЯЧСМИТЬБЮ,Ё\"№;:?";
     private const string En = "qwertyuiop[]asdfghjkl;'zxcvbnm,./`QWERTYUIOP{}ASDFGHJKL:\"ZXCVBNM<>?~@#$^&";
 
-    private static readonly System.Collections.Generic.Dictionary<char, char> RuToEn =
-        System.Linq.Enumerable.Zip(Ru, En)
+    private static readonly Dictionary<char, char> RuToEn =
+        Enumerable.Zip(Ru, En)
             .ToDictionary(p => p.First, p => p.Second);
 
     public static string Normalize(string raw)
     {
         var s = raw.Trim();
         // Without Cyrillic, punctuation such as ";" or "." is left as typed.
-        if (!System.Linq.Enumerable.Any(s, IsCyrillic))
+        if (!Enumerable.Any(s, IsCyrillic))
         {
             return s;
         }

@@ -373,7 +373,7 @@ public class WbMarketplaceClient
 
     // 409 на закрытии поставки: тело разбирается отдельно — там код ошибки и список заказов,
     // из-за которых поставку не удалось закрыть.
-    private static Exception? ParseDeliverError(System.Net.HttpStatusCode status, string body)
+    private static Exception? ParseDeliverError(HttpStatusCode status, string body)
     {
         // Only 409 gets a specific message. For any other status, returning null leaves the error
         // handling to WbHttp.
