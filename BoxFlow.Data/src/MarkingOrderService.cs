@@ -13,10 +13,10 @@ public class MarkingOrderService
     private const int CodesPerRequest = 1000;
 
     private readonly IDbContextFactory<BoxFlowDbContext> _dbFactory;
-    private readonly BoxFlow.Core.ChestnyZnak.ICzOrders _cz;
+    private readonly ICzOrders _cz;
     private readonly SemaphoreSlim _pollLock = new(1, 1);
 
-    public MarkingOrderService(IDbContextFactory<BoxFlowDbContext> dbFactory, BoxFlow.Core.ChestnyZnak.ICzOrders cz)
+    public MarkingOrderService(IDbContextFactory<BoxFlowDbContext> dbFactory, ICzOrders cz)
     {
         _dbFactory = dbFactory;
         _cz = cz;

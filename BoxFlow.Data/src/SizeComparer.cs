@@ -15,8 +15,8 @@ public sealed class SizeComparer : IComparer<string>
         x ??= ""; y ??= "";
         // Only the part before the first '-' or '/' is parsed, so "42-44" sorts as 42 and "48/50"
         // as 48.
-        bool xn = double.TryParse(x.Split('-', '/')[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var xv);
-        bool yn = double.TryParse(y.Split('-', '/')[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var yv);
+        bool xn = double.TryParse(x.Split('-', '/')[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var xv);
+        bool yn = double.TryParse(y.Split('-', '/')[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var yv);
         if (xn && yn) return xv.CompareTo(yv);
         if (xn != yn) return xn ? -1 : 1;          // числовые раньше буквенных
         // одежда: XXS XS S M L XL XXL … по реальному порядку размеров
