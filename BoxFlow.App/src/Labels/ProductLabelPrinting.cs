@@ -101,7 +101,7 @@ public sealed class ProductLabelPrinting(MarkingService marking, GtinService gti
             var byGtin = await _marking.GetFreeByGtinAsync(cabinetId,
                 markingItems.Select(i => i.Data.Barcode).Distinct().ToList());
 
-            Dictionary<string, List<BoxFlow.Data.GtinInfo>>? allGtins = null;
+            Dictionary<string, List<GtinInfo>>? allGtins = null;
             foreach (var g in markingItems.GroupBy(i => i.Data.Barcode))
             {
                 // Items whose order codes are all already assigned need nothing from the pool, so

@@ -27,7 +27,7 @@ public partial class IntroduceWindow : Window
     /// Returns null when the dialog is cancelled. Otherwise returns the chosen drafts and the
     /// production date that OnSubmit checked.
     /// </summary>
-    public static (IReadOnlyList<IntroduceDraft> Drafts, System.DateTime Date)? Ask(
+    public static (IReadOnlyList<IntroduceDraft> Drafts, DateTime Date)? Ask(
         IReadOnlyList<IntroduceDraft> drafts, string inn, bool sandbox)
     {
         var win = new IntroduceWindow(drafts, inn, sandbox) { Owner = Application.Current.MainWindow };

@@ -28,7 +28,7 @@ public partial class KizPromptWindow : Window
     /// </summary>
     private bool _saving;
 
-    private KizPromptWindow(BoxFlow.Data.FbsOrderView order, Func<string, Task<string?>> save, string? progress)
+    private KizPromptWindow(FbsOrderView order, Func<string, Task<string?>> save, string? progress)
     {
         InitializeComponent();
         _save = save;
