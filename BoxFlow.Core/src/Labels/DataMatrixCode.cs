@@ -101,30 +101,30 @@ public static class DataMatrixCode
         var bits = new bool[rows, cols];
         var y = 0;
 
-        for (var region = 0; region < symbol.getSymbolDataHeight(); region++)
+        for (var dataRow = 0; dataRow < symbol.getSymbolDataHeight(); dataRow++)
         {
             // Each data region starts with an alternating timing row: even columns are dark.
-            if (region % symbol.matrixHeight == 0)
+            if (dataRow % symbol.matrixHeight == 0)
             {
                 for (var x = 0; x < cols; x++)
                     bits[y, x] = x % 2 == 0;
                 y++;
             }
             var column = 0;
-            for (var regionColumn = 0; regionColumn < symbol.getSymbolDataWidth(); regionColumn++)
+            for (var dataColumn = 0; dataColumn < symbol.getSymbolDataWidth(); dataColumn++)
             {
                 // Every region column begins with a solid dark finder module.
-                if (regionColumn % symbol.matrixWidth == 0)
+                if (dataColumn % symbol.matrixWidth == 0)
                     bits[y, column++] = true;
-                bits[y, column++] = placement.getBit(regionColumn, region);
+                bits[y, column++] = placement.getBit(dataColumn, dataRow);
                 // The right edge of each region alternates dark and light by data row.
-                if (regionColumn % symbol.matrixWidth == symbol.matrixWidth - 1)
-                    bits[y, column++] = region % 2 == 0;
+                if (dataColumn % symbol.matrixWidth == symbol.matrixWidth - 1)
+                    bits[y, column++] = dataRow % 2 == 0;
             }
             y++;
             // Each region ends with a solid dark bottom row, so the total row count matches
             // getSymbolHeight.
-            if (region % symbol.matrixHeight == symbol.matrixHeight - 1)
+            if (dataRow % symbol.matrixHeight == symbol.matrixHeight - 1)
             {
                 for (var x = 0; x < cols; x++)
                     bits[y, x] = true;
