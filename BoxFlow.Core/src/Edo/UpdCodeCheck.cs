@@ -65,7 +65,7 @@ public static class UpdCodeCheck
         // A code missing from the registry data and one with an empty status are reported alike.
         if (info == null || string.IsNullOrEmpty(info.Status))
             return "Код не найден в ЧЗ";
-        if (info.Status != "INTRODUCED")
+        if (info.Status != CzCisStatus.Introduced)
             return "В ЧЗ: " + CzCisStatus.Name(info.Status);
         // The owner is compared only when both tax IDs are known; otherwise an introduced code
         // passes.
