@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using XmlWriter = System.Xml.XmlWriter;
 
 namespace BoxFlow.Core.Edo;
 
@@ -287,7 +286,7 @@ public class UpdFile
 
         // The file is written in windows-1251.
         using var stream = new MemoryStream();
-        using (var xw = XmlWriter.Create(stream, new System.Xml.XmlWriterSettings
+        using (var xw = XmlWriter.Create(stream, new XmlWriterSettings
         {
             Encoding = Win1251,
             // Never re-indent: the whitespace stays as it was loaded.
