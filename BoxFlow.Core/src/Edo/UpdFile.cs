@@ -25,7 +25,7 @@ public class UpdFile
 
     static UpdFile()
     {
-        // Code page 1251 is not available on .NET 8 until the code-pages provider is registered,
+        // Code page 1251 is not available on .NET until the code-pages provider is registered,
         // so GetEncoding would throw without this line.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         Win1251 = Encoding.GetEncoding(1251);
@@ -116,7 +116,7 @@ public class UpdFile
 
     public string Format { get; }
 
-    /// <summary>```00005``` — transfer to an agent (комиссионер).</summary>
+    /// <summary><c>00005</c> — transfer to an agent (комиссионер).</summary>
     public string CirculationCode { get; }
 
     /// <summary>What the circulation code means, in Russian — for the screen.</summary>

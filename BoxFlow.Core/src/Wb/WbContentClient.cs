@@ -117,7 +117,7 @@ public class WbCardsListResponse
     [JsonPropertyName("cursor")] public WbCursor? Cursor { get; set; }
 }
 
-/// <summary>Карточка товара — только то, что нужно для прайса.</summary>
+/// <summary>Карточка товара — только то, что нужно для номенклатуры.</summary>
 public class WbCard
 {
     [JsonPropertyName("nmID")] public long NmId { get; set; }
