@@ -5,7 +5,7 @@ namespace BoxFlow.Data;
 /// </summary>
 /// <param name="Id">Id в БД.</param>
 /// <param name="Code">Текст КИ.</param>
-/// <param name="Serial">Серийный символ.</param>
+/// <param name="Serial">Серийный номер.</param>
 /// <param name="Gtin">GTIN товара.</param>
 /// <param name="ImportedAt">Дата импорта.</param>
 /// <param name="PrintedAt">Дата/время печати (null — не напечатан).</param>

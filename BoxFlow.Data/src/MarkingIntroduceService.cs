@@ -22,7 +22,7 @@ public class MarkingIntroduceService
         _dbFactory = dbFactory; _cz = cz; _gtins = gtins;
     }
 
-    /// <summary>По Chestny API определяет владельца всех GTIN штрихкода и при расхождении
+    /// <summary>По API Честного знака определяет владельца всех GTIN штрихкода и при расхождении
     /// обновляет сохранённый тип GTIN.</summary>
     public async Task<IReadOnlyList<CzProductInfo>> DetectGtinsAsync(
         int cabinetId, CzConnection c, string barcode, IReadOnlyList<GtinInfo> gtins,

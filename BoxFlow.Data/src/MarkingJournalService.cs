@@ -20,7 +20,7 @@ public class MarkingJournalService
         _cz = cz;
     }
 
-    /// <summary>Все напечатанные коды кабинета с размерами и источниками — построчный лог.</summary>
+    /// <summary>Все коды кабинета с размерами и источниками — построчный лог.</summary>
     public async Task<List<MarkingJournalRow>> ListCodesAsync(int cabinetId, CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct);

@@ -4,7 +4,7 @@ using BoxFlow.Core.Models;
 
 namespace BoxFlow.Data;
 
-/// <summary>Строка слайдера — резерв ожидает списания и его фактический статус.</summary>
+/// <summary>Строка сводки — резерв ожидает списания и его фактический статус.</summary>
 public record SoldCodeRow(
     int Id,
     long? OrderId,
