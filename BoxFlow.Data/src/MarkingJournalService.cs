@@ -1,5 +1,6 @@
 using System.IO;
 using BoxFlow.Core.ChestnyZnak;
+using BoxFlow.Core.Fbs;
 using BoxFlow.Core.Models;
 using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
@@ -156,7 +157,7 @@ public class MarkingJournalService
             ws.Cell(r, 11).SetValue(m.CzStatusAt is { } at ? at.ToString("dd.MM.yyyy HH:mm") : "");
             // The group separator inside the code is replaced by a space so the cell stays
             // printable. This means the exported value is not byte-identical to the stored code.
-            ws.Cell(r, 12).SetValue(m.Code.Replace('\u001D', ' '));
+            ws.Cell(r, 12).SetValue(m.Code.Replace(Kiz.Gs, ' '));
             // The label number cell is left empty when there is none.
             if (m.LabelNo is int ln) ws.Cell(r, 13).SetValue(ln);
             r++;
