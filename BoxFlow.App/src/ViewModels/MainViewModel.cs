@@ -133,10 +133,10 @@ public partial class MainViewModel : ObservableObject
             // Unknown keys map to null and leave the current section unchanged.
             NavItem? item = key switch
             {
-                "settings" => SettingsSection,
-                "fbo" => Sections.FirstOrDefault(s => s.Content is FboViewModel),
-                "fbs" => fbsItem,
-                "labels" => Sections.FirstOrDefault(s => s.Content is LabelsViewModel),
+                AppNav.Settings => SettingsSection,
+                AppNav.Fbo => Sections.FirstOrDefault(s => s.Content is FboViewModel),
+                AppNav.Fbs => fbsItem,
+                AppNav.Labels => Sections.FirstOrDefault(s => s.Content is LabelsViewModel),
                 _ => null,
             };
             if (item is not null) SelectedSection = item;
