@@ -1432,9 +1432,9 @@ public partial class FbsViewModel : ObservableObject
         }
 
         var sent = await _service.GetOrdersAsync(cabinet.Id, FbsOrderStatus.Delivery, supply.Id);
-        var done = await _service.GetOrdersAsync(cabinet.Id, FbsOrderStatus.Cancelled, supply.Id);
+        var cancelled = await _service.GetOrdersAsync(cabinet.Id, FbsOrderStatus.Cancelled, supply.Id);
         // Cancelled orders of the supply are shown after the sent ones, in one list.
-        Replace(DeliveredOrders, sent.Concat(done).Select(o => new FbsOrderRow(o)));
+        Replace(DeliveredOrders, sent.Concat(cancelled).Select(o => new FbsOrderRow(o)));
     }
 
     // ----- Реакция на изменения свойств ----------------------------------------
