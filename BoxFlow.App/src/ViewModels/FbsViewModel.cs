@@ -774,7 +774,7 @@ public partial class FbsViewModel : ObservableObject
                     ShowError("Заказ с товаром " + barcode + " ещё в «Новых». Отправьте его на сборку во вкладке «Новые».");
                     break;
                 default:
-                    ShowError((WarehouseFilter is long ws
+                    ShowError((WarehouseFilter.HasValue
                                   ? $"Нет заказа на сборке с товаром {barcode} на складе «{SelectedWarehouse!.Name}»."
                                   : "Нет заказа на сборке с товаром " + barcode + ".") +
                               StillSyncingNote);
