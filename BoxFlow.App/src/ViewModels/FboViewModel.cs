@@ -896,10 +896,10 @@ public partial class FboViewModel : ObservableObject
         var done = new[] { compositionDone, allFilledHaveCodes, labelsDone, fillFileDone };
         var current = filledCount == 0 ? -1 : Array.IndexOf(done, false);
 
-        StepState State(int number)
+        StepState State(int index)
         {
-            if (done[number]) return StepState.Done;
-            return number == current ? StepState.Current : StepState.Todo;
+            if (done[index]) return StepState.Done;
+            return index == current ? StepState.Current : StepState.Todo;
         }
 
         Steps.Add(new FboStep(1, "Состав для WB",
