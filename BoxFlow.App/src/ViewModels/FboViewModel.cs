@@ -84,7 +84,7 @@ public partial class FboViewModel : ObservableObject
     /// <summary>Попросить экран вернуть фокус в поле скана.</summary>
     public event Action? FocusScanRequested;
 
-    /// <summary>Отменить последний скан: короб и ШК расходимости.</summary>
+    /// <summary>Отменить последний скан: короб и ШК товара.</summary>
     private readonly Stack<(int BoxId, string Barcode)> _undo = new();
 
     public FboViewModel(FboShipmentService service, CabinetService cabinets)
@@ -536,7 +536,7 @@ public partial class FboViewModel : ObservableObject
         }
     }
 
-    /// <summary>Отменить последний скан: вернуть ШК расходимости и убрать товар из короба.</summary>
+    /// <summary>Отменить последний скан: убрать товар из короба.</summary>
     [RelayCommand]
     private async Task UndoLastScanAsync()
     {
