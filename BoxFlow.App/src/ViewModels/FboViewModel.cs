@@ -84,7 +84,7 @@ public partial class FboViewModel : ObservableObject
     /// <summary>Попросить экран вернуть фокус в поле скана.</summary>
     public event Action? FocusScanRequested;
 
-    /// <summary>Отменить последний скан: короб и ШК расходимости.</summary>
+    /// <summary>Отменить последний скан: короб и ШК товара.</summary>
     private readonly Stack<(int BoxId, string Barcode)> _undo = new();
 
     public FboViewModel(FboShipmentService service, CabinetService cabinets)
@@ -536,7 +536,7 @@ public partial class FboViewModel : ObservableObject
         }
     }
 
-    /// <summary>Отменить последний скан: вернуть ШК расходимости и убрать товар из короба.</summary>
+    /// <summary>Отменить последний скан: убрать товар из короба.</summary>
     [RelayCommand]
     private async Task UndoLastScanAsync()
     {
@@ -896,10 +896,10 @@ public partial class FboViewModel : ObservableObject
         var done = new[] { compositionDone, allFilledHaveCodes, labelsDone, fillFileDone };
         var current = filledCount == 0 ? -1 : Array.IndexOf(done, false);
 
-        StepState State(int number)
+        StepState State(int index)
         {
-            if (done[number]) return StepState.Done;
-            return number == current ? StepState.Current : StepState.Todo;
+            if (done[index]) return StepState.Done;
+            return index == current ? StepState.Current : StepState.Todo;
         }
 
         Steps.Add(new FboStep(1, "Состав для WB",
