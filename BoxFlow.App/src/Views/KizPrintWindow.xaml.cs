@@ -144,7 +144,7 @@ public partial class KizPrintWindow : Window
         // Previews the selected row, or else the first row. With no file loaded, row is null and
         // the fixed code below is shown instead.
         var row = Codes.SelectedItem as CodeRow ?? _rows.FirstOrDefault();
-        var code = row?.Code ?? "0104600000000008215AbCdEfGhIjKl\u001D91EE11\u001D92SampleSampleSampleSampleSampleSampleSampleSampleSampleSampleSampleSampleSampleSampleSa==";
+        var code = row?.Code ?? DataMatrixCode.Sample;
         var elements = KizLabel.Build(opts, code);
         Preview.Content = ProductLabelView.Create(elements, opts.WidthMm, opts.HeightMm,
             Data(code), 203);
