@@ -56,7 +56,7 @@ public static class AppDialog
     /// <summary>Активное (видимое) окно — чтобы фоновый запрос не цеплял еще скрытое главное окно как владельца.</summary>
     private static Window? ActiveWindow()
     {
-        var app = System.Windows.Application.Current;
+        var app = Application.Current;
         if (app == null) return null;
         // Prefers a window that is both active and visible; if none, the main window is used only
         // when visible.

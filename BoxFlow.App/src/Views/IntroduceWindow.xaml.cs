@@ -17,7 +17,7 @@ public partial class IntroduceWindow : Window
         InitializeComponent();
         _rows = drafts.Select(d => new IntroduceRow(d)).ToList();
         Rows.ItemsSource = _rows;
-        ProductionDate.SelectedDate = System.DateTime.Today;
+        ProductionDate.SelectedDate = DateTime.Today;
         Intro.Text = "Напечатанные коды своего производства. Участник, производитель и собственник — " +
                      $"ИНН {inn} (из сертификата).";
         SandboxNote.Visibility = sandbox ? Visibility.Visible : Visibility.Collapsed;
@@ -44,7 +44,7 @@ public partial class IntroduceWindow : Window
         var chosen = _rows.Where(r => r.Include && r.CanInclude).ToList();
         if (chosen.Count == 0) { Error.Text = "Отметьте товары для ввода в оборот."; return; }
         // A missing date is rejected. Tomorrow is still accepted, and anything later is refused.
-        if (ProductionDate.SelectedDate is not { } date || date > System.DateTime.Today.AddDays(1))
+        if (ProductionDate.SelectedDate is not { } date || date > DateTime.Today.AddDays(1))
         {
             Error.Text = "Укажите дату производства (не позже завтрашнего дня)."; return;
         }
