@@ -38,7 +38,7 @@ public class AppSettings
     /// <summary>ФБС: печатать наклейку сразу при каждом новом скане.</summary>
     public bool FbsPrintOnNewScan { get; set; }
 
-    /// <summary>ФБС: соединение с «Честным знаком» по фирме (ключ — Company.Id).</summary>
+    /// <summary>ФБС: соединение с «Честным знаком» по кабинету (ключ — Cabinet.Id).</summary>
     public Dictionary<int, CzConnection> ChestnyZnak { get; set; } = new();
 
     /// <summary>ФБС: товарные группы маркировки по субъекту.</summary>
