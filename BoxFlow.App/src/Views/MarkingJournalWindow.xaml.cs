@@ -127,8 +127,8 @@ public partial class MarkingJournalWindow : Window
                 2 => r.PrintedAt != null && !r.IsIntroduced,
                 3 => r.IsIntroduced,
                 4 => r.CzStatus == null,
-                5 => r.CzStatus == "EMITTED",
-                6 => r.CzStatus == "APPLIED",
+                5 => r.CzStatus == CzCisStatus.Emitted,
+                6 => r.CzStatus == CzCisStatus.Applied,
                 _ => true,
             }).ToList();
         Codes.ItemsSource = _shown;
